@@ -1,0 +1,521 @@
+using Obtarix.Dext5.Common;
+using Obtarix.Dext5.Process.Comm;
+using Obtarix.Dext5.Process.Entity;
+using log4net;
+using System;
+using System.Web;
+using System.Text;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Web.Hosting;
+
+namespace Obtarix.Dext5.Process.Html4
+{
+    /// <summary>
+    /// Handles one upload from the plain form-post mode. The flow matches UploadSWF, with three
+    /// additions: the zero-byte and per-file size limits, a size field in the success reply, and a
+    /// reply wrapped in strPostMessageText1/2 for the posting page.
+    /// </summary>
+    public class Upload : Base
+    {
+        private string physicalPath = string.Empty;
+        private string virtualPath = string.Empty;
+        private string fileWhiteList = string.Empty;
+        private string fileBlackList = string.Empty;
+        private string[] fileBlackWordList = null;
+        private string allowExtensionSpecialSymbol = string.Empty;
+        private string[] allowUploadDirectoryPath = null;
+
+        /// <summary>
+        /// Every argument is stored as given. A null directory list later means the
+        /// allowed-directory check is skipped.
+        /// </summary>
+        public Upload(HttpContext context, string pTempPath, string pPhysicalPath, string pVirtualPath, string pFileWhiteList, string pFileBlackList, string[] pFileBlackWordList, string pAllowExtensionSpecialSymbol, bool bServerErrorMessageFlag, string[] pAllowUploadDirectoryPath, string strResponseStringMode)
+            : base(context, bServerErrorMessageFlag, strResponseStringMode)
+        {
+            tempPath = pTempPath;
+            physicalPath = pPhysicalPath;
+            virtualPath = pVirtualPath;
+            fileWhiteList = pFileWhiteList;
+            fileBlackList = pFileBlackList;
+            fileBlackWordList = pFileBlackWordList;
+            allowExtensionSpecialSymbol = pAllowExtensionSpecialSymbol;
+            allowUploadDirectoryPath = pAllowUploadDirectoryPath;
+        }
+        public override object Run(
+                                    UploadHandlerBeforeInitializeDelegate pBeforeInitializeEvent,
+                                    UploadHandlerBeforeInitializeDelegateEx pBeforeInitializeEventEx,
+                                    UploadHandlerBeforeCompleteDelegate pCompleteBeforeEvent,
+                                    UploadHandlerBeforeCompleteDelegateEx pCompleteBeforeEventEx,
+                                    UploadHandlerDelegate pCompleteEvent,
+                                    UploadHandlerDelegateEx pCompleteEventEx,
+                                    OpenDownloadBeforeInitializeDelegateEx pOpenDownloadBeforeInitializeEventEx,
+                                    OpenDownloadPathChangeDelegateEx pOpenDownloadPathChangeEventEx,
+                                    ref Dext5CustomError pCustomError)
+        {
+            string message = string.Empty;
+            string returnString = string.Empty;
+            string strResult = string.Empty;
+            string newFileLocation = string.Empty;
+            string responseFileName = string.Empty;
+            string responseFileServerPath = string.Empty;
+            string shareValue = string.Empty;
+            {
+                #region setting caller
+                // Only requests identified as the "html4" caller go further. Any other caller gets
+                // error 013, and because strResult then holds that error, the completion callbacks
+                // are skipped.
+                if (!CheckCaller("html4"))
+                {
+                    strResult = "error|013|"; ;
+                    if (bServerErrorMessageFlag == true)
+                        strResult += "Bad Request Type";
+                    else
+                        strResult += "";
+
+                    message = strResult;
+                }
+                else
+                {
+                    // The temp path is resolved first because GetFileLocationInfo is given the
+                    // resolved value.
+                    tempPath = GetTempPath(tempPath, physicalPath, virtualPath);
+                    // The result is either a string starting with "error" or a '|'-separated
+                    // "location|name" pair. An empty result is reported as error 008.
+                    strResult = GetFileLocationInfo(tempPath, physicalPath, virtualPath, false, true, null, null, null, null, null, null, null);
+                    string isContentZero = _entity_dextParam.allowedZeroFileSize;
+
+                    if (string.IsNullOrEmpty(strResult))
+                    {
+                        message = "error|008|";
+                        if (bServerErrorMessageFlag == true)
+                            message += "Error occured on the server side";
+                        else
+                            message += "";
+                    }
+                    else if (strResult.IndexOf("error") == 0)
+                    {
+                        message = strResult;
+                    }
+                    else
+                    {
+                        // Field 0 is the server path to write and field 1 is the name returned to
+                        // the client. A result with fewer than two fields would throw here.
+                        string[] strSplitResultInfo = strResult.Split('|');
+                        newFileLocation = strSplitResultInfo[0];
+                        responseFileName = strSplitResultInfo[1];
+                        // Empty files are refused only when allowedZeroFileSize is exactly "0";
+                        // any other value, including null, lets them through. The test runs before
+                        // any callback, so a refused empty file never reaches the host.
+                        if (hContext.Request.Files[0].ContentLength == 0 && isContentZero == "0")
+                        {
+                            message = "error|017|";
+                            if (bServerErrorMessageFlag == true)
+                                message += "0 byte files can not be transferred.";
+                            else
+                                message += "";
+                        }
+                        else
+                        {
+                            bool firstCreateFile = false;
+                            // This copy lets the code detect whether either initialize callback
+                            // moved the target. The comparison is ordinal and case-sensitive.
+                            string backupNewFileLoaction = newFileLocation;
+
+                            // The host may rewrite the target path and reply name by reference. If
+                            // it throws, error 100 replaces the response, the exception is logged,
+                            // and nothing is saved.
+                            if (pBeforeInitializeEvent != null)
+                            {
+                                try
+                                {
+                                    pBeforeInitializeEvent(hContext, ref newFileLocation, ref responseFileName);
+
+                                    if (!backupNewFileLoaction.Equals(newFileLocation))
+                                    {
+                                        firstCreateFile = true;
+                                    }
+                                }
+                                catch (Exception except)
+                                {
+                                    hContext.Response.Clear();
+                                    hContext.Response.Write(GetResponseString("error|100|" + (bServerErrorMessageFlag == true ? "Dext5_UploadBeforeInitializeEvent Exception : " + except.Message : ""), strResponseStringMode));
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                     _str_logType,
+                                                                     _str_logLevel,
+                                                                     "ERROR",
+                                                                     "error|100|Dext5_UploadBeforeInitializeEvent Exception : " + except.ToString(),
+                                                                     _str_DebugFilePath);
+                                    return null;
+                                }
+                            }
+			    // This runs after the by-reference callback and sees its changes. The ShareValue
+			    // it returns is carried on to the later callbacks.
+			    if (pBeforeInitializeEventEx != null)
+                            {
+                                try
+                                {
+                                    UploadEventEntity entity = new UploadEventEntity();
+                                    entity.Context = hContext;
+                                    entity.NewFileLocation = newFileLocation;
+                                    entity.ResponseFileName = responseFileName;
+
+                                    pBeforeInitializeEventEx(entity);
+
+                                    newFileLocation = entity.NewFileLocation;
+                                    responseFileName = entity.ResponseFileName;
+                                    shareValue = entity.ShareValue;
+
+                                    if (!backupNewFileLoaction.Equals(newFileLocation))
+                                    {
+                                        firstCreateFile = true;
+                                    }
+                                }
+                                catch (Exception except)
+                                {
+                                    hContext.Response.Clear();
+                                    hContext.Response.Write(GetResponseString("error|100|" + (bServerErrorMessageFlag == true ? "Dext5_UploadBeforeInitializeEventEx Exception : " + except.Message : ""), strResponseStringMode));
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                     _str_logType,
+                                                                     _str_logLevel,
+                                                                     "ERROR",
+                                                                     "error|100|Dext5_UploadBeforeInitializeEventEx Exception : " + except.ToString(),
+                                                                     _str_DebugFilePath);
+                                    return null;
+                                }
+                            }
+
+                            // This applies only when a callback moved the target. The two-element
+                            // result replaces both the path and the reply name.
+                            if (firstCreateFile == true)
+                            {
+                                string[] strSplitResultInfoFileEvent = InitializeEventFileExec(newFileLocation, responseFileName, true);
+                                newFileLocation = strSplitResultInfoFileEvent[0];
+                                responseFileName = strSplitResultInfoFileEvent[1];
+                            }
+
+                            // A custom error set by a callback skips every check and the save;
+                            // that error is reported further down instead.
+                            if (pCustomError == null)
+                            {
+                                // The path is tested against ";", "%00" and "%zz". With
+                                // _b_useFilePathSemicolon set, only "%00|%zz" remains. The checks
+                                // use the final path, after all callbacks.
+                                string sFilePattern = ";|%00|%zz";
+                                if (_b_useFilePathSemicolon == true) sFilePattern = sFilePattern.Replace(";|", "");
+                                Regex regEx = new Regex(sFilePattern);
+                                if (CheckFilePath(regEx, newFileLocation))
+                                {
+                                    hContext.Response.Clear();
+                                    hContext.Response.Write(GetResponseString("error|031|" + (bServerErrorMessageFlag == true ? "The file path contains a null byte attack string" : ""), strResponseStringMode));
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                     _str_logType,
+                                                                     _str_logLevel,
+                                                                     "ERROR",
+                                                                     "error|031|The file path contains a null byte attack string - newfilelocation : " + newFileLocation,
+                                                                     _str_DebugFilePath);
+                                    return null;
+                                }
+
+                                // This builds a character class of characters the extension may
+                                // not contain. Symbols are appended raw from a comma list, so
+                                // "-,_" gives "[^0-9a-zA-Z-_]". Any class metacharacter among them
+                                // alters the pattern.
+                                string sFileExtensionPattern = @"[^0-9a-zA-Z";
+                                if (!string.IsNullOrEmpty(allowExtensionSpecialSymbol))
+                                {
+                                    string[] lstAllowSymbol = allowExtensionSpecialSymbol.Split(',');
+                                    for (int i = 0, len = lstAllowSymbol.Length; i < len; i++)
+                                    {
+                                        sFileExtensionPattern += lstAllowSymbol[i];
+                                    }
+                                }
+                                sFileExtensionPattern += @"]";
+
+                                Regex regEx2 = new Regex(sFileExtensionPattern);
+                                if (!CheckFileExtensionEx(fileWhiteList, fileBlackList, regEx2, newFileLocation))
+                                {
+                                    hContext.Response.Clear();
+                                    hContext.Response.Write(GetResponseString("error|012|" + (bServerErrorMessageFlag == true ? "Not allowed file extension" : ""), strResponseStringMode));
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                     _str_logType,
+                                                                     _str_logLevel,
+                                                                     "ERROR",
+                                                                     "error|012|Not allowed file extension - newfilelocation : " + newFileLocation,
+                                                                     _str_DebugFilePath);
+                                    return null;
+                                }
+
+                                // Only the file-name part is compared with the forbidden words.
+                                string fileName = Path.GetFileName(newFileLocation);
+                                if (!CheckBlackWord(fileBlackWordList, fileName))
+                                {
+                                    hContext.Response.Clear();
+                                    hContext.Response.Write(GetResponseString("error|018|" + (bServerErrorMessageFlag == true ? "There does not allow the string included in file name" : ""), strResponseStringMode));
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                     _str_logType,
+                                                                     _str_logLevel,
+                                                                     "ERROR",
+                                                                     "error|018|There does not allow the string included in file name - FileName : " + fileName,
+                                                                     _str_DebugFilePath);
+                                    return null;
+                                }
+
+                                // This check is skipped when no list is configured. A non-empty
+                                // result is a finished reply and is written unchanged.
+                                if (allowUploadDirectoryPath != null)
+                                {
+                                    string rtnString = AllowDirectoryPathCheck(allowUploadDirectoryPath, newFileLocation, "1", bServerErrorMessageFlag, "U", false, strResponseStringMode);
+                                    if (rtnString != "")
+                                    {
+                                        hContext.Response.Clear();
+                                        hContext.Response.Write(rtnString);
+                                        LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                         _str_logType,
+                                                                         _str_logLevel,
+                                                                         "ERROR",
+                                                                         "error|027|This is not an uploadable path. - newfilelocation : " + newFileLocation,
+                                                                         _str_DebugFilePath);
+                                        return null;
+                                    }
+                                }
+
+                                // A missing target directory is created first, and only Files[0]
+                                // is saved.
+                                string DirPath = Path.GetDirectoryName(newFileLocation);
+                                if (!Directory.Exists(DirPath)) { CreateFolder(DirPath); }
+                                hContext.Request.Files[0].SaveAs(newFileLocation);
+
+                                // The size limit is checked on the saved file and is a byte count
+                                // parsed with Convert.ToInt64. A value that is not a number throws
+                                // here, after the file is already written. An empty limit means no
+                                // limit. For example, a limit of "1048576" rejects a file of
+                                // 1048577 bytes and deletes it (error 026).
+                                string limitOneSize = _entity_dextParam.limitOneFileSize;
+                                FileInfo fInfo = new FileInfo(newFileLocation);
+                                if (!string.IsNullOrEmpty(limitOneSize) && fInfo.Length > Convert.ToInt64(limitOneSize))
+                                {
+                                    File.Delete(newFileLocation);
+                                    message = "error|026|";
+                                    if (bServerErrorMessageFlag == true)
+                                        message += "Files larger than " + limitOneSize + " can not be uploaded.";
+                                    else
+                                        message += "";
+                                }
+                                else if (!string.IsNullOrEmpty(_entity_dextParam.fileExtensionDetector) && CheckFileExtensionDetector(newFileLocation) == 0)
+                                {
+                                    File.Delete(newFileLocation);
+                                    message = "error|019|";
+                                    if (bServerErrorMessageFlag == true)
+                                        message += "This file is an extension of falsification has been detected.";
+                                    else
+                                        message += "";
+                                }
+                                else
+                                {
+                                    if (!string.IsNullOrEmpty(physicalPath))
+                                    {
+                                        responseFileServerPath = newFileLocation;
+                                    }
+                                    else if (!string.IsNullOrEmpty(virtualPath))
+                                    {
+                                        string strTmpVirtualPath = this.virtualPath;
+                                        string mapPath = HostingEnvironment.MapPath(strTmpVirtualPath);
+                                        responseFileServerPath = (strTmpVirtualPath.EndsWith("/") ? strTmpVirtualPath.Substring(0, (strTmpVirtualPath.Length - 1)) : strTmpVirtualPath) + newFileLocation.Replace(mapPath, "");
+                                        responseFileServerPath = responseFileServerPath.Replace(m_PathChar, '/');
+                                    }
+
+                                    // The file is on disk at this point. The host may change the
+                                    // reported path, name and custom value. An exception returns
+                                    // error 100 and leaves the file in place.
+                                    if (pCompleteBeforeEvent != null)
+                                    {
+                                        try
+                                        {
+                                            pCompleteBeforeEvent(hContext, ref newFileLocation, ref responseFileServerPath, ref responseFileName, ref _str_ResponseCustomValue);
+                                        }
+                                        catch (Exception except)
+                                        {
+                                            hContext.Response.Clear();
+                                            hContext.Response.Write(GetResponseString("error|100|" + (bServerErrorMessageFlag == true ? "Dext5_UploadCompleteBeforeEvent Exception : " + except.Message : ""), strResponseStringMode));
+                                            LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                             _str_logType,
+                                                                             _str_logLevel,
+                                                                             "ERROR",
+                                                                             "error|100|Dext5_UploadCompleteBeforeEvent Exception : " + except.ToString(),
+                                                                             _str_DebugFilePath);
+                                            return null;
+                                        }
+                                    }
+				    // The callback's ResponseCustomValue and ResponseGroupId replace the stored
+				    // values, even when they are null.
+				    if (pCompleteBeforeEventEx != null)
+                                    {
+                                        try
+                                        {
+                                            UploadEventEntity entity = new UploadEventEntity();
+                                            entity.Context = hContext;
+                                            entity.NewFileLocation = newFileLocation;
+                                            entity.ResponseFileServerPath = responseFileServerPath;
+                                            entity.ResponseFileName = responseFileName;
+                                            entity.ResponseGroupId = _entity_dextParam.fileGroupID;
+                                            entity.FileIndex = _entity_dextParam.fileIndex;
+                                            entity.ShareValue = shareValue;
+
+                                            pCompleteBeforeEventEx(entity);
+
+                                            newFileLocation = entity.NewFileLocation;
+                                            responseFileServerPath = entity.ResponseFileServerPath;
+                                            responseFileName = entity.ResponseFileName;
+                                            _str_ResponseCustomValue = entity.ResponseCustomValue;
+                                            _str_ResponseGroupId = entity.ResponseGroupId;
+                                        }
+                                        catch (Exception except)
+                                        {
+                                            hContext.Response.Clear();
+                                            hContext.Response.Write(GetResponseString("error|100|" + (bServerErrorMessageFlag == true ? "Dext5_UploadCompleteBeforeEventEx Exception : " + except.Message : ""), strResponseStringMode));
+                                            LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                             _str_logType,
+                                                                             _str_logLevel,
+                                                                             "ERROR",
+                                                                             "error|100|Dext5_UploadCompleteBeforeEventEx Exception : " + except.ToString(),
+                                                                             _str_DebugFilePath);
+                                            return null;
+                                        }
+                                    }
+
+                                    // '|' and 0x08 separate the extra fields, so a value that
+                                    // contains ':', '|' or 0x08 is left out of the reply.
+                                    string moreResponseData = "";
+                                    if (!string.IsNullOrEmpty(_str_ResponseCustomValue) && _str_ResponseCustomValue.IndexOf(":") == -1 && _str_ResponseCustomValue.IndexOf("::") == -1 && _str_ResponseCustomValue.IndexOf("\x7c") == -1 && _str_ResponseCustomValue.IndexOf("\x08") == -1)
+                                    {
+                                        moreResponseData += "\x7c" + _str_ResponseCustomValue;
+                                    }
+                                    if (!string.IsNullOrEmpty(_str_ResponseGroupId) && _str_ResponseGroupId.IndexOf(":") == -1 && _str_ResponseGroupId.IndexOf("::") == -1 && _str_ResponseGroupId.IndexOf("\x7c") == -1 && _str_ResponseGroupId.IndexOf("\x08") == -1)
+                                    {
+                                        moreResponseData += "\x08" + _str_ResponseGroupId;
+                                    }
+                                    // The size comes from the FileInfo read right after the save.
+                                    // It does not reflect any path a complete-before callback set
+                                    // afterwards.
+                                    string filesize = fInfo.Length.ToString();
+                                    string tempFileName = _entity_dextParam.fileName;
+                                    // The name is composed to NFC only for "html5" callers whose
+                                    // user agent contains "mac os" or "macos", matched without
+                                    // regard to case.
+                                    if (CheckCaller("html5") == true)
+                                    {
+                                        string headerUserAgent = hContext.Request.UserAgent;
+                                        if (headerUserAgent != null && (headerUserAgent.ToLower().IndexOf("mac os") > -1 || headerUserAgent.ToLower().IndexOf("macos") > -1))
+                                        {
+                                            tempFileName = tempFileName.Normalize(NormalizationForm.FormC);
+                                        }
+                                    }
+                                    
+                                    // The reply has the form "success|<sent name>::<server
+                                    // path>|<reply name>|<bytes>", then an optional "|custom" and
+                                    // "\x08group". For example:
+                                    // "success|a.txt::/up/a.txt|a.txt|512".
+                                    message = "success|" + tempFileName + "::" + responseFileServerPath + "|" + responseFileName + "|" + filesize + moreResponseData;
+                                }
+                            }
+
+
+                        }
+                    }
+                }
+                #endregion
+                // A custom error replaces whatever message was built, including a success message.
+                if (pCustomError != null)
+                {
+                    message = "error|" + pCustomError.ErrorCode + "|" + (bServerErrorMessageFlag == true ? pCustomError.ErrorMessage : "");
+                }
+
+                if (message.IndexOf("error") == 0)
+                {
+                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                            _str_logType,
+                                            _str_logLevel,
+                                            "ERROR",
+                                            "CMD - Html4 Upload, " + message,
+                                            _str_DebugFilePath);
+                }
+                else
+                {
+                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                            _str_logType,
+                                            _str_logLevel,
+                                            "INFO",
+                                            "CMD - Html4 Upload",
+                                            _str_DebugFilePath);
+                }
+
+                // The reply is wrapped in strPostMessageText1/2 so the posting page can receive
+                // it. It is written before the completion callbacks, and an exception in one of
+                // them clears the response and replaces it with an unwrapped error 100.
+                hContext.Response.Write(strPostMessageText1 + GetResponseString(message, strResponseStringMode) + strPostMessageText2);
+
+                #region handle after the TransportComplete complete event
+                // The completion callbacks depend only on strResult and pCustomError. They
+                // therefore also run after a 017, 026 or 019 outcome, but never after an early
+                // return.
+                if (!string.IsNullOrEmpty(strResult))
+                {
+                    if (strResult.IndexOf("error") != 0 && pCustomError == null)
+                    {
+                        if (pCompleteEvent != null)
+                        {
+                            try
+                            {
+                                pCompleteEvent(hContext, newFileLocation, responseFileServerPath, responseFileName);
+                            }
+                            catch (Exception except)
+                            {
+                                hContext.Response.Clear();
+                                hContext.Response.Write(GetResponseString("error|100|" + (bServerErrorMessageFlag == true ? "Dext5_UploadCompleteEvent Exception : " + except.Message : ""), strResponseStringMode));
+                                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                 _str_logType,
+                                                                 _str_logLevel,
+                                                                 "ERROR",
+                                                                 "error|100|Dext5_UploadCompleteEvent Exception : " + except.ToString(),
+                                                                 _str_DebugFilePath);
+                                return null;
+                            }
+                        }
+			// This runs after the plain completion callback and receives the same values, plus the
+			// ShareValue from the initialize step.
+			if (pCompleteEventEx != null)
+                        {
+                            try
+                            {
+                                UploadEventEntity entity = new UploadEventEntity();
+                                entity.Context = hContext;
+                                entity.NewFileLocation = newFileLocation;
+                                entity.ResponseFileServerPath = responseFileServerPath;
+                                entity.ResponseFileName = responseFileName;
+				entity.ShareValue = shareValue;
+
+                                pCompleteEventEx(entity);
+                            }
+                            catch (Exception except)
+                            {
+                                hContext.Response.Clear();
+                                hContext.Response.Write(GetResponseString("error|100|" + (bServerErrorMessageFlag == true ? "Dext5_UploadCompleteEventEx Exception : " + except.Message : ""), strResponseStringMode));
+                                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug,
+                                                                 _str_logType,
+                                                                 _str_logLevel,
+                                                                 "ERROR",
+                                                                 "error|100|Dext5_UploadCompleteEventEx Exception : " + except.ToString(),
+                                                                 _str_DebugFilePath);
+                                return null;
+                            }
+                        }
+                    }
+                }
+                #endregion
+            }
+            return null;
+        }
+
+    }
+}
