@@ -93,7 +93,7 @@ namespace Obtarix.Dext5.Common
                         if (pDeleteSourceFile && string.IsNullOrEmpty(pSuffix))
                             File.Move(_thumbnailPath, pSourceFileFullPath);
 
-                        retVal = _thumbnailPath;
+                        retVal = (pDeleteSourceFile && string.IsNullOrEmpty(pSuffix)) ? pSourceFileFullPath : _thumbnailPath;
                     }
                 }
                 catch (Exception ex)
@@ -148,11 +148,11 @@ namespace Obtarix.Dext5.Common
         }
 
         /// <summary>
-        /// To convert Image Format: PNG, BMP, JPEG, TIFF, OTHERS(covert to BMP)
+        /// To convert Image Format: png is written as PNG, every other format as JPEG data under the new extension
         /// </summary>
         /// <param name="pSourceFileFullPath">source Image File Full Path</param>
         /// <param name="pSuffix">the target File Name Suffix (can be empty)</param>
-        /// <param name="pNewFormat">the enum values of the ImageFormat (Dext5ImageFormat.PNG, Dext5ImageFormat.BMP, Dext5ImageFormat.JPEG, Dext5ImageFormat.TIFF, Dext5ImageFormat.OTHERS)</param>
+        /// <param name="pNewFormat">the new format; its name is the new file extension (Dext5ImageFormat.jpg, jpeg, png, bmp, gif, tif, tiff)</param>
         /// <param name="pSkipSameFormat">whether skip original Image File by your select same Image Cover Format</param>
         /// <param name="pDeleteSourceFile">the original Image File Delete option</param>
         /// <returns></returns>
@@ -211,7 +211,7 @@ namespace Obtarix.Dext5.Common
                         if (pDeleteSourceFile && string.IsNullOrEmpty(pSuffix))
                             File.Move(_ConvertPath, pSourceFileFullPath);
 
-                        retVal = _ConvertPath;
+                        retVal = (pDeleteSourceFile && string.IsNullOrEmpty(pSuffix)) ? pSourceFileFullPath : _ConvertPath;
                     }
                 }
                 catch (Exception ex)

@@ -37,9 +37,9 @@ namespace Obtarix.Dext5.Common
                 strD = strD.Replace("%2B", "+"); //for filter
 
                 //secure 1
-                strD = Dext5Encoding.Base64Decoding(strD);
+                strD = Dext5Utils.Base64Decoding(strD);
                 strD = strD.Substring(1);
-                strD = Dext5Encoding.Base64Decoding(strD);
+                strD = Dext5Utils.Base64Decoding(strD);
             }
             else if (!string.IsNullOrEmpty(hContext.Request["d01"]))
             {
@@ -67,7 +67,7 @@ namespace Obtarix.Dext5.Common
                     strD = strD.Replace("#", "");
                     strD = strD.Replace("$", "");
                 }
-                strD = Dext5Encoding.Base64Decoding(strD);
+                strD = Dext5Utils.Base64Decoding(strD);
             }
             else if (!string.IsNullOrEmpty(hContext.Request["d02"]))
             {
@@ -134,9 +134,9 @@ namespace Obtarix.Dext5.Common
         {
             if (string.IsNullOrEmpty(str)) { str = ""; }
 
-            string strEncData = Dext5Encoding.Base64Encoding(str);
+            string strEncData = Dext5Utils.Base64Encoding(str);
             strEncData = "R" + strEncData;
-            strEncData = Dext5Encoding.Base64Encoding(strEncData);
+            strEncData = Dext5Utils.Base64Encoding(strEncData);
 
             strEncData = strEncData.Replace("+", "%2B");
 
@@ -148,7 +148,7 @@ namespace Obtarix.Dext5.Common
             if (string.IsNullOrEmpty(str)) { str = ""; }
 
             string strEncData = str;
-            strEncData = Dext5Encoding.Base64Encoding(strEncData);
+            strEncData = Dext5Utils.Base64Encoding(strEncData);
 
             if(strEncData.Length >= 10)
             {

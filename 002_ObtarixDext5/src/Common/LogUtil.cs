@@ -5,8 +5,6 @@ using System.Security;
 using System.Web;
 
 using Obtarix.Dext5.Process.Entity;
-using Obtarix.Dext5.Process.Interface;
-using Obtarix.Dext5.Common.Message;
 
 namespace Obtarix.Dext5.Common
 {
@@ -21,6 +19,9 @@ namespace Obtarix.Dext5.Common
         /// be loaded, so each "L" call retries the lookup.
         /// </summary>
         private static object ILog = null;
+
+        public const string LOG_ERROR = "ERROR";
+        public const string ERROR = "ERROR";
 
         public static void DextDebugEx(LoggerDelegate pLoggerEvent, bool pDebugMode, string pLogType, string pLogLevel, string pLogMode, string pLogText, string pFilePath)
         {

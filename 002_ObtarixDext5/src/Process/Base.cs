@@ -1,10 +1,7 @@
 using Ionic.Zip;
 using log4net.Util;
 using Obtarix.Dext5.Common;
-using Obtarix.Dext5.Process.Analyzer.Document.Http.Parser;
 using Obtarix.Dext5.Process.Entity;
-using Obtarix.Dext5.Process.Lib;
-using Obtarix.Dext5.Process.Utils;
 using Obtarix.Dext5.Security;
 using System;
 using System.Collections;
@@ -2293,7 +2290,7 @@ namespace Obtarix.Dext5.Process
             {
                 if (File.Exists(strFilePath))
                 {
-                    return Dext5Encoding.Base64Decoding(File.ReadAllText(strFilePath));
+                    return Dext5Utils.Base64Decoding(File.ReadAllText(strFilePath));
                 }
                 else
                 {
@@ -2302,7 +2299,7 @@ namespace Obtarix.Dext5.Process
             }
             else if (mode == "W")
             {
-                File.WriteAllText(strFilePath, Dext5Encoding.Base64Encoding(pNewfilelocation));
+                File.WriteAllText(strFilePath, Dext5Utils.Base64Encoding(pNewfilelocation));
                 return "";
             }
 
@@ -2316,7 +2313,7 @@ namespace Obtarix.Dext5.Process
             {
                 if (File.Exists(strFilePath))
                 {
-                    return Dext5Encoding.Base64Decoding(File.ReadAllText(strFilePath));
+                    return Dext5Utils.Base64Decoding(File.ReadAllText(strFilePath));
                 }
                 else
                 {
@@ -2325,7 +2322,7 @@ namespace Obtarix.Dext5.Process
             }
             else if (mode == "W")
             {
-                File.WriteAllText(strFilePath, Dext5Encoding.Base64Encoding(pShareValue));
+                File.WriteAllText(strFilePath, Dext5Utils.Base64Encoding(pShareValue));
                 return "";
             }
             else if (mode == "D")
@@ -2514,7 +2511,7 @@ namespace Obtarix.Dext5.Process
             }
             else if (pResponseStringMode == "2")
             {
-                strReturnValue = Dext5Encoding.Base64Encoding(strReturnValue);
+                strReturnValue = Dext5Utils.Base64Encoding(strReturnValue);
             }
             else if (pResponseStringMode == "3")
             {

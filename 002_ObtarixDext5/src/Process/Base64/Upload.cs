@@ -14,7 +14,7 @@ using CustomError = Obtarix.Dext5.Common.Dext5CustomError;
 
 namespace Obtarix.Dext5.Process.Base64
 {
-    public class Upload : Obtarix.Dext5.Process.Base64.Base
+    public class Upload : Obtarix.Dext5.Process.Base
     {
         string physicalPath = string.Empty;
         string virtualPath = string.Empty;

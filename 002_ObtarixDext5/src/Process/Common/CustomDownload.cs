@@ -8,7 +8,6 @@ using System.Web;
 using System.Text.RegularExpressions;
 using Ionic.Zip;
 using Obtarix.Dext5.Common;
-using Obtarix.Dext5.License.Library;
 using Obtarix.Dext5.Security;
 using Obtarix.Dext5.Process.Entity;
 using Obtarix.Dext5.Process.Html4.Entity;

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Web.SessionState;
 using System.Globalization;
 
-using Obtarix.Dext5.Core;
 using Obtarix.Dext5.Common;
 using Obtarix.Dext5.Process.Entity;
 

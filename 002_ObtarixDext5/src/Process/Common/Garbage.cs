@@ -119,7 +119,7 @@ namespace Obtarix.Dext5.Process.Common
                         // A cleanDay of zero or below makes every entry aged.
                         if (FileInfo.CreationTime < DateTime.Now.AddDays(cleanDay * -1))
                         {
-                            string m_strPhysicalPath = Dext5Encoding.Base64Decoding(File.ReadAllText(FileName));
+                            string m_strPhysicalPath = Dext5Utils.Base64Decoding(File.ReadAllText(FileName));
                             if (File.Exists(m_strPhysicalPath))
                             {
                                 File.Delete(m_strPhysicalPath);
@@ -156,7 +156,7 @@ namespace Obtarix.Dext5.Process.Common
                             }
                             else
                             {
-                                string m_strPhysicalPath = Dext5Encoding.Base64Decoding(File.ReadAllText(FileName));
+                                string m_strPhysicalPath = Dext5Utils.Base64Decoding(File.ReadAllText(FileName));
                                 if (File.Exists(m_strPhysicalPath))
                                 {
                                     File.Delete(m_strPhysicalPath);

@@ -44,7 +44,7 @@ namespace Obtarix.Dext5.Process.Common
             {
                 if (_entity_dextParam.licenseBase64.ToLower().Equals("y"))
                 {
-                    strLicensekey = Dext5Encoding.Base64Decoding(strLicensekey);
+                    strLicensekey = Dext5Utils.Base64Decoding(strLicensekey);
                 }
             }
 

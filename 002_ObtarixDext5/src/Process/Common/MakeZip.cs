@@ -10,7 +10,6 @@ using System.Text;
 using System.Security.Cryptography;
 using Ionic.Zip;
 
-using Obtarix.Dext5.LicenseLib;
 using Obtarix.Dext5.Security;
 using Obtarix.Dext5.Common;
 using Obtarix.Dext5.Process.Entity;

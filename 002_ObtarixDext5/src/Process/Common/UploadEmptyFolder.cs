@@ -242,7 +242,7 @@ namespace Obtarix.Dext5.Process.Common
                                 String vpath = this.virtualPath;
                                 String mappath = HostingEnvironment.MapPath(vpath);
                                 responseFileServerPath = (vpath.EndsWith("/") ? vpath.Substring(0, vpath.Length - 1) : vpath) + new_fileLocation.Replace(mappath, "");
-                                responseFileServerPath = responseFileServerPath.Replace(Base.m_PathChar, '/');
+                                responseFileServerPath = responseFileServerPath.Replace(m_PathChar, '/');
                             }
 
                             //--UploadHandlerBeforeCompleteEvent - START ------------------------------------------------------------------------------------------

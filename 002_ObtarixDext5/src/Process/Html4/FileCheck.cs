@@ -3,11 +3,8 @@ namespace Obtarix.Dext5.Process.Html4
     using Ionic.Zip;
     using Obtarix.Dext5;
     using Obtarix.Dext5.Common;
-    using Obtarix.Dext5.DBHandler;
-    using Obtarix.Dext5.License.Library;
     using Obtarix.Dext5.Process;
     using Obtarix.Dext5.Security;
-    using Obtarix.Dext5.Security_Helper;
     using System;
     using System.Collections.Generic;
     using System.Data.OleDb;

@@ -1,5 +1,4 @@
 using Obtarix.Dext5.Common;
-using Obtarix.Dext5.Process.Comm;
 using Obtarix.Dext5.Process.Entity;
 using log4net;
 using System;

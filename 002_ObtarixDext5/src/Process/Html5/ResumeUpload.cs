@@ -7,8 +7,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Obtarix.Dext5.Common;
 using Obtarix.Dext5.Process;
-using Obtarix.Dext5.License;
-using Obtarix.Dext5.Handle;
 using log4net;
 using log4net.Config;
 using System.Security.Cryptography;
@@ -178,7 +176,7 @@ namespace Obtarix.Dext5.Process.Html5
                 else
                 {
 
-                    string FileLocationInfo = this.GetFileLocationInfo(tempPath, physicalPath, virtualPath);
+                    string FileLocationInfo = this.GetFileLocationInfo(tempPath, physicalPath, virtualPath, false, true);
                     if (String.IsNullOrEmpty(FileLocationInfo))
                     {
                         throw new Exception("Error occured on the server side");

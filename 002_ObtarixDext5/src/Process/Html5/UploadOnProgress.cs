@@ -60,7 +60,7 @@ namespace Obtarix.Dext5.Process.Html5
             UploadHandlerDelegateEx pCompleteEventEx,
             OpenDownloadBeforeInitializeDelegateEx pOpenDownloadBeforeInitializeEventEx,
             OpenDownloadPathChangeDelegateEx pOpenDownloadPathChangeEventEx,
-            ref Common.Dext5CustomError pCustomError)
+            ref Obtarix.Dext5.Common.Dext5CustomError pCustomError)
         {
             string returnString = string.Empty;
             string newFileLocation = String.Empty;

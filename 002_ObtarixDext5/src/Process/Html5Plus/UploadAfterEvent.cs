@@ -45,7 +45,7 @@ namespace Obtarix.Dext5.Process.Html5Plus
             UploadHandlerDelegateEx pCompleteEventEx, 
             OpenDownloadBeforeInitializeDelegateEx pOpenDownloadBeforeInitializeEventEx,
             OpenDownloadPathChangeDelegateEx pOpenDownloadPathChangeEventEx,
-            ref Common.Dext5CustomError pCustomError)
+            ref Obtarix.Dext5.Common.Dext5CustomError pCustomError)
         {
             try
             {
@@ -63,7 +63,7 @@ _str_logLevel,
                 }
 
                 // [Business logic 3.0] Start
-                string strH5pbeInfo = Dext5Encoding.Base64Decoding(_entity_dextParam.h5pbeInfo);
+                string strH5pbeInfo = Dext5Utils.Base64Decoding(_entity_dextParam.h5pbeInfo);
                 string[] arrayH5pbeInfo = strH5pbeInfo.Split('|');
                 if (arrayH5pbeInfo.Length == 6)
                 {

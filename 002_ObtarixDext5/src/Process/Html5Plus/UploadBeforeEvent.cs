@@ -3,12 +3,9 @@ namespace Obtarix.Dext5.Process.Html5Plus
     using Ionic.Zip;
     using Obtarix.Dext5;
     using Obtarix.Dext5.Common;
-    using Obtarix.Dext5.DBHandler;
-    using Obtarix.Dext5.License.Library;
     using Obtarix.Dext5.Process;
     using Obtarix.Dext5.Process.Entity;
     using Obtarix.Dext5.Security;
-    using Obtarix.Dext5.Security_Helper;
     using System;
     using System.Data.OleDb;
     using System.Drawing.Imaging;

@@ -1,0 +1,345 @@
+using Obtarix.Dext5.Common;
+using Obtarix.Dext5.Process.Entity;
+using System;
+using System.Web;
+using System.Web.Hosting;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.IO;
+
+namespace Obtarix.Dext5.Process.Common
+{
+    /// <summary>
+    /// Handles a zero-byte file sent by the client: the twin of UploadEmptyFolder, with the path worked out
+    /// as an upload's file path (file name rules apply) and an empty file created there.
+    /// </summary>
+    public class UploadZeroFile : Base
+    {
+        private String[] fileBlackWordList = null;                       // 금지된 문자열 체크
+        private String[] allowUploadDirectoryPath = null;                // DEXT5Upload 허용된 까지 까지만 업로드를 허용한다.
+        private String physicalPath = String.Empty;                      // 물리적 경로
+        private String virtualPath = String.Empty;                       // 가상 경로
+        private String fileWhiteList = String.Empty;                     // 파일명 허용 확장명
+        private String fileBlackList = String.Empty;                     // 파일명 금지 확장명
+        private String allowExtensionSpecialSymbol = String.Empty;      // 파일 확장자 화이트/블랙리스트 사용시 허용된 특수문자
+
+        public UploadZeroFile(HttpContext context, String pTempPath, String pPhysicalPath, String pVirtualPath,
+           String pFileWhiteList, String pFileBlackList, String[] pFileBlackWordList, String pAllowExtensionSpecialSymbol,
+           Boolean bServerErrorMessageFlag, String[] pAllowUploadDirectoryPath, string strResponseStringMode) : base(context, bServerErrorMessageFlag, strResponseStringMode)
+        {
+            this.tempPath = pTempPath;
+            this.physicalPath = pPhysicalPath;
+            this.virtualPath = pVirtualPath;
+            this.fileWhiteList = pFileWhiteList;
+            this.fileBlackList = pFileBlackList;
+            this.fileBlackWordList = pFileBlackWordList;
+            this.allowExtensionSpecialSymbol = pAllowExtensionSpecialSymbol;
+            this.allowUploadDirectoryPath = pAllowUploadDirectoryPath;
+        }
+
+        public override object Run(UploadHandlerBeforeInitializeDelegate pBeforeInitializeEvent, UploadHandlerBeforeInitializeDelegateEx pBeforeInitializeEventEx,
+            UploadHandlerBeforeCompleteDelegate pCompleteBeforeEvent, UploadHandlerBeforeCompleteDelegateEx pCompleteBeforeEventEx,
+            UploadHandlerDelegate pCompleteEvent, UploadHandlerDelegateEx pCompleteEventEx,
+            OpenDownloadBeforeInitializeDelegateEx pOpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeDelegateEx pOpenDownloadPathChangeEventEx, ref Dext5CustomError pCustomError)
+        {
+            String strErrorInfo = String.Empty;
+
+            Boolean b_isHtml5 = false;
+            String new_fileLocation = String.Empty;
+            String responseFileName = String.Empty;
+            String responseFileServerPath = String.Empty;
+            String shareValue = String.Empty;
+
+            if ( !CheckCaller("ieplugin") && !CheckCaller("html5") && !CheckCaller("html4") ) { //웹하드IE(ocx,exe) 일때 TRUE, html5 true
+                strErrorInfo = "error|013|" + (this.bServerErrorMessageFlag ? "Bad Request Type" : "");
+            } else {
+                //IE모드여부 검사.
+                b_isHtml5 = CheckCaller("ieplugin");
+
+                //Temp Path를 구한다.
+                this.tempPath = GetTempPath(this.tempPath, this.physicalPath, this.virtualPath);
+
+                //파일업로드 파라메타 생성.
+                String fileName                     = _entity_dextParam.fileName;                       //원본파일 이름
+                if(CheckCaller("html5")) {
+                    String userAgent = hContext.Request.UserAgent;
+
+                    if(userAgent != null) {
+                        if(userAgent.ToLower().IndexOf("mac os") > -1 || userAgent.ToLower().IndexOf("macos") > -1) {
+                            fileName = fileName.Normalize(NormalizationForm.FormC);
+                        }
+                    }
+                }
+
+                try
+                {
+                    //파일위치, 이름
+                    String newFileLocationResult = null;
+                    newFileLocationResult = GetFileLocationInfo(this.tempPath, this.physicalPath, this.virtualPath, true, true, null, null, null, null, null, null, null);
+
+                    new_fileLocation = String.Empty;
+                    responseFileName = String.Empty;
+                    if(String.IsNullOrEmpty(newFileLocationResult))
+                    {
+                        strErrorInfo = "error|008|" + (this.bServerErrorMessageFlag ? "Error occured on the server side" : "");
+                    }
+                    else if(newFileLocationResult.IndexOf("error") == 0)   // 응답형식이 에러 일경우
+                    {
+                        strErrorInfo = newFileLocationResult;
+                    }
+                    else
+                    {
+                        String[] newFileLocationAry = newFileLocationResult.Split(new Char[] { '|' });
+                        new_fileLocation = newFileLocationAry[0];
+                        responseFileName = newFileLocationAry[1];
+
+                        //--UploadHandlerBeforeInitializeEvent - START ------------------------------------------------------------------------------------------
+                        Boolean _changeNewFileLocFlag = false;
+                        String temp_new_fileLocation = new_fileLocation;
+                        if(pBeforeInitializeEvent != null) {
+                            try {
+                                pBeforeInitializeEvent(this.hContext, ref new_fileLocation , ref responseFileName);
+                                if(!temp_new_fileLocation.Equals(new_fileLocation)) {
+                                    _changeNewFileLocFlag = true;    //임시경로가 변경된경우 파일정보를 재 수집한다.
+                                }
+                            }
+                            catch(Exception e) {
+                                this.hContext.Response.Clear();
+                                this.hContext.Response.Write(GetResponseString("error|100|" + (this.bServerErrorMessageFlag ? "Dext5_UploadBeforeInitializeEvent Exception : " + e.Message : ""), this.strResponseStringMode));
+                                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadBeforeInitializeEvent Exception : " + e.ToString(), _str_DebugFilePath);
+                                return null;
+                            }
+                        }
+                        if(pBeforeInitializeEventEx != null) {
+                            try {
+                                UploadEventEntity entity     = new UploadEventEntity();
+                                entity.Context                    = hContext;
+                                entity.NewFileLocation            = new_fileLocation;
+                                entity.ResponseFileName           = responseFileName;
+                                pBeforeInitializeEventEx(entity);
+                                new_fileLocation              = entity.NewFileLocation;
+                                responseFileName              = entity.ResponseFileName;
+                                shareValue                    = entity.ShareValue;
+                                if(!temp_new_fileLocation.Equals(new_fileLocation)) {
+                                    _changeNewFileLocFlag = true;    //임시경로가 변경된경우 파일정보를 재 수집한다.
+                                }
+                            }
+                            catch(Exception e) {
+                                this.hContext.Response.Clear();
+                                this.hContext.Response.Write(GetResponseString("error|100|" + (this.bServerErrorMessageFlag ? "Dext5_UploadBeforeInitializeEventEx Exception : " + e.Message : ""), this.strResponseStringMode));
+                                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadBeforeInitializeEventEx Exception : " + e.ToString(), _str_DebugFilePath);
+                                return null;
+                            }
+                        }
+                        if(_changeNewFileLocFlag)
+                        {
+                            String[] new_file_info = this.InitializeEventFileExec(new_fileLocation, responseFileName, true);
+                            new_fileLocation = new_file_info[0];
+                            responseFileName = new_file_info[1];
+                        }
+                        //--UploadHandlerBeforeInitializeEvent - END ------------------------------------------------------------------------------------------
+
+                        if(pCustomError == null) {
+                            //널바이트 공격에 이용되는 문자 체크
+                            string nullZeroHackString = ";|%00|%zz";
+                            if (_b_useFilePathSemicolon)
+                            {
+                                nullZeroHackString = nullZeroHackString.Replace(";|", "");
+                            }
+                            Regex hackReg = new Regex(nullZeroHackString);
+                            if (CheckFilePath(hackReg, new_fileLocation))
+                            {
+                                this.hContext.Response.Clear();
+                                this.hContext.Response.Write(GetResponseString("error|031|" + (this.bServerErrorMessageFlag ? "The file path contains a null byte attack string" : ""), this.strResponseStringMode));
+                                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|031|" + "The file path contains a null byte attack string - newfilelocation : " + new_fileLocation, _str_DebugFilePath);
+                                return null;
+                            }
+
+                            //허용된 확장자 체크
+                            string sRegex = "[^0-9a-zA-Z";
+                            if (!String.IsNullOrEmpty(this.allowExtensionSpecialSymbol))
+                            {
+                                String[] allowedSymbolAry = this.allowExtensionSpecialSymbol.Split(new Char[] { ',' });
+                                Int32 symbolAryLength = allowedSymbolAry.Length;
+                                for (Int32 i = 0; i < symbolAryLength; i ++)
+                                {
+                                    sRegex += allowedSymbolAry[i];
+                                }
+                            }
+                            sRegex += "]";
+
+                            Regex fileNameReg = new Regex(sRegex);
+                            if (!CheckFileExtensionEx(this.fileWhiteList, this.fileBlackList, fileNameReg, new_fileLocation))
+                            {
+                                this.hContext.Response.Clear();
+                                this.hContext.Response.Write(GetResponseString("error|012|" + (this.bServerErrorMessageFlag ? "Not allowed file extension" : ""), this.strResponseStringMode));
+                                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|012|" + "Not allowed file extension - newfilelocation : " + new_fileLocation, _str_DebugFilePath);
+                                return null;
+                            }
+
+                            //파일명에 허용되지 않는 문자열 체크
+                            string orgFileName = Path.GetFileName(new_fileLocation);
+                            if (!CheckBlackWord(this.fileBlackWordList, orgFileName))
+                            {
+                                this.hContext.Response.Clear();
+                                this.hContext.Response.Write(GetResponseString("error|018|" + (this.bServerErrorMessageFlag ? "There does not allow the string included in file name" : ""), this.strResponseStringMode));
+                                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|018|" + "There does not allow the string included in file name - FileName : " + orgFileName, _str_DebugFilePath);
+                                return null;
+                            }
+
+                            //DEXT5Upload 허용된 까지 까지만 업로드를 허용한다.
+                            if(allowUploadDirectoryPath != null) {
+                                String check_allowDirectoryResult = Base.AllowDirectoryPathCheck(this.allowUploadDirectoryPath, new_fileLocation, null, this.bServerErrorMessageFlag, "U", b_isHtml5, this.strResponseStringMode);
+                                if(check_allowDirectoryResult != "") {
+                                    this.hContext.Response.Clear();
+                                    this.hContext.Response.Write(check_allowDirectoryResult);
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|027|This is not an uploadable path. - newfilelocation : " + new_fileLocation, _str_DebugFilePath);
+                                    return null;
+                                }
+                            }
+
+                            //폴더 없으면 신규생성
+                            string dextFolderPath = Path.GetDirectoryName(new_fileLocation);
+                            if(!Directory.Exists(dextFolderPath)) {
+                                CreateFolder(dextFolderPath);
+                            }
+
+                            // zero-byte file
+                            using(FileStream fs = new FileStream(new_fileLocation, FileMode.Create, FileAccess.Write, FileShare.None)) {
+                                fs.SetLength(0);
+                            }
+
+                            responseFileServerPath = String.Empty;
+                            if(!String.IsNullOrEmpty(this.physicalPath)) {
+                                responseFileServerPath = new_fileLocation;
+                            } else if(!String.IsNullOrEmpty(this.virtualPath)) {
+                                String vpath = this.virtualPath;
+                                String mappath = HostingEnvironment.MapPath(vpath);
+                                responseFileServerPath = (vpath.EndsWith("/") ? vpath.Substring(0, vpath.Length - 1) : vpath) + new_fileLocation.Replace(mappath, "");
+                                responseFileServerPath = responseFileServerPath.Replace(m_PathChar, '/');
+                            }
+
+                            //--UploadHandlerBeforeCompleteEvent - START ------------------------------------------------------------------------------------------
+                            if(pCompleteBeforeEvent != null) {
+                                try {
+                                    pCompleteBeforeEvent(this.hContext, ref new_fileLocation, ref responseFileServerPath, ref responseFileName, ref this._str_ResponseCustomValue);
+                                }
+                                catch(Exception e) {
+                                    this.hContext.Response.Clear();
+                                    this.hContext.Response.Write(GetResponseString("error|100|" + (this.bServerErrorMessageFlag ? "Dext5_UploadCompleteBeforeEvent Exception : " + e.Message : ""), this.strResponseStringMode));
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadCompleteBeforeEvent Exception : " + e.ToString(), _str_DebugFilePath);
+                                    return null;
+                                }
+                            }
+                            if(pCompleteBeforeEventEx != null) {
+                                try {
+                                    UploadEventEntity entity     = new UploadEventEntity();
+                                    entity.Context                    = hContext;
+                                    entity.NewFileLocation            = new_fileLocation;
+                                    entity.ResponseFileServerPath     = responseFileServerPath;
+                                    entity.ResponseFileName           = responseFileName;
+                                    entity.ResponseGroupId            = _entity_dextParam.fileGroupID;
+                                    entity.FileIndex                  = _entity_dextParam.fileIndex;
+                                    entity.ShareValue                 = shareValue;
+                                    pCompleteBeforeEventEx(entity);
+                                    new_fileLocation              = entity.NewFileLocation;
+                                    responseFileServerPath        = entity.ResponseFileServerPath;
+                                    responseFileName              = entity.ResponseFileName;
+                                    this._str_ResponseCustomValue = entity.ResponseCustomValue;
+                                    this._str_ResponseGroupId     = entity.ResponseGroupId;
+                                } catch(Exception e) {
+                                    this.hContext.Response.Clear();
+                                    this.hContext.Response.Write(GetResponseString("error|100|" + (this.bServerErrorMessageFlag ? "Dext5_UploadCompleteBeforeEventEx Exception : " + e.Message : ""), this.strResponseStringMode));
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadCompleteBeforeEventEx Exception : " + e.ToString(), _str_DebugFilePath);
+                                    return null;
+                                }
+                            }
+                            //--UploadHandlerBeforeCompleteEvent - END ------------------------------------------------------------------------------------------
+
+                            String extraResponse = String.Empty;
+                            if(!String.IsNullOrEmpty(this._str_ResponseCustomValue) && this._str_ResponseCustomValue.IndexOf(":")        == -1
+                                    && this._str_ResponseCustomValue.IndexOf("::")       == -1 && this._str_ResponseCustomValue.IndexOf('|')      == -1
+                                    && this._str_ResponseCustomValue.IndexOf((char)(8))  == -1) {
+                                extraResponse += "|" + this._str_ResponseCustomValue;
+                            }
+
+                            if(!String.IsNullOrEmpty(this._str_ResponseGroupId) && this._str_ResponseGroupId.IndexOf(":")        == -1
+                                    && this._str_ResponseGroupId.IndexOf("::")       == -1 && this._str_ResponseGroupId.IndexOf('|')      == -1
+                                    && this._str_ResponseGroupId.IndexOf((char)(8))  == -1) {
+                                extraResponse += ((char)(8)) + this._str_ResponseGroupId;
+                            }
+
+                            //클라이언트인터페이스에 전달할 데이터를 구합니다.
+                            String deliverResultFormat = String.Empty;
+                            if(b_isHtml5) {
+                                deliverResultFormat = responseFileServerPath + "*" + responseFileName + extraResponse;
+                            } else {
+                                deliverResultFormat = fileName + "::" + responseFileServerPath + "|" + responseFileName + extraResponse;
+                            }
+                            strErrorInfo = deliverResultFormat;
+                        }
+
+                        if (pCustomError != null)
+                        {
+                            strErrorInfo = "error|" + pCustomError.ErrorCode + "|" + (this.bServerErrorMessageFlag ? pCustomError.ErrorMessage : "");
+                        }
+
+                    }
+                }
+                catch(Exception)
+                {
+                    strErrorInfo = "error|008|" + (this.bServerErrorMessageFlag ? "Complete error occured on the server side" : "");
+                }
+            }
+
+            hContext.Response.Clear();
+
+            String failedbackInfo = "";
+            if(b_isHtml5) {
+                if(strErrorInfo.Substring(0, 5) == "error") {
+                    failedbackInfo = "[FAIL]";
+                } else {
+                    failedbackInfo = "[OK]";
+                }
+            }
+            failedbackInfo += GetResponseString(strErrorInfo, this.strResponseStringMode);
+
+            this.hContext.Response.Clear();
+            this.hContext.Response.Write(failedbackInfo);
+
+            if(pCustomError == null && strErrorInfo.Substring(0, 5) != "error") {
+                //-- UploadHandlerCompleteEvent - START ------------------------------------------------------------------------------------------
+                if(pCompleteEvent != null) {
+                    try {
+                        pCompleteEvent(this.hContext, new_fileLocation, responseFileServerPath, responseFileName);
+                    }
+                    catch(Exception e) {
+                        this.hContext.Response.Clear();
+                        this.hContext.Response.Write(GetResponseString("error|100|" + (this.bServerErrorMessageFlag ? "Dext5_UploadCompleteEvent Exception : " + e.Message : ""), this.strResponseStringMode));
+                        LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadCompleteEvent Exception : " + e.ToString(), _str_DebugFilePath);
+                        return null;
+                    }
+                }
+                if(pCompleteEventEx != null) {
+                    try {
+                        UploadEventEntity entity     = new UploadEventEntity();
+                        entity.Context                    = hContext;
+                        entity.NewFileLocation            = new_fileLocation;
+                        entity.ResponseFileServerPath     = responseFileServerPath;
+                        entity.ResponseFileName           = responseFileName;
+                        entity.ShareValue                = shareValue;
+                        pCompleteEventEx(entity);
+                    } catch(Exception e) {
+                        this.hContext.Response.Clear();
+                        this.hContext.Response.Write(GetResponseString("error|100|" + (this.bServerErrorMessageFlag ? "Dext5_UploadCompleteEventEx Exception : " + e.Message : ""), this.strResponseStringMode));
+                        LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadCompleteEventEx Exception : " + e.ToString(), _str_DebugFilePath);
+                        return null;
+                    }
+                }
+                //-- UploadHandlerCompleteEvent - END ------------------------------------------------------------------------------------------
+            }
+
+            return null;
+        }
+    }
+}
