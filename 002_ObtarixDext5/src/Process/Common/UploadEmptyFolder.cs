@@ -22,6 +22,7 @@ namespace Obtarix.Dext5.Process.Common
         private String fileWhiteList = String.Empty;                     // 파일명 허용 확장명
         private String fileBlackList = String.Empty;                     // 파일명 금지 확장명
         private String allowExtensionSpecialSymbol = String.Empty;      // 파일 확장자 화이트/블랙리스트 사용시 허용된 특수문자
+        protected Boolean b_zeroFile = false;                            // UploadZeroFile: a zero-byte file instead of a folder
 
         /// <summary>
         /// The lists and paths are kept as given; empty or null values are passed through to the
@@ -90,7 +91,7 @@ namespace Obtarix.Dext5.Process.Common
                     String newFileLocationResult = null;
                     // The result is expected in the form "location|responseName", or a string
                     // starting with "error".
-                    newFileLocationResult = GetFileLocationInfo(this.tempPath, this.physicalPath, this.virtualPath, true, false, null, null, null, null, null, null, null);
+                    newFileLocationResult = GetFileLocationInfo(this.tempPath, this.physicalPath, this.virtualPath, true, b_zeroFile, null, null, null, null, null, null, null);
 
                     new_fileLocation = String.Empty;
                     responseFileName = String.Empty;
@@ -158,7 +159,7 @@ namespace Obtarix.Dext5.Process.Common
                         // checks below apply to the final path.
                         if(_changeNewFileLocFlag)
                         {
-                            String[] new_file_info = this.InitializeEventFileExec(new_fileLocation, responseFileName, false);
+                            String[] new_file_info = this.InitializeEventFileExec(new_fileLocation, responseFileName, b_zeroFile);
                             new_fileLocation = new_file_info[0];
                             responseFileName = new_file_info[1];
                         }
@@ -233,6 +234,10 @@ namespace Obtarix.Dext5.Process.Common
                             // request stands for.
                             if(!Directory.Exists(dextFolderPath)) {
                                 CreateFolder(dextFolderPath);
+                            }
+
+                            if(b_zeroFile) {
+                                File.WriteAllBytes(new_fileLocation, new byte[0]);
                             }
 
                             responseFileServerPath = String.Empty;
