@@ -9,10 +9,10 @@ public class UploadHandlerPage : IHttpHandler
     {
         using (UploadHandler handler = new UploadHandler())
         {
-            handler.SetTempPath = context.Server.MapPath("~/temp/");
-            handler.SetPhysicalPath = context.Server.MapPath("~/upload/");
+            handler.SetTempPath = context.Server.MapPath("~/temp");
+            handler.SetPhysicalPath = context.Server.MapPath("~/upload");
             handler.SetVirtualPath = "/upload/";
-            handler.SetConfigPhysicalPath = context.Server.MapPath("~/config/");
+            handler.SetConfigPhysicalPath = context.Server.MapPath("~/config");
             handler.Process(context);
         }
     }

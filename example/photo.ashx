@@ -9,10 +9,10 @@ public class PhotoHandlerPage : IHttpHandler
     {
         using (PhotoHandler handler = new PhotoHandler())
         {
-            handler.SetTempPath = context.Server.MapPath("~/temp/");
-            handler.SetPhysicalPath = context.Server.MapPath("~/upload/");
+            handler.SetTempPath = context.Server.MapPath("~/temp");
+            handler.SetPhysicalPath = context.Server.MapPath("~/upload");
             handler.SetVirtualPath = "/upload/";
-            handler.SetConfigPhysicalPath = context.Server.MapPath("~/config/");
+            handler.SetConfigPhysicalPath = context.Server.MapPath("~/config");
             handler.SetFileWhiteList = "jpg;jpeg;gif;png;bmp;";
             handler.Process(context);
         }

@@ -9,8 +9,8 @@ public class ViewerPage : IHttpHandler
     {
         using (UploadHandler handler = new UploadHandler())
         {
-            handler.SetTempPath = context.Server.MapPath("~/temp/");
-            handler.SetPhysicalPath = context.Server.MapPath("~/upload/");
+            handler.SetTempPath = context.Server.MapPath("~/temp");
+            handler.SetPhysicalPath = context.Server.MapPath("~/upload");
             handler.SetVirtualPath = "/upload/";
             handler.Viewer(context);
         }

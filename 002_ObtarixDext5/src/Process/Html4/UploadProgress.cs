@@ -102,7 +102,7 @@ namespace Obtarix.Dext5.Process.Html4
             System.Text.RegularExpressions.Regex checkFilePathLimit = new System.Text.RegularExpressions.Regex(ssCheckChars);
             if (CheckFilePath(checkFilePathLimit, physicalFile))
             {
-                statusInfo.Message = Base.GetResponseString("error|031|" + (bServerErrorMessageFlag ? "The file path contains a null byte attack string" : ""), strResponseStringMode);
+                statusInfo.Message = "error|031|" + (bServerErrorMessageFlag ? "The file path contains a null byte attack string" : "");
                 return null;
             }
 
@@ -119,14 +119,14 @@ namespace Obtarix.Dext5.Process.Html4
             System.Text.RegularExpressions.Regex checkFileNameExtensionLimit = new System.Text.RegularExpressions.Regex(checkFileNameExtensionPattern);
             if (CheckFileExtensionEx(fileWhiteList, fileBlackList, checkFileNameExtensionLimit, physicalFile) == false)
             {
-                statusInfo.Message = Base.GetResponseString("error|012|" + (bServerErrorMessageFlag ? "Not allowed file extension" : ""), strResponseStringMode);
+                statusInfo.Message = "error|012|" + (bServerErrorMessageFlag ? "Not allowed file extension" : "");
                 return null;
             }
 
             string checkFileName = Path.GetFileName(physicalFile);
             if (!CheckBlackWord(fileBlackWordList, checkFileName))
             {
-                statusInfo.Message = Base.GetResponseString("error|018|" + (bServerErrorMessageFlag ? "There does not allow the string included in file name" : ""), strResponseStringMode);
+                statusInfo.Message = "error|018|" + (bServerErrorMessageFlag ? "There does not allow the string included in file name" : "");
                 return null;
             }
 
