@@ -995,6 +995,7 @@ namespace Obtarix.Dext5
                         dext5Process.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                         dext5Process.SetExternalWebFileDirectDownload(false);
                         dext5Process.SetUseExternalDownload(_b_useExternalDownload);
+                        dext5Process.SetEnableZip64(_str_enableZip64);
                         goto case "gcRequest";
                     // Make Zip File Status
                     case "zs":

@@ -29,7 +29,7 @@ namespace Obtarix.Dext5.Tests
 
             string answer = TestSite.Process(TestSite.NewHandler(root), "dext5CMD=zs&zfn=z1&GUID=g1");
             Assert.StartsWith("[OKDS]", answer);
-            Assert.Equal("C|" + new FileInfo(zip).Length, TestSite.Plain(answer.Substring(6)));
+            Assert.Equal("E|" + new FileInfo(zip).Length, TestSite.Plain(answer.Substring(6)));
         }
 
         [Fact]

@@ -2001,7 +2001,6 @@ namespace Obtarix.Dext5.Process
                     }
                     else
                     {
-                        hContext.Response.AppendHeader("Content-Length", oHttpWebResponse.ContentLength.ToString());
                         long iRemainSize = oHttpWebResponse.ContentLength;
 
                         while (iRemainSize > 0)

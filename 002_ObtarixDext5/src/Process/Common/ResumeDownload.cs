@@ -438,7 +438,7 @@ namespace Obtarix.Dext5.Process.Common
                         {
                             if (httpResponse.IsClientConnected)
                             {
-                                int length = sourceStream.Read(buffer, 0, buffer.Length);
+                                int length = sourceStream.Read(buffer, 0, (int)Math.Min(buffer.Length, lengthToRead));
                                 httpResponse.OutputStream.Write(buffer, 0, length);
                                 lengthToRead = lengthToRead - length;
 

@@ -49,7 +49,7 @@ namespace Obtarix.Dext5.Process.Common
                 string zipFilePath = tempPath + m_PathChar + zipFileName + ".zip";
                 if (File.Exists(zipFilePath))
                 {
-                    returnData = "C|" + new FileInfo(zipFilePath).Length.ToString();
+                    returnData = "E|" + new FileInfo(zipFilePath).Length.ToString();
                 }
 
                 hContext.Response.Clear();
