@@ -28,6 +28,17 @@ namespace Obtarix.Dext5.Tests
         }
 
         [Fact]
+        public void ExampleSiteAnswersThroughItsHandlerPages()
+        {
+            using (System.Net.WebClient web = new System.Net.WebClient())
+            {
+                Assert.Equal("Invalid licensekey.\v" + Obtarix.Dext5.Process.Version._UploadServerVersion,
+                    web.DownloadString("http://127.0.0.1:8080/handler.ashx?dext5CMD=initRequest&domain=127.0.0.1&productKey=P"));
+                Assert.StartsWith("[OK-NE2]", web.DownloadString("http://127.0.0.1:8080/photo.ashx?dext5CMD=cr&f=upload_config.xml"));
+            }
+        }
+
+        [Fact]
         public void InitRequestAnswersTheLicenceRefusalWithTheServerVersion()
         {
             string root = TestSite.NewFolder();
