@@ -10,7 +10,7 @@ public class PhotoHandlerPage : IHttpHandler
         using (PhotoHandler handler = new PhotoHandler())
         {
             handler.SetTempPath = context.Server.MapPath("~/temp");
-            handler.SetPhysicalPath = context.Server.MapPath("~/upload");
+            handler.SetPhysicalPath = context.Server.MapPath("~/upload") + "/";
             handler.SetVirtualPath = "/upload/";
             handler.SetConfigPhysicalPath = context.Server.MapPath("~/config");
             handler.SetFileWhiteList = "jpg;jpeg;gif;png;bmp;";

@@ -809,7 +809,7 @@ namespace Obtarix.Dext5
                 string dext5CMD = paramEntity.dext5CMD;
 
                 if (dext5CMD == "uploadRequest" || dext5CMD == "uploadPRequest" || dext5CMD == "uploadHtml4Request" || dext5CMD == "uploadHtml4SWFRequest"
-                   || dext5CMD == "uzr" || dext5CMD == "uefr" || dext5CMD == "uploadPlugIn" || dext5CMD == "mergeRequest" || dext5CMD == "h5rur")
+                   || dext5CMD == "uzr" || dext5CMD == "uefr" || dext5CMD == "uploadPlugIn" || dext5CMD == "mergeRequest" || dext5CMD == "h5rur" || dext5CMD == "h5pbe")
                 {
                     if (paramEntity.fileNameRule != null && _str_fileNameRule != null )
                     {

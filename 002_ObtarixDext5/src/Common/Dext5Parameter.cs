@@ -310,6 +310,10 @@ namespace Obtarix.Dext5.Common
                             string[] keyValueAry = keyValue.Split(new[] { "|" }, StringSplitOptions.None);
                             SetPropertyValue(dextParam, "urlAddressAry", keyValueAry);
                         }
+                        else if (keyName == "d23")
+                        {
+                            SetPropertyValue(dextParam, "fiAry", keyValue.Split(new[] { "|" }, StringSplitOptions.None));
+                        }
 
                         try
                         {
@@ -389,6 +393,10 @@ namespace Obtarix.Dext5.Common
 
                                 SetPropertyValue(dextParam, "urlAddressAry", aryVal);
                             }
+                        }
+                        else if (kName == "fi")
+                        {
+                            SetPropertyValue(dextParam, "fiAry", hContext.Request.Form.GetValues(kName) ?? hContext.Request.QueryString.GetValues(kName));
                         }
 
                         try

@@ -27,6 +27,7 @@ namespace Obtarix.Dext5.Process.Html5Plus
             : base(context, bServerErrorMessageFlag, strResponseStringMode)
         {
             useShareValue = pUseShareValue;
+            this.tempPath = pTempPath;
             physicalPath = pPhysicalPath;
             virtualPath = pVirtualPath;
         }
@@ -97,6 +98,13 @@ _str_logLevel,
 
                     string newFileGuid = sGuid;
                     string extName = Path.GetExtension(tempFileName);
+                    string responseShareValue = string.Empty;
+                    if (useShareValue)
+                    {
+                        responseShareValue = ShareValueInfoReadWrite("R", sGuid, "", physicalPath, virtualPath);
+                        ShareValueInfoReadWrite("D", sGuid, "", physicalPath, virtualPath);
+                    }
+
                     int numberofDiSourceTemp = diSource.GetFiles("*.tmp").Length;
                     if (numberofDiSourceTemp != chunks)
                     {
@@ -109,13 +117,6 @@ _str_logType,
 _str_logLevel,
 "ERROR", "error|005|Number of file chunks less than total count - numberofDiSourceTemp : " + numberofDiSourceTemp.ToString() + ", numberofChunks : " + chunks.ToString(), _str_DebugFilePath);
                         return null;
-                    }
-
-                    string responseShareValue = string.Empty;
-                    if (useShareValue)
-                    {
-                        responseShareValue = ShareValueInfoReadWrite("R", sGuid, "", physicalPath, virtualPath);
-                        ShareValueInfoReadWrite("D", sGuid, "", physicalPath, virtualPath);
                     }
 
                     try

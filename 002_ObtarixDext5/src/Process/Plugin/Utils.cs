@@ -138,9 +138,9 @@ namespace Obtarix.Dext5.Process.Plugin
             {
                 string folderpath = FileLocationInfoReadWrite("R", guid, "", physicalPath, virtualPath);
 
-                if (Directory.Exists(folderpath))
+                if (File.Exists(folderpath))
                 {
-                    ForceDeleteDirectory(folderpath);
+                    File.Delete(folderpath);
                     hContext.Response.Clear();
                     hContext.Response.Write("[OK]");
                 }
