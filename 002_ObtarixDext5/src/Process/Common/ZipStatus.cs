@@ -9,7 +9,7 @@ using Obtarix.Dext5.Common;
 namespace Obtarix.Dext5.Process.Common
 {
     /// <summary>
-    /// Answers a poll for the zip that "mzf" (MakeZip) saves as tempPath\zipFileName.zip: "C|size" once it is there,
+    /// Answers a poll for the zip that "mzf" (MakeZip) saves as tempPath\zipFileName.zip: "E|size" once it is there,
     /// "" while it is not.
     /// </summary>
     public class ZipStatus : Base
