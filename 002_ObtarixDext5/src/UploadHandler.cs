@@ -799,8 +799,11 @@ namespace Obtarix.Dext5
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                context.Response.Clear();
+                context.Response.Write(Obtarix.Dext5.Process.Base.GetResponseString("error|001|" + (_b_serverErrorMessageFlag ? "Wrong operation type" : ""), _str_responseStringMode));
+                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "Error - " + ex.Message, this._str_DebugFilePath);
                 return;
             }
 
@@ -872,6 +875,10 @@ namespace Obtarix.Dext5
                         dext5Process.ImpersonatorDispose();
                     }
                 }
+
+                // Without a list of its own, a download or open stays inside the upload folder and the download root.
+                if (_arr_allowDownloadDirectoryPath == null && (!String.IsNullOrEmpty(_str_physicalPath) || !String.IsNullOrEmpty(_str_downloadRootPath)))
+                    _arr_allowDownloadDirectoryPath = Array.FindAll(new string[] { _str_physicalPath, _str_downloadRootPath }, path => !String.IsNullOrEmpty(path));
 
                 switch (dext5CMD)
                 {
@@ -1007,7 +1014,7 @@ namespace Obtarix.Dext5
                         if (String.IsNullOrEmpty(_str_fileWhiteList) && String.IsNullOrEmpty(_str_fileBlackList)) _str_fileWhiteList = _str_fileWhiteList_download;
                         if (String.IsNullOrEmpty(_str_fileWhiteList) && String.IsNullOrEmpty(_str_fileBlackList)) _str_fileBlackList = _str_fileBlackList_download;
 
-                        dext5Process = new Obtarix.Dext5.Process.Common.Open(context, _str_tempPath, _str_zipFileName, _str_fileWhiteList, _str_fileBlackList, _strary_fileBlackWordList, _str_downloadRootPath, _str_allowExtensionSpecialSymbol, _b_serverErrorMessageFlag, _str_responseStringMode, _b_externalFileBasicCookieSetting, _arr_allowExternalDownloadUrl, _str_physicalPath, _str_virtualPath);
+                        dext5Process = new Obtarix.Dext5.Process.Common.Open(context, _str_tempPath, _str_zipFileName, _str_fileWhiteList, _str_fileBlackList, _strary_fileBlackWordList, _str_downloadRootPath, _str_allowExtensionSpecialSymbol, _b_serverErrorMessageFlag, _arr_allowDownloadDirectoryPath, _str_responseStringMode, _b_externalFileBasicCookieSetting, _arr_allowExternalDownloadUrl, _str_physicalPath, _str_virtualPath);
                         dext5Process.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                         dext5Process.SetExternalWebFileDirectDownload(_b_externalWebFileDirectDownload);
                         dext5Process.SetUseExternalDownload(_b_useExternalDownload);
@@ -1336,7 +1343,7 @@ namespace Obtarix.Dext5
     <head>
         <title>DEXT5 Viewer</title>
         <meta http-equiv='Content-Type' content='text/html; charset=utf-8'>
-        {9}
+        {8}
         <script>
             function FormSubmit() {{
                 var dext5Form = document.getElementById('dext5Form');
@@ -1431,7 +1438,7 @@ namespace Obtarix.Dext5
                 string skinName = paramEntity.skinName;
                 isReleaseMode = Convert.ToBoolean(paramEntity.dext5Release);
 
-                if (("bmp,gif,jpeg,jpg,png,tif,tiff").IndexOf(extension) > -1)
+                if ((",bmp,gif,jpeg,jpg,png,tif,tiff,").IndexOf("," + extension + ",") > -1)
                 {
                     lFilePath = iFilePath;
 
@@ -1848,6 +1855,7 @@ namespace Obtarix.Dext5
                 makeZip.SetDextParam(paramEntity);
 
                 object GCResult = makeZip.Run2(UploadCompleteBeforeEvent, UploadCompleteEvent, OpenDownloadBeforeInitializeEventEx, ref _CustomError, downloadList);
+                makeZip.ImpersonatorDispose();
                 if (context.Response.StatusCode == 200 && GCResult != null)
                 {
                     if ((GCResult.GetType() != typeof(string)) || (!((string)GCResult).StartsWith("error")))
@@ -1862,6 +1870,7 @@ namespace Obtarix.Dext5
                 zipStatus.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 zipStatus.SetDextParam(paramEntity);
                 zipStatus.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                zipStatus.ImpersonatorDispose();
             }
             else if (dext5CMD == "mdr")// Download Multi
             {
@@ -1872,6 +1881,7 @@ namespace Obtarix.Dext5
                 multiDownloadZip.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 multiDownloadZip.SetDextParam(paramEntity);
                 object GCResult = multiDownloadZip.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                multiDownloadZip.ImpersonatorDispose();
                 if (context.Response.StatusCode == 200 && GCResult != null)
                 {
                     if ((GCResult.GetType() != typeof(string)) || (!((string)GCResult).StartsWith("error")))
@@ -1889,6 +1899,7 @@ namespace Obtarix.Dext5
                 openFileCheck.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 openFileCheck.SetDextParam(paramEntity);
                 openFileCheck.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                openFileCheck.ImpersonatorDispose();
             }
             else if (dext5CMD == "vdc")
             {
@@ -1896,6 +1907,7 @@ namespace Obtarix.Dext5
                 viewerDownloadComplete.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 viewerDownloadComplete.SetDextParam(paramEntity);
                 viewerDownloadComplete.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                viewerDownloadComplete.ImpersonatorDispose();
             }
             else if (dext5CMD == "ds")// Download Status
             {
@@ -1912,6 +1924,7 @@ namespace Obtarix.Dext5
                 customDownload.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 customDownload.SetDextParam(paramEntity);
                 object GCResult = customDownload.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                customDownload.ImpersonatorDispose();
 
                 if (context.Response.ContentType != "text/html")
                 {
@@ -1976,6 +1989,7 @@ namespace Obtarix.Dext5
                 makeZip.SetDextParam(paramEntity);
 
                 object GCResult = makeZip.Run2(UploadCompleteBeforeEvent, UploadCompleteEvent, OpenDownloadBeforeInitializeEventEx, ref _CustomError, downloadList);
+                makeZip.ImpersonatorDispose();
                 if (context.Response.StatusCode == 200 && GCResult != null)
                 {
                     if ((GCResult.GetType() != typeof(string)) || (!((string)GCResult).StartsWith("error")))
@@ -1990,6 +2004,7 @@ namespace Obtarix.Dext5
                 zipStatus.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 zipStatus.SetDextParam(paramEntity);
                 zipStatus.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                zipStatus.ImpersonatorDispose();
             }
             else if (dext5CMD == "mdr")// Download Multi
             {
@@ -2000,6 +2015,7 @@ namespace Obtarix.Dext5
                 multiDownloadZip.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 multiDownloadZip.SetDextParam(paramEntity);
                 object GCResult = multiDownloadZip.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                multiDownloadZip.ImpersonatorDispose();
                 if (context.Response.StatusCode == 200 && GCResult != null)
                 {
                     if ((GCResult.GetType() != typeof(string)) || (!((string)GCResult).StartsWith("error")))
@@ -2017,6 +2033,7 @@ namespace Obtarix.Dext5
                 openFileCheck.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 openFileCheck.SetDextParam(paramEntity);
                 openFileCheck.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                openFileCheck.ImpersonatorDispose();
             }
             else if (dext5CMD == "vdc")
             {
@@ -2024,6 +2041,7 @@ namespace Obtarix.Dext5
                 viewerDownloadComplete.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 viewerDownloadComplete.SetDextParam(paramEntity);
                 viewerDownloadComplete.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                viewerDownloadComplete.ImpersonatorDispose();
             }
             else if (dext5CMD == "ds")// Download Status
             {
@@ -2040,6 +2058,7 @@ namespace Obtarix.Dext5
                 customDownload.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 customDownload.SetDextParam(paramEntity);
                 object GCResult = customDownload.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                customDownload.ImpersonatorDispose();
 
                 if (context.Response.ContentType != "text/html")
                 {
@@ -2093,6 +2112,7 @@ namespace Obtarix.Dext5
                 multiDownloadZip.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 multiDownloadZip.SetDextParam(paramEntity);
                 object GCResult = multiDownloadZip.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                multiDownloadZip.ImpersonatorDispose();
                 if (context.Response.StatusCode == 200 && GCResult != null)
                 {
                     if ((GCResult.GetType() != typeof(string)) || (!((string)GCResult).StartsWith("error")))
@@ -2110,6 +2130,7 @@ namespace Obtarix.Dext5
                 customDownload.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 customDownload.SetDextParam(paramEntity);
                 object GCResult = customDownload.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                customDownload.ImpersonatorDispose();
 
                 if (context.Response.ContentType != "text/html" && context.Response.StatusCode == 200 && GCResult != null)
                 {
@@ -2157,6 +2178,7 @@ namespace Obtarix.Dext5
                 multiDownloadZip.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 multiDownloadZip.SetDextParam(paramEntity);
                 object GCResult = multiDownloadZip.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                multiDownloadZip.ImpersonatorDispose();
                 if (context.Response.StatusCode == 200 && GCResult != null)
                 {
                     if ((GCResult.GetType() != typeof(string)) || (!((string)GCResult).StartsWith("error")))
@@ -2174,6 +2196,7 @@ namespace Obtarix.Dext5
                 customDownload.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                 customDownload.SetDextParam(paramEntity);
                 object GCResult = customDownload.Run(UploadBeforeInitializeEvent, UploadBeforeInitializeEventEx, UploadCompleteBeforeEvent, UploadCompleteBeforeEventEx, UploadCompleteEvent, UploadCompleteEventEx, OpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeEventEx, ref _CustomError);
+                customDownload.ImpersonatorDispose();
 
                 if (context.Response.ContentType != "text/html" && context.Response.StatusCode == 200 && GCResult != null)
                 {

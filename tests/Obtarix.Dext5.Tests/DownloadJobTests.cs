@@ -79,6 +79,20 @@ namespace Obtarix.Dext5.Tests
         }
 
         [Fact]
+        public void WithoutAListAFileOutsideTheUploadFolderIsNotSent()
+        {
+            string outside = Path.Combine(root, "outside.txt");
+            File.WriteAllText(outside, "outside");
+            string query = "&fileVirtualPath=" + HttpUtility.UrlEncode(outside) + "&fileOrgName=outside.txt";
+            foreach (string cmd in new[] { "downloadRequest", "mdr", "openRequest", "ofc" })
+            {
+                Assert.Equal("error|028|It is not a downloadable / openable path.", Fail(Run(TestSite.NewHandler(root), "dext5CMD=" + cmd + query)));
+            }
+            Assert.Equal("error|028|It is not a downloadable / openable path.", Fail(Run(TestSite.NewHandler(root), "dext5CMD=mzf&zfn=out" + query)));
+            Assert.False(File.Exists(Path.Combine(root, "temp", "out.zip")));
+        }
+
+        [Fact]
         public void MultiDownloadSendsOneZipWhoseEntriesAreTheFiles()
         {
             Assert.Equal("a.txt=0123456789", Entries(Run(TestSite.NewHandler(root), "dext5CMD=mdr" + Files("a.txt")).Bytes));

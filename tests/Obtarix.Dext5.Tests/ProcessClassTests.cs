@@ -16,7 +16,7 @@ namespace Obtarix.Dext5.Tests
         public void ZipStatusAnswersTheZipThatMzfMade()
         {
             string root = TestSite.NewFolder();
-            string file = Path.Combine(root, "a.txt");
+            string file = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "upload")).FullName, "a.txt");
             File.WriteAllText(file, "abc");
 
             string before = TestSite.Process(TestSite.NewHandler(root), "dext5CMD=zs&zfn=z1&GUID=g1");

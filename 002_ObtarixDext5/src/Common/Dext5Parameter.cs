@@ -121,8 +121,10 @@ namespace Obtarix.Dext5.Common
                             memoryStream.Close();
                         }
                     }
+                    decryptor.Dispose();
+                    myRijndael.Dispose();
                 }
-                catch (Exception) { }
+                catch (Exception) { strD = string.Empty; }
             }
 
             return strD;
@@ -557,7 +559,7 @@ namespace Obtarix.Dext5.Common
 
         private static void ParameterErrorHandle(HttpContext hContext, ParamEntity dextParam, bool bServerErrorMessageFlag, string strResponseStringMode)
         {
-            string strDownloadCompleteResult = "";
+            string strDownloadCompleteResult = "{0}";
             string strErrorMessage = string.Empty;
 
             if (!string.IsNullOrEmpty(dextParam.dext5CMD))
@@ -567,7 +569,7 @@ namespace Obtarix.Dext5.Common
                     case "downloadRequest":
                         strErrorMessage = strDownloadCompleteResult.Replace("{0}", "[FAIL]" + Base.GetResponseString("error|001|" + (bServerErrorMessageFlag ? "Wrong operation type" : ""), strResponseStringMode));
                         break;
-                    case "mdf":
+                    case "mdr":
                         strErrorMessage = strDownloadCompleteResult.Replace("{0}", "[FAIL]" + Base.GetResponseString("error|001|" + (bServerErrorMessageFlag ? "Wrong operation type" : ""), strResponseStringMode));
                         break;
                     case "mzf":

@@ -14,11 +14,11 @@ namespace Obtarix.Dext5.Process.Common
     public class Open : Download
     {
         public Open(HttpContext context, string pTempPath, string pZipFileName, string pFileWhiteList, string pFileBlackList,
-            string[] pFileBlackWordList, string pDownloadRootPath, string pAllowExtensionSpecialSymbol, bool bServerErrorMessageFlag,
+            string[] pFileBlackWordList, string pDownloadRootPath, string pAllowExtensionSpecialSymbol, bool bServerErrorMessageFlag, string[] pAllowDownloadDirectoryPath,
              string strResponseStringMode,
             bool pExternalFileBasicCookieSetting, string[] pAllowExternalDownloadUrl, string pPhysicalPath, string pVirtualPath) :
             base(context, pTempPath, pZipFileName, pFileWhiteList, pFileBlackList, pFileBlackWordList, pDownloadRootPath, pAllowExtensionSpecialSymbol, "",
-                bServerErrorMessageFlag, null,
+                bServerErrorMessageFlag, pAllowDownloadDirectoryPath,
                 strResponseStringMode,
                 pExternalFileBasicCookieSetting, pAllowExternalDownloadUrl, pPhysicalPath, pVirtualPath)
         {
