@@ -1214,8 +1214,11 @@ namespace Obtarix.Dext5
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                context.Response.Clear();
+                context.Response.Write("[FAIL]" + Obtarix.Dext5.Process.Base.GetResponseString("error|001|" + (_b_serverErrorMessageFlag ? "Wrong operation type" : ""), _str_responseStringMode));
+                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "Error - " + ex.Message, this._str_DebugFilePath);
                 return;
             }
 
@@ -1838,8 +1841,11 @@ namespace Obtarix.Dext5
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                context.Response.Clear();
+                context.Response.Write("[FAIL]" + Obtarix.Dext5.Process.Base.GetResponseString("error|001|" + (_b_serverErrorMessageFlag ? "Wrong operation type" : ""), _str_responseStringMode));
+                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "Error - " + ex.Message, this._str_DebugFilePath);
                 return;
             }
 
@@ -1972,8 +1978,11 @@ namespace Obtarix.Dext5
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                context.Response.Clear();
+                context.Response.Write("[FAIL]" + Obtarix.Dext5.Process.Base.GetResponseString("error|001|" + (_b_serverErrorMessageFlag ? "Wrong operation type" : ""), _str_responseStringMode));
+                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "Error - " + ex.Message, this._str_DebugFilePath);
                 return;
             }
 
@@ -2098,8 +2107,11 @@ namespace Obtarix.Dext5
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                context.Response.Clear();
+                context.Response.Write("[FAIL]" + Obtarix.Dext5.Process.Base.GetResponseString("error|001|" + (_b_serverErrorMessageFlag ? "Wrong operation type" : ""), _str_responseStringMode));
+                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "Error - " + ex.Message, this._str_DebugFilePath);
                 return;
             }
 
@@ -2164,8 +2176,11 @@ namespace Obtarix.Dext5
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                context.Response.Clear();
+                context.Response.Write("[FAIL]" + Obtarix.Dext5.Process.Base.GetResponseString("error|001|" + (_b_serverErrorMessageFlag ? "Wrong operation type" : ""), _str_responseStringMode));
+                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "Error - " + ex.Message, this._str_DebugFilePath);
                 return;
             }
 
