@@ -93,6 +93,20 @@ namespace Obtarix.Dext5.Tests
         }
 
         [Fact]
+        public void ConvertImageFormat_ToBmpAndTiffAndInPlace()
+        {
+            string src = Jpeg("a.jpg");
+            using (Image i = Image.FromFile(_img.ConvertImageFormat(src, "_c", Dext5ImageFormat.bmp, false, false)))
+                Assert.Equal(ImageFormat.Bmp, i.RawFormat);
+            using (Image i = Image.FromFile(_img.ConvertImageFormat(src, "_c", Dext5ImageFormat.tiff, false, false)))
+                Assert.Equal(ImageFormat.Tiff, i.RawFormat);
+
+            // Delete with no suffix: the converted image takes the source's place and its path is returned.
+            Assert.Equal(src, _img.ConvertImageFormat(src, "", Dext5ImageFormat.png, false, true));
+            Assert.True(File.Exists(src));
+        }
+
+        [Fact]
         public void ConvertImageSize_ByPixelsAndPercent()
         {
             string src = Jpeg("a.jpg");
@@ -101,6 +115,24 @@ namespace Obtarix.Dext5.Tests
             _img.ConvertImageSizeByPercent(src, 25);
             Assert.Equal(new Size(20, 15), SizeOf(src));
             Assert.Single(Directory.GetFiles(_dir));
+
+            // BMP and GIF stay in their own format.
+            string bmp = Path.Combine(_dir, "b.bmp");
+            string gif = Path.Combine(_dir, "c.gif");
+            using (Image i = Image.FromFile(src))
+            {
+                i.Save(bmp, ImageFormat.Bmp);
+                i.Save(gif, ImageFormat.Gif);
+            }
+            _img.ConvertImageSize(bmp, 40, 0);
+            _img.ConvertImageSizeByPercent(gif, 200);
+            using (Image i = Image.FromFile(bmp))
+                Assert.Equal(ImageFormat.Bmp, i.RawFormat);
+            using (Image i = Image.FromFile(gif))
+            {
+                Assert.Equal(ImageFormat.Gif, i.RawFormat);
+                Assert.Equal(new Size(40, 30), i.Size);
+            }
         }
 
         [Fact]
@@ -136,6 +168,16 @@ namespace Obtarix.Dext5.Tests
             _img.SetTextWaterMark(src2, text, "top", 0, "left", 0, 0, 0);
             using (Bitmap b = new Bitmap(src2))
                 Assert.Contains(Enumerable.Range(0, 40 * 30).Select(i => b.GetPixel(i % 40, i / 40)), c => c.B > 150 && c.R < 100);
+
+            // Lowercase align values, as documented: the text sits in the lower right corner.
+            string src3 = Jpeg("c.jpg");
+            _img.SetTextWaterMark(src3, new TextWaterMark { WaterMarkText = "X", FontName = "Arial", FontSize = 8, FontColor = "#0000FF" }, "bottom", 0, "right", 0, 0, 0);
+            using (Bitmap b = new Bitmap(src3))
+            {
+                Func<int, int, bool> blueAt = (x, y) => b.GetPixel(x, y).B > 150 && b.GetPixel(x, y).R < 100;
+                Assert.DoesNotContain(Enumerable.Range(0, 15 * 12), i => blueAt(i % 15, i / 15));
+                Assert.Contains(Enumerable.Range(0, 15 * 12), i => blueAt(25 + i % 15, 18 + i / 15));
+            }
         }
 
         [Fact]

@@ -122,8 +122,8 @@ namespace Obtarix.Dext5.Common
 
             if (CheckImageFormat(Path.GetExtension(pSourceFileFullPath)))
             {
-                // The target extension, not the source one, picks the encoder. "png" keeps PNG,
-                // and every other value is written as JPEG.
+                // The target extension, not the source one, picks the encoder. "png", "bmp",
+                // "gif", "tif" and "tiff" keep their format, and every other value is written as JPEG.
                 string targetExt = Path.GetExtension(pTargetFileFullPath).Replace(".", "").ToLower();
                 try
                 {
@@ -148,7 +148,7 @@ namespace Obtarix.Dext5.Common
         }
 
         /// <summary>
-        /// To convert Image Format: png is written as PNG, every other format as JPEG data under the new extension
+        /// To convert Image Format: PNG, BMP, GIF, TIFF, and JPEG for jpg and jpeg
         /// </summary>
         /// <param name="pSourceFileFullPath">source Image File Full Path</param>
         /// <param name="pSuffix">the target File Name Suffix (can be empty)</param>
@@ -201,8 +201,8 @@ namespace Obtarix.Dext5.Common
                     // the format.
                     Size newSize = GetImageNewSize(pSourceFileFullPath, 0, 0, false);
 
-                    // Only a "png" format keeps PNG encoding. Every other enum value is saved
-                    // through the JPEG path in ImageResize.
+                    // ImageResize writes the format the enum value names; jpg and jpeg go through
+                    // its JPEG path.
                     if (ImageResize(pSourceFileFullPath, _ConvertPath, newSize, _NewFormat))
                     {
                         if (pDeleteSourceFile)
@@ -371,15 +371,18 @@ namespace Obtarix.Dext5.Common
         {
             if (CheckImageFormat(Path.GetExtension(pSourceFileFullPath)))
             {
+                Bitmap origin = null;
+                System.Drawing.Image watermark = null;
+                System.Drawing.Graphics gp = null;
                 try
                 {
                     // The size is read through a separate Bitmap that is disposed at once, before
                     // the source is opened for drawing.
                     Size imgSize = GetImageSize(pSourceFileFullPath);
 
-                    Bitmap origin = new Bitmap(pSourceFileFullPath);
-                    System.Drawing.Image watermark = System.Drawing.Image.FromFile(pWaterMarkFileFullPath);
-                    System.Drawing.Graphics gp = System.Drawing.Graphics.FromImage(origin);
+                    origin = new Bitmap(pSourceFileFullPath);
+                    watermark = System.Drawing.Image.FromFile(pWaterMarkFileFullPath);
+                    gp = System.Drawing.Graphics.FromImage(origin);
 
                     gp.CompositingQuality = CompositingQuality.HighQuality;
                     gp.SmoothingMode = SmoothingMode.HighQuality;
@@ -437,6 +440,7 @@ namespace Obtarix.Dext5.Common
 
                         gp.DrawImage(watermark, rtWater,
                                     0, 0, watermark.Width, watermark.Height, GraphicsUnit.Pixel, ia);
+                        ia.Dispose();
                     }
 
                     gp.Dispose();
@@ -449,6 +453,13 @@ namespace Obtarix.Dext5.Common
                 catch (Exception ex)
                 {
                     throw new Exception(ex.Message);
+                }
+                finally
+                {
+                    // Also on an error, so the source file is not left locked.
+                    if (gp != null) gp.Dispose();
+                    if (watermark != null) watermark.Dispose();
+                    if (origin != null) origin.Dispose();
                 }
             }
         }
@@ -520,8 +531,9 @@ namespace Obtarix.Dext5.Common
                         System.Drawing.SolidBrush br = new System.Drawing.SolidBrush(Color.FromArgb(pTransparency, red, green, blue));
                         #endregion
 
-                        // Unlike SetImageWaterMark, the align strings are not upper-cased, so only
-                        // the exact uppercase BOTTOM, MIDDLE, RIGHT and CENTER take effect.
+                        // As in SetImageWaterMark, matching ignores case.
+                        pVAlignFrom = pVAlignFrom.ToUpper();
+                        pHAlignFrom = pHAlignFrom.ToUpper();
                         if (pVAlignFrom == "BOTTOM")
                             pVMargin = imgSize.Height - pVMargin - (int)newSizeOfString.Height;
                         else if (pVAlignFrom == "MIDDLE")
@@ -569,6 +581,10 @@ namespace Obtarix.Dext5.Common
                         }
                         else
                             g.DrawString(pTextWaterMark.WaterMarkText, fnt, br, new System.Drawing.PointF(pHMargin, pVMargin), strF);
+
+                        strF.Dispose();
+                        br.Dispose();
+                        fnt.Dispose();
                     }
 
                     g.Dispose();
@@ -1067,18 +1083,20 @@ namespace Obtarix.Dext5.Common
                     {
                         Bitmap bmp = null;
 
-                        // Only a "png" target keeps PNG, and it keeps its alpha channel.
-                        if (pConvertFormat.ToLower().Equals("png"))
+                        // A "png" target keeps PNG, and it keeps its alpha channel. "bmp", "gif",
+                        // "tif" and "tiff" are written in their own format too.
+                        string _fmt = pConvertFormat.ToLower();
+                        if (_fmt.Equals("png") || _fmt.Equals("bmp") || _fmt.Equals("gif") || _fmt.Equals("tif") || _fmt.Equals("tiff"))
                         {
                             bmp = new Bitmap(Image1, pNewSize.Width, pNewSize.Height);
-                            bmp.Save(pTargetFileFullPath, ImageFormat.Png);
+                            bmp.Save(pTargetFileFullPath, _fmt.Equals("png") ? ImageFormat.Png : _fmt.Equals("bmp") ? ImageFormat.Bmp : _fmt.Equals("gif") ? ImageFormat.Gif : ImageFormat.Tiff);
                         }
                         else
                         {
                             string ext = Path.GetExtension(pSourceFileFullPath);
                             if (!String.IsNullOrEmpty(ext))
                             {
-                                // PNG and GIF sources going to a non-PNG target are drawn over
+                                // PNG and GIF sources going to a JPEG target are drawn over
                                 // white first, because JPEG has no alpha. Transparent areas come
                                 // out white.
                                 if (ext.ToLower().Equals(".png") || ext.ToLower().Equals(".gif"))
@@ -1094,8 +1112,8 @@ namespace Obtarix.Dext5.Common
                                 }
                                 else
                                 {
-                                    // All other sources are saved as JPEG at JpegQuality, whatever
-                                    // extension the target path has.
+                                    // All other sources going to a JPEG target are saved at
+                                    // JpegQuality.
                                     bmp = new Bitmap(Image1, pNewSize.Width, pNewSize.Height);
                                     ImageCodecInfo encoder = GetEncoderInfo("image/jpeg");
                                     EncoderParameters parameters = new EncoderParameters(1);
