@@ -248,9 +248,9 @@ namespace Obtarix.Dext5.Security
                             {
                                 _length = arrFileCont.Length;
                                 max_size = _length - arrPPTDOCXcontent.Length;
-                                // i stops sig.Length bytes before the end of the chunk, so
+                                // The last i is the last start where the whole sequence fits, so
                                 // ArrSliceFormTo and the i + 1 index stay inside the array.
-                                for (int i = 0; i < max_size; i++)
+                                for (int i = 0; i <= max_size; i++)
                                 {
                                     // The first two bytes act as a cheap filter before the full
                                     // compare. This assumes the signature has at least two bytes.
@@ -351,7 +351,7 @@ namespace Obtarix.Dext5.Security
                             {
                                 _length = arrFileCont.Length;
                                 max_size = _length - arrXLSXcontent.Length;
-                                for (int i = 0; i < max_size; i++)
+                                for (int i = 0; i <= max_size; i++)
                                 {
                                     if (arrFileCont[i] == arrXLSXcontent[0] && arrFileCont[i + 1] == arrXLSXcontent[1])
                                     {
@@ -416,7 +416,7 @@ namespace Obtarix.Dext5.Security
                                 {
                                     _length = arrFileCont.Length;
                                     max_size = _length - arrPPTContent.Length;
-                                    for (int i = 0; i < max_size; i++)
+                                    for (int i = 0; i <= max_size; i++)
                                     {
                                         if (arrFileCont[i] == arrPPTContent[0] && arrFileCont[i + 1] == arrPPTContent[1])
                                         {
@@ -464,7 +464,7 @@ namespace Obtarix.Dext5.Security
                             {
                                 _length = arrFileCont.Length;
                                 max_size = _length - arrPPTXcontent.Length;
-                                for (int i = 0; i < max_size; i++)
+                                for (int i = 0; i <= max_size; i++)
                                 {
                                     if (arrFileCont[i] == arrPPTXcontent[0] && arrFileCont[i + 1] == arrPPTXcontent[1])
                                     {
@@ -514,7 +514,7 @@ namespace Obtarix.Dext5.Security
                             {
                                 _length = arrFileCont.Length;
                                 max_size = _length - arrHWPheader.Length;
-                                for (int i = 0; i < max_size; i++)
+                                for (int i = 0; i <= max_size; i++)
                                 {
                                     if (arrFileCont[i] == arrHWPheader[0] && arrFileCont[i + 1] == arrHWPheader[1])
                                     {
@@ -559,7 +559,7 @@ namespace Obtarix.Dext5.Security
                             {
                                 _length = arrFileCont.Length;
                                 max_size = _length - arrHWPXcontent.Length;
-                                for (int i = 0; i < max_size; i++)
+                                for (int i = 0; i <= max_size; i++)
                                 {
                                     if (arrFileCont[i] == arrHWPXcontent[0] && arrFileCont[i + 1] == arrHWPXcontent[1])
                                     {
@@ -869,6 +869,9 @@ namespace Obtarix.Dext5.Security
             for (int step = 10; step < Enum.GetNames(typeof(FileExts)).Length; step++)
             {
                 FileExts fExt = (FileExts)step;
+                // dmg and com are decided by one leading byte ("x", or a UTF-8 lead byte of Korean
+                // text) and eml by header words, which plain text also starts with.
+                if (fExt == FileExts.dmg || fExt == FileExts.com || fExt == FileExts.eml) continue;
                 // The enum name is passed as given, so normalized names like "z7z" reach their own
                 // branch. Long forms like "tiff" are folded back to their short form before
                 // dispatch.
@@ -917,7 +920,7 @@ namespace Obtarix.Dext5.Security
                         byte[] arrRAR = new byte[] { 82, 97, 114, 33, 26, 7, 0 };
                         nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrRAR.Length), arrRAR);
                     }
-                    else if (FileExts.gz.ToString() == sFileExt)
+                    else if (FileExts.gz.ToString() == sFileExt || FileExts.tgz.ToString() == sFileExt)
                     {
                         byte[] arrGZ = new byte[] { 31, 139, 8 };
                         nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrGZ.Length), arrGZ);

@@ -165,6 +165,29 @@ namespace Obtarix.Dext5.Tests
 
             Assert.Equal(1, new FileExtensionDetector().checkFileExtension(png, null));
             Assert.Equal(0, new FileExtensionDetector().checkFileExtension(fake, null));
+
+            // A gzip-compressed tar under tgz.
+            string tgz = Path.Combine(root, "c.tgz");
+            using (FileStream file = File.Create(tgz))
+            using (System.IO.Compression.GZipStream gz = new System.IO.Compression.GZipStream(file, System.IO.Compression.CompressionMode.Compress))
+                gz.Write(new byte[1024], 0, 1024);
+            Assert.Equal(1, new FileExtensionDetector().checkFileExtension(tgz, null));
+
+            // A docx whose "word/" entry name takes the file's last bytes.
+            string docx = Path.Combine(root, "d.docx");
+            byte[] zip = new byte[1024];
+            new byte[] { 0x50, 0x4B, 3, 4, 20 }.CopyTo(zip, 0);
+            Encoding.ASCII.GetBytes("word/").CopyTo(zip, 1019);
+            File.WriteAllBytes(docx, zip);
+            Assert.Equal(1, new FileExtensionDetector().checkFileExtension(docx, null));
+
+            // Plain text starting with x, with Korean, or with a mail-like header word is not refused.
+            foreach (string text in new[] { "xml files are read here, see below.", "다음 파일을 올려 주세요. 감사합니다.", "From the notes of the last meeting." })
+            {
+                string txt = Path.Combine(root, "e.txt");
+                File.WriteAllText(txt, text, new UTF8Encoding(false));
+                Assert.Equal(-1, new FileExtensionDetector().checkFileExtension(txt, null));
+            }
         }
     }
 }
