@@ -261,9 +261,9 @@ namespace Obtarix.Dext5
             {
                 try
                 {
-                    // A null result or any exception in this block switches debugging off instead
-                    // of failing the caller.
-                    object ins = System.Activator.CreateInstance((string)null, "log4net.ILog");
+                    // A null result (log4net not found) or any exception in this block switches
+                    // debugging off instead of failing the caller.
+                    object ins = Type.GetType("log4net.ILog, log4net");
 
                     if (ins == null)
                     {
@@ -319,12 +319,14 @@ namespace Obtarix.Dext5
             Obtarix.Dext5.Process.Entity.ParamEntity entity = new ParamEntity(context);
             try
             {
-                // If parameter parsing throws, the request ends here with no response written and
-                // nothing logged.
+                // If parameter parsing throws, the request ends here with the wrong operation error.
                 Dext5Parameter.SetParameter(context, entity, true, false, "1");
             }
-            catch(Exception)
+            catch(Exception ex)
             {
+                context.Response.Clear();
+                context.Response.Write(Obtarix.Dext5.Process.Base.GetResponseString("error|001|Wrong operation type", "1"));
+                LogUtil.DextDebugEx(null, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|001|Wrong operation type - " + ex.Message, _str_DebugFilePath);
                 return;
             }
 

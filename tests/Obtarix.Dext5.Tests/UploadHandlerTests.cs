@@ -149,9 +149,15 @@ namespace Obtarix.Dext5.Tests
             handler.SetDebugMode(new DEXT5ParameterVo { IsDebug = true, LogType = "L", LogLevel = "DEBUG", LogConfigPath = root });
 
             TestSite.Process(handler, "dext5CMD=nothing");
+
+            // The photo handler's L form, given the folder of the settings file.
+            PhotoHandler photo = new PhotoHandler();
+            photo.SetDebugMode(true, "L", root);
+            photo.Process(TestSite.NewContext("dext5CMD=photo", new StringWriter()));
             log4net.LogManager.Shutdown();
 
             Assert.Contains("ERROR error|001|Wrong operation type - cmd : nothing", File.ReadAllText(logFile));
+            Assert.Contains("ERROR error|001|Wrong operation type - cmd : photo", File.ReadAllText(logFile));
         }
 
         [Fact]

@@ -20,6 +20,11 @@ namespace Obtarix.Dext5.Common
         /// </summary>
         private static object ILog = null;
 
+        /// <summary>
+        /// Serializes the "C" writes, so two threads or requests do not open the day's file at once.
+        /// </summary>
+        private static readonly object _logFileLock = new object();
+
         public const string LOG_ERROR = "ERROR";
         public const string ERROR = "ERROR";
 
@@ -32,7 +37,10 @@ namespace Obtarix.Dext5.Common
                     // This timestamp uses colons between the date parts, for example
                     // "2024:03:05-14:07:09". The file name uses dashes instead.
                     string sDebugTimStamp = DateTime.Now.ToString("yyyy:MM:dd-HH:mm:ss");
-                    WriteLogFileEx(pLoggerEvent, sDebugTimStamp, pLogMode, pLogLevel, pLogText, pFilePath);
+                    lock (_logFileLock)
+                    {
+                        WriteLogFileEx(pLoggerEvent, sDebugTimStamp, pLogMode, pLogLevel, pLogText, pFilePath);
+                    }
                 }
                 else if (pLogType == "L")
                 {
@@ -158,7 +166,7 @@ namespace Obtarix.Dext5.Common
                 System.Diagnostics.StackFrame[] sf = new System.Diagnostics.StackTrace(true).GetFrames();
 
                 string pPathInfo = String.Empty;
-                if (sf.Length > 3)
+                if (sf.Length > 2)
                 {
                     // 0: WriteLogFileEx, 1: DextDebugEx
                     System.Reflection.MethodBase mb = sf[2].GetMethod();
