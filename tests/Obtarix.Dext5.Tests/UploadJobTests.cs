@@ -165,6 +165,27 @@ namespace Obtarix.Dext5.Tests
         }
 
         [Fact]
+        public void H5paeKeepsTheFileAndTheTempFolderItDeletesInsideTheHandlersFolders()
+        {
+            string root = TestSite.NewFolder();
+            string temp = Path.Combine(root, "temp");
+            string outside = Path.Combine(root, "x.txt");
+            Directory.CreateDirectory(Path.Combine(root, "upload"));
+            Directory.CreateDirectory(Path.Combine(temp, "g21"));
+            File.WriteAllText(Path.Combine(temp, "g21", "g21.0000000000000001.tmp"), "hello");
+            string answer = Form(TestSite.NewHandler(root), "dext5CMD", "h5pae", "info", Dext5Utils.Base64Encoding(temp + "|g21|" + temp + "|" + outside + "|" + outside + "|x.txt"), "fileName", "x.txt", "numberOfChunks", "1");
+            Assert.Equal("error|023|Error occured on after upload", TestSite.Plain(answer));
+            Assert.False(File.Exists(outside));
+
+            Directory.CreateDirectory(Path.Combine(root, "g22"));
+            File.WriteAllText(Path.Combine(root, "g22", "g22.0000000000000001.tmp"), "hello");
+            string saved = Path.Combine(root, "upload", "y.txt");
+            answer = Form(TestSite.NewHandler(root), "dext5CMD", "h5pae", "info", Dext5Utils.Base64Encoding(root + "|g22|" + root + "|" + saved + "|" + saved + "|y.txt"), "fileName", "y.txt", "numberOfChunks", "1");
+            Assert.Equal("error|023|Error occured on after upload", TestSite.Plain(answer));
+            Assert.True(Directory.Exists(Path.Combine(root, "g22")));
+        }
+
+        [Fact]
         public void UploadHtml4SwfRequestSavesTheFile()
         {
             string root = TestSite.NewFolder();
@@ -250,6 +271,26 @@ namespace Obtarix.Dext5.Tests
             Assert.Equal("http://127.0.0.1/g14.gif?v=1", writer.ToString());
             Assert.Equal(folder + "g14.gif", saved);
             Assert.True(File.Exists(saved));
+        }
+
+        [Fact]
+        public void PhotoUbNumbersATakenNameByTheRule()
+        {
+            string folder = Path.Combine(TestSite.NewFolder(), "photo") + "/";
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(folder + "g23.gif", "old");
+            PhotoHandler handler = new PhotoHandler();
+            handler.SetPhysicalPath = folder;
+            StringWriter writer = new StringWriter();
+            string query = "dext5CMD=ub&GUID=g23&fileName=p.gif&fileNameRule=GUID&fileNameRuleEx=_i&serverdomain=&imagedata=" + HttpUtility.UrlEncode("R0lGODlhAQABAIAAAP///wAAACwAAAAAAQABAAACAkQBADs=");
+
+            HttpContext context = new HttpContext(new SimpleWorkerRequest("/", Path.GetTempPath(), "photo.ashx", query, writer));
+            handler.Process(context);
+            context.Response.Flush();
+
+            Assert.Equal("http://127.0.0.1/g23_1.gif", writer.ToString());
+            Assert.True(File.Exists(folder + "g23_1.gif"));
+            Assert.Equal("old", File.ReadAllText(folder + "g23.gif"));
         }
 
         [Fact]

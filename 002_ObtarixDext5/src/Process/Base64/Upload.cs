@@ -78,7 +78,9 @@ namespace Obtarix.Dext5.Process.Base64
                     
                     string baseFolder = hContext.Request.MapPath(baseVirtualPath);
                     saveFilePath = baseFolder + chPath + uploadPath;
-                    if (!IsInsideFolder(baseFolder, saveFilePath))
+                    // the original must lie inside the handler's own folder, not just inside the folder the client names
+                    string photoFolder = !string.IsNullOrEmpty(physicalPath) ? physicalPath : (string.IsNullOrEmpty(virtualPath) ? "" : hContext.Request.MapPath(virtualPath.StartsWith("/") ? virtualPath : hContext.Request.ApplicationPath.TrimEnd('/') + "/" + virtualPath));
+                    if (!IsInsideFolder(photoFolder, saveFilePath))
                     {
                         throw new Exception("Invalid file path");
                     }
@@ -281,6 +283,7 @@ namespace Obtarix.Dext5.Process.Base64
                                     tmpRuleEx = ruleEx.Replace("i", i.ToString());
                                     saveFileName1 = targetDir + tmpFilePahtOrgName + tmpRuleEx + tmpStr;
                                 }
+                                ruleEx = tmpRuleEx;
                             }
                             else
                             {
@@ -336,8 +339,7 @@ namespace Obtarix.Dext5.Process.Base64
                         MemoryStream outms = new MemoryStream();
                         try
                         {
-                            Image img = Image.FromStream(ms);
-                            
+                            using (Image img = Image.FromStream(ms))
                             switch (tmpStr.ToLower())
                             {
                                 case ".bmp":
@@ -354,18 +356,19 @@ namespace Obtarix.Dext5.Process.Base64
 
 
 
-                                        Bitmap ModifiedPicture = new Bitmap(width, height);
-                                        Graphics g = Graphics.FromImage(ModifiedPicture);
+                                        using (Bitmap ModifiedPicture = new Bitmap(width, height))
+                                        using (Graphics g = Graphics.FromImage(ModifiedPicture))
+                                        {
+                                            g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
+                                            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                                            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 
-                                        g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                                        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-                                        g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 
 
-
-                                        Rectangle rect = new Rectangle(0, 0, width, height);
-                                        g.DrawImage(img, rect);
-                                        ModifiedPicture.Save(outms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                                            Rectangle rect = new Rectangle(0, 0, width, height);
+                                            g.DrawImage(img, rect);
+                                            ModifiedPicture.Save(outms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                                        }
                                     }
 
                                     catch
@@ -415,7 +418,7 @@ namespace Obtarix.Dext5.Process.Base64
                             errorMessage = ex.Message;
                         }
                     }
-                    if (pCompleteEvent != null)
+                    if (pCompleteEvent != null && errorMessage == "")
                     {
                         try
                         {

@@ -78,6 +78,16 @@ _str_logLevel,
                     string savedPath = tempPath + m_PathChar.ToString() + sGuid + m_PathChar.ToString();
                     string tempFileName = _entity_dextParam.fileName;
 
+                    // The temp folder (deleted below) and the final location come back from the client: both must lie inside the handler's own temp and upload folders
+                    string rootTempPath = Path.GetFullPath(GetTempPath(this.tempPath, physicalPath, virtualPath)).TrimEnd(m_PathChar) + m_PathChar.ToString();
+                    string rootUploadPath = Path.GetFullPath(!string.IsNullOrEmpty(physicalPath) ? physicalPath : (!string.IsNullOrEmpty(virtualPath) ? hContext.Request.MapPath(virtualPath) : rootTempPath)).TrimEnd(m_PathChar) + m_PathChar.ToString();
+                    string fullNewFileLocation = Path.GetFullPath(newFileLocation);
+                    if (!Path.GetFullPath(savedPath).TrimEnd(m_PathChar).StartsWith(rootTempPath, StringComparison.Ordinal)
+                        || !(fullNewFileLocation.StartsWith(rootUploadPath, StringComparison.Ordinal) || fullNewFileLocation.StartsWith(rootTempPath, StringComparison.Ordinal)))
+                    {
+                        throw new Exception("Error occured on the server side");
+                    }
+
                     bool chkAg = CheckCaller("html5");
                     if (chkAg == true)
                     {
@@ -133,7 +143,8 @@ _str_logLevel,
 
                             using (FileStream fsSource = new FileStream(newFilePath, FileMode.OpenOrCreate, FileAccess.Write))
                             {
-                                FileInfo[] tempChunks = diSource.GetFiles("*.tmp");
+                                // the merged file itself ends in .tmp when the uploaded file does
+                                FileInfo[] tempChunks = Array.FindAll(diSource.GetFiles("*.tmp"), (FileInfo f) => f.Name != newFileGuid + extName);
 
                                 Array.Sort(tempChunks, (FileInfo f1, FileInfo f2) =>
                                 {

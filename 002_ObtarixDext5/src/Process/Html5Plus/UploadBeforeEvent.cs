@@ -276,14 +276,14 @@ namespace Obtarix.Dext5.Process.Html5Plus
                     responseLocation = responseLocation.Replace(m_PathChar, '/');
                 }
                 
-                // The field carries one form feed per banned word, not the words themselves: three
-                // words give "\f\f\f".
+                // The field carries each banned word followed by a form feed: "a" and "b" give
+                // "a\fb\f".
                 string blackWordListStr = "";
                 if (blackWordList != null)
                 {
                     foreach (string sblackWord in blackWordList)
                     {
-                        blackWordListStr = blackWordListStr + "\f";
+                        blackWordListStr = blackWordListStr + sblackWord + "\f";
                     }
                 }
          
