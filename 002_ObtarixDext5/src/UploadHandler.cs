@@ -1054,7 +1054,7 @@ namespace Obtarix.Dext5
                         dext5Process.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                         goto case "gcRequest";
                     case "h5pae":
-                        dext5Process = new Obtarix.Dext5.Process.Html5Plus.UploadAfterEvent(context, _str_tempPath, _str_physicalPath, _str_virtualPath, _b_serverErrorMessageFlag, _str_responseStringMode, _b_useShareValue);
+                        dext5Process = new Obtarix.Dext5.Process.Html5Plus.UploadAfterEvent(context, _str_tempPath, _str_physicalPath, _str_virtualPath, _b_serverErrorMessageFlag, _str_responseStringMode, _b_useShareValue, _arr_allowUploadDirectoryPath);
                         dext5Process.SetNetworkCredentials(_str_Credentials_Method, _str_Credentials_UserID, _str_Credentials_UserPassword, _str_Credentials_Domain);
                         goto case "gcRequest";
                     // OpenFileSize Check

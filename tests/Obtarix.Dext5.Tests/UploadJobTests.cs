@@ -183,6 +183,11 @@ namespace Obtarix.Dext5.Tests
             answer = Form(TestSite.NewHandler(root), "dext5CMD", "h5pae", "info", Dext5Utils.Base64Encoding(root + "|g22|" + root + "|" + saved + "|" + saved + "|y.txt"), "fileName", "y.txt", "numberOfChunks", "1");
             Assert.Equal("error|023|Error occured on after upload", TestSite.Plain(answer));
             Assert.True(Directory.Exists(Path.Combine(root, "g22")));
+
+            UploadHandler allowed = TestSite.NewHandler(root);
+            allowed.SetAllowUploadDirectoryPath = new[] { root };
+            answer = Form(allowed, "dext5CMD", "h5pae", "info", Dext5Utils.Base64Encoding(temp + "|g21|" + temp + "|" + outside + "|" + outside + "|x.txt"), "fileName", "x.txt", "numberOfChunks", "1");
+            Assert.Equal("complete|x.txt::" + outside + "|x.txt|5", TestSite.Plain(answer));
         }
 
         [Fact]

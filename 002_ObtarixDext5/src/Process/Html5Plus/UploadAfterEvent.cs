@@ -17,16 +17,19 @@ namespace Obtarix.Dext5.Process.Html5Plus
         private bool useShareValue;
         private String physicalPath = string.Empty;
         private String virtualPath = string.Empty;
+        private string[] allowUploadDirectoryPath;
         public UploadAfterEvent(HttpContext context,
             String pTempPath, 
             String pPhysicalPath,
             String pVirtualPath,
             bool bServerErrorMessageFlag,
             string strResponseStringMode,
-            bool pUseShareValue)
+            bool pUseShareValue,
+            string[] pAllowUploadDirectoryPath)
             : base(context, bServerErrorMessageFlag, strResponseStringMode)
         {
             useShareValue = pUseShareValue;
+            allowUploadDirectoryPath = pAllowUploadDirectoryPath;
             this.tempPath = pTempPath;
             physicalPath = pPhysicalPath;
             virtualPath = pVirtualPath;
@@ -78,12 +81,13 @@ _str_logLevel,
                     string savedPath = tempPath + m_PathChar.ToString() + sGuid + m_PathChar.ToString();
                     string tempFileName = _entity_dextParam.fileName;
 
-                    // The temp folder (deleted below) and the final location come back from the client: both must lie inside the handler's own temp and upload folders
+                    // The temp folder (deleted below) and the final location come back from the client: both must lie inside the handler's own temp and upload folders (or its allowed upload folders)
                     string rootTempPath = Path.GetFullPath(GetTempPath(this.tempPath, physicalPath, virtualPath)).TrimEnd(m_PathChar) + m_PathChar.ToString();
                     string rootUploadPath = Path.GetFullPath(!string.IsNullOrEmpty(physicalPath) ? physicalPath : (!string.IsNullOrEmpty(virtualPath) ? hContext.Request.MapPath(virtualPath) : rootTempPath)).TrimEnd(m_PathChar) + m_PathChar.ToString();
                     string fullNewFileLocation = Path.GetFullPath(newFileLocation);
                     if (!Path.GetFullPath(savedPath).TrimEnd(m_PathChar).StartsWith(rootTempPath, StringComparison.Ordinal)
-                        || !(fullNewFileLocation.StartsWith(rootUploadPath, StringComparison.Ordinal) || fullNewFileLocation.StartsWith(rootTempPath, StringComparison.Ordinal)))
+                        || !(fullNewFileLocation.StartsWith(rootUploadPath, StringComparison.Ordinal) || fullNewFileLocation.StartsWith(rootTempPath, StringComparison.Ordinal)
+                            || (allowUploadDirectoryPath != null && AllowDirectoryPathCheck(allowUploadDirectoryPath, newFileLocation, null, bServerErrorMessageFlag, "U", false, strResponseStringMode) == "")))
                     {
                         throw new Exception("Error occured on the server side");
                     }
