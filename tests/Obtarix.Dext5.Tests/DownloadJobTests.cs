@@ -72,6 +72,13 @@ namespace Obtarix.Dext5.Tests
             UploadHandler paths = TestSite.NewHandler(root);
             paths.SetAllowDownloadDirectoryPath = new[] { Path.Combine(root, "elsewhere") };
             Assert.Equal("error|028|It is not a downloadable / openable path.", Fail(Run(paths, "dext5CMD=ofc" + Files("a.txt"))));
+            paths.SetAllowDownloadDirectoryPath = new[] { Path.Combine(root, "up") };
+            Assert.Equal("error|028|It is not a downloadable / openable path.", Fail(Run(paths, "dext5CMD=ofc" + Files("a.txt"))));
+            paths.SetAllowDownloadDirectoryPath = new[] { up };
+            Assert.Equal("[OK]", Run(paths, "dext5CMD=ofc" + Files("a.txt")).Text);
+
+            string otherHost = "&fileVirtualPath=" + HttpUtility.UrlEncode("http://127.0.0.10/w.txt") + "&fileOrgName=w.txt";
+            Assert.Equal("error|032|It is not a downloadable / openable url.", Fail(Run(TestSite.NewHandler(root), "dext5CMD=downloadRequest" + otherHost)));
 
             UploadHandler rooted = TestSite.NewHandler(root);
             rooted.SetDownloadRootPath = up;
@@ -139,6 +146,13 @@ namespace Obtarix.Dext5.Tests
                 Assert.Equal("E|10", TestSite.Plain(Run(handler, "dext5CMD=ds&GUID=g" + save).Text.Substring(6)));
                 Assert.Equal("", TestSite.Plain(Run(handler, "dext5CMD=ds&GUID=g" + save).Text.Substring(6)));
             }
+
+            string kept = Directory.CreateDirectory(Path.Combine(root, "kept")).FullName;
+            File.WriteAllText(Path.Combine(kept, "E^1.tmp"), "");
+            UploadHandler outside = TestSite.NewHandler(root);
+            outside.SetDownloadStatusSave = "file";
+            Run(outside, "dext5CMD=ds&GUID=..%2Fkept");
+            Assert.True(Directory.Exists(kept));
         }
 
         [Fact]
@@ -210,6 +224,36 @@ namespace Obtarix.Dext5.Tests
                 Assert.False(made.Headers.ContainsKey("Content-Length") && made.Headers["Content-Length"] != "0");
                 Assert.Equal("w.txt=web file", Entries(File.ReadAllBytes(Path.Combine(root, "temp", "w1.zip"))));
             }
+        }
+
+        [Fact]
+        public async Task WebAddressThatEndsBeforeItsLengthIsNotWaitedOnForever()
+        {
+            TcpListener web = new TcpListener(IPAddress.Loopback, 0);
+            web.Start();
+            int port = ((IPEndPoint)web.LocalEndpoint).Port;
+            _ = Task.Run(() =>
+            {
+                while (true)
+                {
+                    using (TcpClient client = web.AcceptTcpClient())
+                    {
+                        NetworkStream stream = client.GetStream();
+                        StreamReader request = new StreamReader(stream);
+                        while (!string.IsNullOrEmpty(request.ReadLine())) { }
+                        byte[] data = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\nConnection: close\r\n\r\n0123456789");
+                        stream.Write(data, 0, data.Length);
+                    }
+                }
+            });
+            UploadHandler handler = TestSite.NewHandler(root);
+            handler.SetExternalWebFileDirectDownload = false;
+            string url = "&fileVirtualPath=" + HttpUtility.UrlEncode("http://127.0.0.1:" + port + "/web/w.txt") + "&fileOrgName=w.txt";
+
+            Task<Worker> sent = Task.Run(() => Run(handler, "dext5CMD=downloadRequest" + url, null, port));
+            Assert.Same(sent, await Task.WhenAny(sent, Task.Delay(30000)));
+            web.Stop();
+            Assert.Equal("", (await sent).Text);
         }
 
         private static Stream Stream(string text)

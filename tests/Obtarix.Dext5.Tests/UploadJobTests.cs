@@ -100,6 +100,14 @@ namespace Obtarix.Dext5.Tests
             real.SetFileNameRuleEx = "i";
             Assert.Equal("success|a.txt::" + folder + "/a (1).txt|a (1).txt|5", TestSite.Plain(TestSite.Post(real, "", new[] { "dext5CMD", "uploadPRequest", "GUID", "g4", "fileName", "a.txt", "fileNameRule", "GUID" }, "a.txt", file)));
             Assert.Equal("old", File.ReadAllText(Path.Combine(folder, "a.txt")));
+
+            string[] fields = { "dext5CMD", "uploadPRequest", "GUID", "g21", "fileName", "b.txt", "folderNameRule", "../out" };
+            Assert.Equal("success|b.txt::" + folder + "/b.txt|b.txt|5", TestSite.Plain(TestSite.Post(TestSite.NewHandler(root), "", fields, "b.txt", file)));
+            Assert.False(Directory.Exists(Path.Combine(root, "out")));
+            fields = new[] { "dext5CMD", "uploadPRequest", "GUID", "g22", "fileName", "b.txt", "folderNameRule", "sub", "folderPath", "docs" };
+            Assert.Equal("success|b.txt::" + folder + "/sub/docs/b.txt|b.txt|5", TestSite.Plain(TestSite.Post(TestSite.NewHandler(root), "", fields, "b.txt", file)));
+            fields = new[] { "dext5CMD", "uploadPRequest", "GUID", "g23", "fileName", "b.txt", "fileNameRuleEx", "_i" };
+            Assert.Equal("success|b.txt::" + folder + "/b_1.txt|b_1.txt|5", TestSite.Plain(TestSite.Post(TestSite.NewHandler(root), "", fields, "b.txt", file)));
         }
 
         [Fact]

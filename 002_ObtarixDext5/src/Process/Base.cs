@@ -485,7 +485,12 @@ namespace Obtarix.Dext5.Process
         }
         protected string GetTempFileFolder(string tempPath, string directoryname, string pPhysicalPath, string pVirtualPath)
         {
-            string sTempFolderPath = GetTempPath(tempPath, pPhysicalPath, pVirtualPath) + m_PathChar.ToString() + directoryname;
+            string sTempRootPath = GetTempPath(tempPath, pPhysicalPath, pVirtualPath);
+            string sTempFolderPath = sTempRootPath + m_PathChar.ToString() + directoryname;
+            if (!IsPathUnderFolder(sTempRootPath, sTempFolderPath))
+            {
+                throw new ArgumentException("Invalid temp folder name.");
+            }
 
             CreateFolder(sTempFolderPath);
 
@@ -513,7 +518,7 @@ namespace Obtarix.Dext5.Process
                 catch
                 {
                     _uncAccessWithCredentials.NetUseWithCredentials(directorypath, _str_Credentials_UserID, _str_Credentials_Domain, _str_Credentials_UserPassword);
-
+                    Directory.CreateDirectory(directorypath);
                 }
             }
         }
@@ -727,14 +732,17 @@ namespace Obtarix.Dext5.Process
                             tempFldPath = strFolderNameRule + m_PathChar.ToString();
                         }
                     }
-                    fldpath += tempFldPath;
+                    if (IsPathUnderFolder(fldpath, fldpath + tempFldPath))
+                    {
+                        fldpath += tempFldPath;
+                    }
                 }
             }
 
 
-            if (!string.IsNullOrEmpty(strFolderPath))
+            if (!string.IsNullOrEmpty(strFolderPath) && IsPathUnderFolder(fldpath, Path.Combine(fldpath, strFolderPath)))
             {
-                fldpath = Path.Combine(fldpath, strFolderPath);
+                fldpath = Path.Combine(fldpath, strFolderPath) + m_PathChar.ToString();
             }
 
             if (!pFileNameExec)
@@ -798,6 +806,7 @@ namespace Obtarix.Dext5.Process
                                 strFileNameRuleExTemp = fileNameRuleEx.Replace("i", iCount.ToString());
                                 strFileLocationInfo = fldpath + actualFilename + strFileNameRuleExTemp + strExt;
                             }
+                            fileNameRuleEx = strFileNameRuleExTemp;
                         }
                         else
                         {
@@ -1343,6 +1352,7 @@ namespace Obtarix.Dext5.Process
             LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "INFO", string.Format("DownloadOutsideUrlFile urlAddress: {0}, fileName: {1}", urlAddress, fileName), _str_DebugFilePath);
 
             string rtnVal = string.Empty;
+            HttpWebResponse oHttpWebResponse = null;
             try
             {
                 string extension = fileName.Substring(fileName.LastIndexOf('.') + 1);
@@ -1358,7 +1368,6 @@ namespace Obtarix.Dext5.Process
                 }
 
                 HttpWebRequest oHttpWebRequest = null;
-                HttpWebResponse oHttpWebResponse = null;
 
                 oHttpWebRequest = (HttpWebRequest)WebRequest.Create(urlAddress);
 
@@ -1422,7 +1431,7 @@ namespace Obtarix.Dext5.Process
                     hContext.Response.BufferOutput = false;
                     hContext.Response.ContentType = mimeType;
 
-                    string userAgent = hContext.Request.UserAgent.ToLower();
+                    string userAgent = hContext.Request.UserAgent?.ToLower();
 
                     if (userAgent != null && (userAgent.IndexOf("chrome") < 0 || (userAgent.IndexOf("mac os") >= 0 && userAgent.IndexOf("safari") >= 0) || userAgent.IndexOf("samsungbrowser") >= 0 || userAgent.IndexOf("daum") >= 0))
                     {
@@ -1719,26 +1728,28 @@ namespace Obtarix.Dext5.Process
                             hContext.Response.AppendHeader("X-Raon-Cl", (iEnd - iStart + 1).ToString());
                         }
 
-                        Stream fs = new FileStream(fTemperSaveName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                        if (iStart > 0)
+                        using (Stream fs = new FileStream(fTemperSaveName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
-                            fs.Position = iStart;
-                        }
-                        byte[] _Buffer = new byte[iBufferSize];
-                        long lSize = fRead.Length;
-
-                        while (lSize > 0)
-                        {
-                            if (hContext.Response.IsClientConnected == true)
+                            if (iStart > 0)
                             {
-                                int _Count = fs.Read(_Buffer, 0, _Buffer.Length);
-                                if (_Count <= 0)
-                                    break;
-                                hContext.Response.OutputStream.Write(_Buffer, 0, _Count);
-                                lSize -= _Count;
+                                fs.Position = iStart;
                             }
-                            else
-                                lSize = -1;
+                            byte[] _Buffer = new byte[iBufferSize];
+                            long lSize = fRead.Length;
+
+                            while (lSize > 0)
+                            {
+                                if (hContext.Response.IsClientConnected == true)
+                                {
+                                    int _Count = fs.Read(_Buffer, 0, _Buffer.Length);
+                                    if (_Count <= 0)
+                                        break;
+                                    hContext.Response.OutputStream.Write(_Buffer, 0, _Count);
+                                    lSize -= _Count;
+                                }
+                                else
+                                    lSize = -1;
+                            }
                         }
                         hContext.Response.Flush();
                     }
@@ -1989,38 +2000,42 @@ namespace Obtarix.Dext5.Process
                     byte[] buffer = new byte[iBufferSize];
                     int iSize = 0;
 
-                    FileStream FileStream = new FileStream(rtnVal, FileMode.OpenOrCreate, FileAccess.Write);
-                    if (isTransferChuncked)
+                    using (FileStream FileStream = new FileStream(rtnVal, FileMode.OpenOrCreate, FileAccess.Write))
                     {
-                        do
+                        if (isTransferChuncked)
                         {
-                            iSize = responseStream.Read(buffer, 0, buffer.Length);
-                            FileStream.Write(buffer, 0, iSize);
-                            FileStream.Flush();
-                        } while (iSize != 0);
-                    }
-                    else
-                    {
-                        long iRemainSize = oHttpWebResponse.ContentLength;
-
-                        while (iRemainSize > 0)
-                        {
-                            if (hContext.Response.IsClientConnected)
+                            do
                             {
                                 iSize = responseStream.Read(buffer, 0, buffer.Length);
                                 FileStream.Write(buffer, 0, iSize);
                                 FileStream.Flush();
-                                iRemainSize = iRemainSize - iSize;
-                            }
-                            else
-                            {
-                                iRemainSize = -1;
-                            }
-
+                            } while (iSize != 0);
                         }
-                    }
+                        else
+                        {
+                            long iRemainSize = oHttpWebResponse.ContentLength;
 
-                    FileStream.Close();
+                            while (iRemainSize > 0)
+                            {
+                                if (hContext.Response.IsClientConnected)
+                                {
+                                    iSize = responseStream.Read(buffer, 0, buffer.Length);
+                                    if (iSize <= 0)
+                                        throw new IOException("The remote server closed the connection before the whole file was read.");
+                                    FileStream.Write(buffer, 0, iSize);
+                                    FileStream.Flush();
+                                    iRemainSize = iRemainSize - iSize;
+                                }
+                                else
+                                {
+                                    iRemainSize = -1;
+                                }
+
+                            }
+                        }
+
+                        FileStream.Close();
+                    }
                 }
 
                 responseStream.Close();
@@ -2030,6 +2045,10 @@ namespace Obtarix.Dext5.Process
             {
                 LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "DownloadOutsideUrlFile exception : " + ex.Message, _str_DebugFilePath);
                 rtnVal = string.Empty;
+                if (oHttpWebResponse != null)
+                {
+                    oHttpWebResponse.Close();
+                }
             }
 
             return rtnVal;
@@ -2039,7 +2058,7 @@ namespace Obtarix.Dext5.Process
         {
             string strBase = Path.GetFullPath((pBaseFolder ?? string.Empty).TrimEnd(m_PathChar, Path.AltDirectorySeparatorChar) + m_PathChar);
             string strFull = Path.GetFullPath(pPath);
-            return strFull.StartsWith(strBase, StringComparison.OrdinalIgnoreCase);
+            return strFull.StartsWith(strBase, StringComparison.Ordinal);
         }
 
         private string GetResponseStartPosition(HttpRequest httpRequest, string fileName)
@@ -2206,15 +2225,15 @@ namespace Obtarix.Dext5.Process
                 {
                     textEncoding = Encoding.GetEncoding(1201);
                 }
-                else if ((buffer[0] & 0xFF) == 0xFF && (buffer[1] & 0xFF) == 0xFE)
+                else if ((buffer[0] & 0xFF) == 0xFF && (buffer[1] & 0xFF) == 0xFE && ((buffer[2] & 0xFF) != 0 || (buffer[3] & 0xFF) != 0))
                 {
                     textEncoding = Encoding.GetEncoding(1200);
                 }
-                else if ((buffer[0] & 0xFF) == 0 && (buffer[1] & 0xFF) == 0 && (buffer[0] & 0xFF) == 0xFE && (buffer[1] & 0xFF) == 0xFF)
+                else if ((buffer[0] & 0xFF) == 0 && (buffer[1] & 0xFF) == 0 && (buffer[2] & 0xFF) == 0xFE && (buffer[3] & 0xFF) == 0xFF)
                 {
                     textEncoding = Encoding.GetEncoding(12001);
                 }
-                else if ((buffer[0] & 0xFF) == 0xFF && (buffer[1] & 0xFF) == 0xFE && (buffer[0] & 0xFF) == 0 && (buffer[1] & 0xFF) == 0)
+                else if ((buffer[0] & 0xFF) == 0xFF && (buffer[1] & 0xFF) == 0xFE && (buffer[2] & 0xFF) == 0 && (buffer[3] & 0xFF) == 0)
                 {
                     textEncoding = Encoding.GetEncoding(12000);
                 }
@@ -2430,8 +2449,8 @@ namespace Obtarix.Dext5.Process
             bool existFlag = false;
             for (int iAllowDirectoryPath = pAllowDirectoryPath.Length, j = 0; j < iAllowDirectoryPath; j++)
             {
-                string nPath = (new System.IO.FileInfo(pAllowDirectoryPath[j])).FullName;
-                if ((new System.IO.FileInfo(pFilePath)).FullName.StartsWith(nPath))
+                string nPath = (new System.IO.FileInfo(pAllowDirectoryPath[j])).FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (((new System.IO.FileInfo(pFilePath)).FullName + Path.DirectorySeparatorChar).StartsWith(nPath))
                 {
                     existFlag = true;
                     break;
@@ -2482,8 +2501,10 @@ namespace Obtarix.Dext5.Process
                 for (int iAllowUrl = arrAllowUrl.Length, i = 0; i < iAllowUrl; i++)
                 {
                     string strAllowUrl = arrAllowUrl[i].ToLower();
+                    string strUrl = pUrl.ToLower();
 
-                    if (pUrl.ToLower().StartsWith(strAllowUrl))
+                    // the allowed entry must name the whole host: what follows it is a path, a query or nothing, unless the entry names a path itself
+                    if (strUrl.StartsWith(strAllowUrl) && (strUrl.Length == strAllowUrl.Length || "/?#".IndexOf(strUrl[strAllowUrl.Length]) > -1 || strAllowUrl.IndexOf('/', strAllowUrl.IndexOf("//") + 2) > -1))
                     {
                         existFlag = true;
                         break;
@@ -2570,15 +2591,15 @@ namespace Obtarix.Dext5.Process
                 {
                     textEncoding = Encoding.GetEncoding(1201);
                 }
-                else if ((buffer[0] & 0xFF) == 0xFF && (buffer[1] & 0xFF) == 0xFE)
+                else if ((buffer[0] & 0xFF) == 0xFF && (buffer[1] & 0xFF) == 0xFE && ((buffer[2] & 0xFF) != 0 || (buffer[3] & 0xFF) != 0))
                 {
                     textEncoding = Encoding.GetEncoding(1200);
                 }
-                else if ((buffer[0] & 0xFF) == 0 && (buffer[1] & 0xFF) == 0 && (buffer[0] & 0xFF) == 0xFE && (buffer[1] & 0xFF) == 0xFF)
+                else if ((buffer[0] & 0xFF) == 0 && (buffer[1] & 0xFF) == 0 && (buffer[2] & 0xFF) == 0xFE && (buffer[3] & 0xFF) == 0xFF)
                 {
                     textEncoding = Encoding.GetEncoding(12001);
                 }
-                else if ((buffer[0] & 0xFF) == 0xFF && (buffer[1] & 0xFF) == 0xFE && (buffer[0] & 0xFF) == 0 && (buffer[1] & 0xFF) == 0)
+                else if ((buffer[0] & 0xFF) == 0xFF && (buffer[1] & 0xFF) == 0xFE && (buffer[2] & 0xFF) == 0 && (buffer[3] & 0xFF) == 0)
                 {
                     textEncoding = Encoding.GetEncoding(12000);
                 }
