@@ -1353,6 +1353,7 @@ namespace Obtarix.Dext5.Process
 
             string rtnVal = string.Empty;
             HttpWebResponse oHttpWebResponse = null;
+            FileStream FileStream = null;
             try
             {
                 string extension = fileName.Substring(fileName.LastIndexOf('.') + 1);
@@ -1728,29 +1729,28 @@ namespace Obtarix.Dext5.Process
                             hContext.Response.AppendHeader("X-Raon-Cl", (iEnd - iStart + 1).ToString());
                         }
 
-                        using (Stream fs = new FileStream(fTemperSaveName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        Stream fs = new FileStream(fTemperSaveName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                        if (iStart > 0)
                         {
-                            if (iStart > 0)
-                            {
-                                fs.Position = iStart;
-                            }
-                            byte[] _Buffer = new byte[iBufferSize];
-                            long lSize = fRead.Length;
-
-                            while (lSize > 0)
-                            {
-                                if (hContext.Response.IsClientConnected == true)
-                                {
-                                    int _Count = fs.Read(_Buffer, 0, _Buffer.Length);
-                                    if (_Count <= 0)
-                                        break;
-                                    hContext.Response.OutputStream.Write(_Buffer, 0, _Count);
-                                    lSize -= _Count;
-                                }
-                                else
-                                    lSize = -1;
-                            }
+                            fs.Position = iStart;
                         }
+                        byte[] _Buffer = new byte[iBufferSize];
+                        long lSize = fRead.Length;
+
+                        while (lSize > 0)
+                        {
+                            if (hContext.Response.IsClientConnected == true)
+                            {
+                                int _Count = fs.Read(_Buffer, 0, _Buffer.Length);
+                                if (_Count <= 0)
+                                    break;
+                                hContext.Response.OutputStream.Write(_Buffer, 0, _Count);
+                                lSize -= _Count;
+                            }
+                            else
+                                lSize = -1;
+                        }
+                        fs.Close();
                         hContext.Response.Flush();
                     }
                     else
@@ -2000,42 +2000,40 @@ namespace Obtarix.Dext5.Process
                     byte[] buffer = new byte[iBufferSize];
                     int iSize = 0;
 
-                    using (FileStream FileStream = new FileStream(rtnVal, FileMode.OpenOrCreate, FileAccess.Write))
+                    FileStream = new FileStream(rtnVal, FileMode.OpenOrCreate, FileAccess.Write);
+                    if (isTransferChuncked)
                     {
-                        if (isTransferChuncked)
+                        do
                         {
-                            do
+                            iSize = responseStream.Read(buffer, 0, buffer.Length);
+                            FileStream.Write(buffer, 0, iSize);
+                            FileStream.Flush();
+                        } while (iSize != 0);
+                    }
+                    else
+                    {
+                        long iRemainSize = oHttpWebResponse.ContentLength;
+
+                        while (iRemainSize > 0)
+                        {
+                            if (hContext.Response.IsClientConnected)
                             {
                                 iSize = responseStream.Read(buffer, 0, buffer.Length);
+                                if (iSize <= 0)
+                                    throw new IOException("The remote server closed the connection before the whole file was read.");
                                 FileStream.Write(buffer, 0, iSize);
                                 FileStream.Flush();
-                            } while (iSize != 0);
-                        }
-                        else
-                        {
-                            long iRemainSize = oHttpWebResponse.ContentLength;
-
-                            while (iRemainSize > 0)
-                            {
-                                if (hContext.Response.IsClientConnected)
-                                {
-                                    iSize = responseStream.Read(buffer, 0, buffer.Length);
-                                    if (iSize <= 0)
-                                        throw new IOException("The remote server closed the connection before the whole file was read.");
-                                    FileStream.Write(buffer, 0, iSize);
-                                    FileStream.Flush();
-                                    iRemainSize = iRemainSize - iSize;
-                                }
-                                else
-                                {
-                                    iRemainSize = -1;
-                                }
-
+                                iRemainSize = iRemainSize - iSize;
                             }
-                        }
+                            else
+                            {
+                                iRemainSize = -1;
+                            }
 
-                        FileStream.Close();
+                        }
                     }
+
+                    FileStream.Close();
                 }
 
                 responseStream.Close();
@@ -2045,6 +2043,10 @@ namespace Obtarix.Dext5.Process
             {
                 LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "DownloadOutsideUrlFile exception : " + ex.Message, _str_DebugFilePath);
                 rtnVal = string.Empty;
+                if (FileStream != null)
+                {
+                    FileStream.Close();
+                }
                 if (oHttpWebResponse != null)
                 {
                     oHttpWebResponse.Close();
@@ -2058,7 +2060,7 @@ namespace Obtarix.Dext5.Process
         {
             string strBase = Path.GetFullPath((pBaseFolder ?? string.Empty).TrimEnd(m_PathChar, Path.AltDirectorySeparatorChar) + m_PathChar);
             string strFull = Path.GetFullPath(pPath);
-            return strFull.StartsWith(strBase, StringComparison.Ordinal);
+            return strFull.StartsWith(strBase, StringComparison.OrdinalIgnoreCase);
         }
 
         private string GetResponseStartPosition(HttpRequest httpRequest, string fileName)
