@@ -109,6 +109,11 @@ namespace Obtarix.Dext5.Tests
             Assert.Equal(length, zip.Bytes.Length);
             Assert.Equal("a.txt=0123456789;b.txt=abcdef", Entries(zip.Bytes));
             Assert.Contains("PK\u0006\u0006", Encoding.ASCII.GetString(zip.Bytes));
+
+            UploadHandler failing = TestSite.NewHandler(root);
+            failing.OpenDownloadPathChangeEventEx += e => { throw new InvalidOperationException("no"); };
+            Assert.Equal("error|100|Dext5_OpenDownloadPathChangeEventEx Exception : no", Fail(Run(failing, "dext5CMD=mzf&zfn=z2" + Files("a.txt"))));
+            Assert.False(File.Exists(Path.Combine(root, "temp", "z2.zip")));
         }
 
         [Fact]
@@ -117,6 +122,7 @@ namespace Obtarix.Dext5.Tests
             Worker open = Run(TestSite.NewHandler(root), "dext5CMD=openRequest&viewerguid=v1" + Files("a.txt"));
             Assert.Equal("0123456789", open.Text);
             Assert.StartsWith("inline;", open.Headers["Content-Disposition"]);
+            Assert.Equal("error|010|Not found file on server", Fail(Run(TestSite.NewHandler(root), "dext5CMD=openRequest" + Files("none.txt"))));
 
             Assert.Equal("ok", Run(TestSite.NewHandler(root), "dext5CMD=vdc&viewerguid=v1").Text);
             Assert.Equal("", Run(TestSite.NewHandler(root), "dext5CMD=vdc&viewerguid=v1").Text);
@@ -126,6 +132,12 @@ namespace Obtarix.Dext5.Tests
         public void OpenFileCheckAnswersOk()
         {
             Assert.Equal("[OK]", Run(TestSite.NewHandler(root), "dext5CMD=ofc" + Files("a.txt", "b.txt")).Text);
+
+            UploadHandler streams = TestSite.NewHandler(root);
+            Stream given = Stream("S1");
+            streams.OpenDownloadPathChangeEventEx += e => e.DownloadFileStream = new[] { given };
+            Assert.Equal("[OK]", Run(streams, "dext5CMD=ofc" + Files("a.txt")).Text);
+            Assert.False(given.CanRead);
         }
 
         [Fact]
@@ -161,6 +173,34 @@ namespace Obtarix.Dext5.Tests
             Assert.Equal("0123456789", Custom((h, c) => h.ProcessCustomDownload(c, new List<string> { a }), "fileOrgName=a.txt").Text);
             Assert.Equal("a.txt=0123456789;b.txt=abcdef", Entries(Custom((h, c) => h.ProcessCustomDownload(c, new List<string> { a, b }), "fileOrgName=a.txt&fileOrgName=b.txt").Bytes));
             Assert.Equal("x.txt=S1;y.txt=S22", Entries(Custom((h, c) => h.ProcessCustomDownload(c, new List<Stream> { Stream("S1"), Stream("S22") }), "fileOrgName=x.txt&fileOrgName=y.txt").Bytes));
+        }
+
+        [Fact]
+        public void CustomDownloadWithoutTheNameListTakesTheSingleNameOrAnswersInvalidParameter()
+        {
+            string a = Path.Combine(up, "a.txt");
+            foreach (string query in new[] { "dext5CMD=downloadRequest&fileOrgName=", "fileOrgName=" })
+            {
+                Assert.Equal("0123456789", Plugin(query, a).Text);
+            }
+            Assert.Equal("error|009|Invalid parameter on server", Fail(Plugin("dext5CMD=mdr", a)));
+            Assert.Equal("error|009|Invalid parameter on server", Fail(Custom((h, c) => h.ProcessCustomDownload(c, new List<string> { a }), "dext5CMD=mzf&zfn=z4")));
+        }
+
+        private Worker Plugin(string query, string file)
+        {
+            Worker worker = new PluginWorker(query);
+            HttpContext context = new HttpContext(worker);
+            TestSite.NewHandler(root).ProcessCustomDownload(context, new List<string> { file });
+            context.Response.Flush();
+            return worker;
+        }
+
+        /// <summary>The plug-in client's request: its user agent names dext5.</summary>
+        private class PluginWorker : Worker
+        {
+            public PluginWorker(string query) : base(query, null) { }
+            public override string GetKnownRequestHeader(int index) { return index == HeaderUserAgent ? "dext5 plugin" : base.GetKnownRequestHeader(index); }
         }
 
         [Fact]

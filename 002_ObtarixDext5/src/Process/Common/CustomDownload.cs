@@ -878,11 +878,11 @@ namespace Obtarix.Dext5.Process.Common
             {
                 string[] fileOrgNameAry = this._entity_dextParam.fileOrgNameAry;
 
-                // Falls back to fileOrgName only for openRequest. A null fileOrgNameAry with any
-                // other command stays null, and the decode loop or name lookup below then throws.
+                // Falls back to fileOrgName for openRequest, and for any command when
+                // fileOrgNameAry is missing.
                 if (!string.IsNullOrEmpty(this._entity_dextParam.dext5CMD) || fileOrgNameAry == null)
                 {
-                    if (this._entity_dextParam.dext5CMD == "openRequest")
+                    if (this._entity_dextParam.dext5CMD == "openRequest" || fileOrgNameAry == null)
                     {
                         fileOrgNameAry = new string[1];
                         fileOrgNameAry[0] = this._entity_dextParam.fileOrgName;

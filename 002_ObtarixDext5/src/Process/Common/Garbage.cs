@@ -55,8 +55,8 @@ namespace Obtarix.Dext5.Process.Common
                           , OpenDownloadPathChangeDelegateEx pOpenDownloadPathChangeEventEx
 			              , ref Dext5CustomError pCustomError)
         {
-            // Every exception in the cleanup is swallowed by the empty catch, so one unreadable or
-            // locked entry ends the whole pass early with no log, and the caller still gets null.
+            // One unreadable or locked entry ends the whole pass early; the exception is logged,
+            // and the caller still gets null.
             try
             {
                 tempPath = GetTempPath(tempPath, physicalPath, virtualPath);
@@ -168,9 +168,9 @@ namespace Obtarix.Dext5.Process.Common
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "Garbage clean error - TempPath : " + tempPath + ", " + ex.ToString(), _str_DebugFilePath);
             }
 
             return null;

@@ -89,7 +89,7 @@ namespace Obtarix.Dext5.Process.Common
             string fileName = string.Empty;
             string fileNewMd5Name = string.Empty;
 
-            if ((_entity_dextParam.fileVirtualPathAry != null && _entity_dextParam.fileVirtualPathAry.Length > 0) || !string.IsNullOrEmpty(fileOrgNameMerge))
+            if (_entity_dextParam.fileVirtualPathAry != null && (_entity_dextParam.fileVirtualPathAry.Length > 0 || !string.IsNullOrEmpty(fileOrgNameMerge)))
             {
                 string[] fileVirtualPathAry = _entity_dextParam.fileVirtualPathAry;
                 string[] fileOrgNameAry = _entity_dextParam.fileOrgNameAry;
@@ -123,7 +123,8 @@ namespace Obtarix.Dext5.Process.Common
                     }
                     catch (Exception e)
                     {
-                        if (pCustomError != null)
+                        // A custom error set by the event is answered below instead.
+                        if (pCustomError == null)
                         {
                             string massageString = "error|" +
                                             "100|" +
@@ -555,7 +556,8 @@ namespace Obtarix.Dext5.Process.Common
 
             if (!string.IsNullOrEmpty(fileOrgNameMerge))
             {
-                string[] fileOrgNameAry = _entity_dextParam.fileOrgNameAry;
+                // Without the name list the count check below answers invalid parameter.
+                string[] fileOrgNameAry = _entity_dextParam.fileOrgNameAry ?? new string[0];
 
                 if (!IsMobile())
                 {
@@ -809,7 +811,8 @@ namespace Obtarix.Dext5.Process.Common
 
             if (!string.IsNullOrEmpty(fileOrgNameMerge))
             {
-                string[] fileOrgNameAry = _entity_dextParam.fileOrgNameAry;
+                // Without the name list the count check below answers invalid parameter.
+                string[] fileOrgNameAry = _entity_dextParam.fileOrgNameAry ?? new string[0];
 
                 if (!IsMobile())
                 {

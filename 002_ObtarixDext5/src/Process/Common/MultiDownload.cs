@@ -264,7 +264,8 @@ namespace Obtarix.Dext5.Process.Common
                 // Download할 File List of Custom
 
                 string errmsg = string.Empty;
-                string[] arrFileOrgName = _entity_dextParam.fileOrgNameAry;
+                // Without the name list the count check below answers invalid parameter.
+                string[] arrFileOrgName = _entity_dextParam.fileOrgNameAry ?? new string[0];
 
                 // default mode에서 url decode 제거
                 if (_entity_dextParam.mode == _const.RequestValue.MODE_NORMAL)

@@ -250,6 +250,14 @@ namespace Obtarix.Dext5.Process.Common
                                     fullUrl = "";
                                 }
 
+                                if (string.IsNullOrEmpty(fullUrl))
+                                {
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, LogUtil.ERROR, "error|010|Not found file on server - filePath : " + filePathArr[i], _str_DebugFilePath);
+                                    hContext.Response.Clear();
+                                    hContext.Response.Write(Base.GetResultMessage("[FAIL]" + Base.GetResponseString("error|010|" + ((bServerErrorMessageFlag) ? "Not found file on server" : ""), strResponseStringMode), !string.IsNullOrEmpty(_entity_dextParam.crossDomain)));
+                                    return "error|010|" + ((bServerErrorMessageFlag) ? "Not found file on server" : "");
+                                }
+
                                 fileList.Add(fullUrl);
                                 outsideFileOrgName.Add(fileOrgName[i]);
                             }

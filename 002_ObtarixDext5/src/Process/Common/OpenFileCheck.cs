@@ -137,6 +137,15 @@ namespace Obtarix.Dext5.Process.Common
                             hContext.Response.Write(GetResultMessage("[FAIL]" + GetResponseString(returnMsg, strResponseStringMode), !string.IsNullOrEmpty(_entity_dextParam.crossDomain)));
                             return returnMsg;
                         }
+
+                        // The check only counts the event's streams and reads none of them.
+                        if (fileStreamAry != null)
+                        {
+                            foreach (Stream fileStream in fileStreamAry)
+                            {
+                                if (fileStream != null) fileStream.Close();
+                            }
+                        }
                     }
 
                     if (pCustomError != null)
@@ -374,7 +383,7 @@ namespace Obtarix.Dext5.Process.Common
             else
             {
                 string targetAllowPath2 = string.Empty;
-                if (sDownloadList != null || (strDownloadList != null && strDownloadList.Count > 0))
+                if ((sDownloadList != null && sDownloadList.Count > 0) || (strDownloadList != null && strDownloadList.Count > 0))
                 {
                     string[] downloadFileNameAry = _entity_dextParam.fileOrgNameAry;
                     if(!string.IsNullOrEmpty(_entity_dextParam.dext5CMD) || downloadFileNameAry == null)
