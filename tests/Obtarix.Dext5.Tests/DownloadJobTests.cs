@@ -57,6 +57,16 @@ namespace Obtarix.Dext5.Tests
         }
 
         [Fact]
+        public void ResumedDownloadEndsWhenTheFileEndsBeforeItsLength()
+        {
+            UploadHandler handler = TestSite.NewHandler(root);
+            handler.OpenDownloadPathChangeEventEx += e => e.DownloadFileStream = new Stream[] { new Shrunk("01234") };
+            Task<Worker> sent = Task.Run(() => Run(handler, "dext5CMD=downloadRequest&resumeMode=1" + Files("a.txt")));
+            Assert.True(sent.Wait(10000));
+            Assert.Equal("01234", sent.Result.Text);
+        }
+
+        [Fact]
         public void MissingFileListsAndPathsGetTheCodesErrors()
         {
             Assert.Equal("error|010|Not found file on server", Fail(Run(TestSite.NewHandler(root), "dext5CMD=downloadRequest" + Files("none.txt"))));
@@ -215,6 +225,13 @@ namespace Obtarix.Dext5.Tests
         private static Stream Stream(string text)
         {
             return new MemoryStream(Encoding.ASCII.GetBytes(text));
+        }
+
+        /// <summary>A file that shrank while it is sent: it reads fewer bytes than its length.</summary>
+        private class Shrunk : MemoryStream
+        {
+            public Shrunk(string text) : base(Encoding.ASCII.GetBytes(text)) { }
+            public override long Length { get { return base.Length + 5; } }
         }
 
         private static string Fail(Worker worker)

@@ -440,7 +440,7 @@ namespace Obtarix.Dext5.Process.Common
                             {
                                 int length = sourceStream.Read(buffer, 0, (int)Math.Min(buffer.Length, lengthToRead));
                                 httpResponse.OutputStream.Write(buffer, 0, length);
-                                lengthToRead = lengthToRead - length;
+                                lengthToRead = length > 0 ? lengthToRead - length : -1;
 
                                 if (isPlugin == false)
                                 {
