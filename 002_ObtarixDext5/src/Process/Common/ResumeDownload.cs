@@ -17,6 +17,7 @@ namespace Obtarix.Dext5.Process.Common
 
         private static char m_PathChar = '/';
 
+        [ThreadStatic]
         private static int _iBufferSize;
         #endregion
 
@@ -32,6 +33,7 @@ namespace Obtarix.Dext5.Process.Common
             HttpResponseHeader responseHeader = GetResponseHeader(httpContext.Request, filePath, headerFileName, sFile);
             if (responseHeader == null)
             {
+                httpContext.Response.StatusCode = 416;
                 return;
             }
 
@@ -79,7 +81,7 @@ namespace Obtarix.Dext5.Process.Common
                 FileInfo fileInfo = new FileInfo(filePath);
                 fileName = fileInfo.Name;
                 fileSize = fileInfo.Length;
-                lastWriteTime = fileInfo.LastWriteTimeUtc.ToString();
+                lastWriteTime = fileInfo.LastWriteTimeUtc.ToString("R");
             }
             else
             {
@@ -105,13 +107,13 @@ namespace Obtarix.Dext5.Process.Common
             if (httpRequest.Headers["Range"] != null)
             {
                 string[] ranges = httpRequest.Headers["Range"].Split("=-".ToCharArray());
-                rangeStart = Convert.ToInt64(ranges[1]);
+                rangeStart = ranges[1] == "" ? Math.Max(0, fileSize - Convert.ToInt64(ranges[2])) : Convert.ToInt64(ranges[1]);
                 if (rangeStart < 0 || rangeStart >= fileSize)
                 {
                     return null;
                 }
 
-                if (ranges.Length == 3 && string.IsNullOrEmpty(ranges[2]) == false)
+                if (ranges.Length == 3 && ranges[1] != "" && string.IsNullOrEmpty(ranges[2]) == false)
                 {
                     rangeEnd = Convert.ToInt64(ranges[2]);
                     if (rangeEnd <= 0 || rangeEnd >= fileSize)
@@ -275,18 +277,21 @@ namespace Obtarix.Dext5.Process.Common
                                     sourceStream = sFile;
                                 }
 
-                                byte[] buffer = new byte[_iBufferSize];
-                                int bytesRead = sourceStream.Read(buffer, 0, buffer.Length);
-                                while (bytesRead > 0)
+                                using (sourceStream)
                                 {
-                                    cryptoStream.Write(buffer, 0, bytesRead);
-                                    bytesRead = sourceStream.Read(buffer, 0, buffer.Length);
-                                }
+                                    byte[] buffer = new byte[_iBufferSize];
+                                    int bytesRead = sourceStream.Read(buffer, 0, buffer.Length);
+                                    while (bytesRead > 0)
+                                    {
+                                        cryptoStream.Write(buffer, 0, bytesRead);
+                                        bytesRead = sourceStream.Read(buffer, 0, buffer.Length);
+                                    }
 
-                                sourceStream.Close();
-                                if (sFile != null)
-                                {
-                                    sFile.Close();
+                                    sourceStream.Close();
+                                    if (sFile != null)
+                                    {
+                                        sFile.Close();
+                                    }
                                 }
                                 cryptoStream.FlushFinalBlock();
                                 cryptoStream.Close();
@@ -308,13 +313,13 @@ namespace Obtarix.Dext5.Process.Common
                     if (httpRequest.Headers["Range"] != null)
                     {
                         string[] ranges = httpRequest.Headers["Range"].Split("=-".ToCharArray());
-                        rangeStart = Convert.ToInt64(ranges[1]);
+                        rangeStart = ranges[1] == "" ? Math.Max(0, fileInfo.Length - Convert.ToInt64(ranges[2])) : Convert.ToInt64(ranges[1]);
                         if (rangeStart < 0 || rangeStart >= fileInfo.Length)
                         {
                             rangeStart = 0;
                         }
 
-                        if (ranges.Length == 3 && string.IsNullOrEmpty(ranges[2]) == false)
+                        if (ranges.Length == 3 && ranges[1] != "" && string.IsNullOrEmpty(ranges[2]) == false)
                         {
                             rangeEnd = Convert.ToInt64(ranges[2]);
                             if (rangeEnd <= 0 || rangeEnd >= fileInfo.Length)
@@ -352,30 +357,32 @@ namespace Obtarix.Dext5.Process.Common
                         httpResponse.AppendHeader("X-Raon-Cl", (rangeEnd - rangeStart + 1).ToString());
                     }
 
-                    Stream sourceStreams = new FileStream(encryptFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    if (rangeStart > 0)
+                    using (Stream sourceStreams = new FileStream(encryptFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
-                        sourceStreams.Position = rangeStart;
-                    }
-
-                    byte[] bufferStreams = new byte[_iBufferSize];
-                    long lengthToRead = rangeEnd == -1 ? fileInfo.Length - rangeStart : rangeEnd - rangeStart + 1;
-
-                    while (lengthToRead > 0)
-                    {
-                        if (httpResponse.IsClientConnected)
+                        if (rangeStart > 0)
                         {
-                            int length = sourceStreams.Read(bufferStreams, 0, (int)Math.Min(bufferStreams.Length, lengthToRead));
-                            httpResponse.OutputStream.Write(bufferStreams, 0, length);
-                            lengthToRead = length > 0 ? lengthToRead - length : -1;
+                            sourceStreams.Position = rangeStart;
                         }
-                        else
-                        {
-                            lengthToRead = -1;
-                        }
-                    }
 
-                    sourceStreams.Close();
+                        byte[] bufferStreams = new byte[_iBufferSize];
+                        long lengthToRead = rangeEnd == -1 ? fileInfo.Length - rangeStart : rangeEnd - rangeStart + 1;
+
+                        while (lengthToRead > 0)
+                        {
+                            if (httpResponse.IsClientConnected)
+                            {
+                                int length = sourceStreams.Read(bufferStreams, 0, (int)Math.Min(bufferStreams.Length, lengthToRead));
+                                httpResponse.OutputStream.Write(bufferStreams, 0, length);
+                                lengthToRead = length > 0 ? lengthToRead - length : -1;
+                            }
+                            else
+                            {
+                                lengthToRead = -1;
+                            }
+                        }
+
+                        sourceStreams.Close();
+                    }
                     httpResponse.Flush();
 
                 }
