@@ -936,14 +936,14 @@ namespace Obtarix.Dext5.Process.Common
                 if (hContext.Request.Headers["Range"] != null)
                 {
                     string[] range = hContext.Request.Headers["Range"].Split(new char[] { '=', '-' });
-                    startBytes = Convert.ToInt64(range[1]);
+                    startBytes = range[1] == "" ? Math.Max(0, lFileSize - Convert.ToInt64(range[2])) : Convert.ToInt64(range[1]);
 
                     if (startBytes < 0 || startBytes >= lFileSize)
                     {
                         startBytes = 0;
                     }
 
-                    if (range.Length == 3 && !string.IsNullOrEmpty(range[2]))
+                    if (range.Length == 3 && range[1] != "" && !string.IsNullOrEmpty(range[2]))
                     {
                         endBytes = Convert.ToInt64(range[2]);
                         if (endBytes <= 0 || endBytes >= lFileSize)
@@ -982,10 +982,10 @@ namespace Obtarix.Dext5.Process.Common
 
                     try
                     {
-                        long encPaddingCnt = _cipherRoanKeySize - (lFileSize % _cipherRoanKeySize);
+                        long encPaddingCnt = _cipherRoanKeySize - (length % _cipherRoanKeySize);
                         response.AddHeader("Content-Length", (length + encPaddingCnt).ToString());
                         response.AddHeader("X-Raon-Cl", (length + encPaddingCnt).ToString());
-                        bytesSent = length + encPaddingCnt;
+                        bytesSent = length;
                         string _UploadServerVersionSub = _UploadServerVersion.Substring(0, 11);
                         byte[] roanKey = new byte[_cipherRoanKeySize];
                         byte[] roanKeyInfo = System.Text.Encoding.UTF8.GetBytes(_UploadServerVersionSub);
@@ -1021,7 +1021,7 @@ namespace Obtarix.Dext5.Process.Common
                                 response.ContentType = "application/octet-stream";
                                 if (endBytes == -1)
                                 {
-                                    response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", startBytes, stream.Length, stream.Length));
+                                    response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", startBytes, stream.Length - 1, stream.Length));
                                 }
                                 else
                                 {
@@ -1357,6 +1357,11 @@ namespace Obtarix.Dext5.Process.Common
                 }
                 zip.Comment = "This zip was created from DEXT5 Upload.";
                 zip.Save(_rtnValue);
+            }
+
+            for (int i = 0; i < lStream.Count; i++)
+            {
+                lStream[i].Close();
             }
 
             return _rtnValue;
