@@ -31,6 +31,25 @@ namespace Obtarix.Dext5.Tests
         }
 
         [Fact]
+        public void UploadHtml4RequestRunsNoCompletionEventForARefusedFile()
+        {
+            string root = TestSite.NewFolder();
+            string seen = "";
+            UploadHandler handler = TestSite.NewHandler(root);
+            handler.UploadCompleteEvent += (c, location, path, name) => { seen += location; };
+            handler.UploadCompleteEventEx += e => { seen += e.NewFileLocation; };
+            Func<string, string> inner = a => TestSite.Plain(a.Substring(Base.strPostMessageText1.Length, a.Length - Base.strPostMessageText1.Length - Base.strPostMessageText2.Length));
+
+            string empty = TestSite.Post(handler, "dext5CMD=uploadHtml4Request&g=k2", new[] { "fileName", "e.txt", "allowedZeroFileSize", "0" }, "e.txt", new byte[0]);
+            string large = TestSite.Post(handler, "dext5CMD=uploadHtml4Request&g=k3", new[] { "fileName", "l.txt", "lofs", "3" }, "l.txt", Encoding.ASCII.GetBytes("html4 body"));
+
+            Assert.Equal("error|017|0 byte files can not be transferred.", inner(empty));
+            Assert.Equal("error|026|Files larger than 3 can not be uploaded.", inner(large));
+            Assert.False(File.Exists(Path.Combine(root, "upload", "l.txt")));
+            Assert.Equal("", seen);
+        }
+
+        [Fact]
         public void UploadHtml4RequestWithDisplayFileSizeMovesTheModulesTempFileAndUh4sReportsIt()
         {
             string root = TestSite.NewFolder();

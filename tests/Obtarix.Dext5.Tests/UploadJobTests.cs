@@ -177,6 +177,21 @@ namespace Obtarix.Dext5.Tests
         }
 
         [Fact]
+        public void UploadHtml4SwfRequestRunsNoCompletionEventForAFileTheDetectorRefuses()
+        {
+            string root = TestSite.NewFolder();
+            string seen = "";
+            UploadHandler handler = TestSite.NewHandler(root);
+            handler.UploadCompleteEvent += (c, location, path, name) => { seen += location; };
+            handler.UploadCompleteEventEx += e => { seen += e.NewFileLocation; };
+
+            string answer = TestSite.Post(handler, "", new[] { "dext5CMD", "uploadHtml4SWFRequest", "GUID", "g9b", "fileName", "w.png", "fed", "1" }, "w.png", Encoding.ASCII.GetBytes("hello"), "Shockwave Flash");
+
+            Assert.Equal("error|019|This file is an extension of falsification has been detected.", TestSite.Plain(answer));
+            Assert.Equal("", seen);
+        }
+
+        [Fact]
         public void UefrCreatesTheEmptyFolder()
         {
             string root = TestSite.NewFolder();
@@ -211,6 +226,32 @@ namespace Obtarix.Dext5.Tests
         }
 
         [Fact]
+        public void PluginUploadAnswersError100WhenAHostEventThrows()
+        {
+            string root = TestSite.NewFolder();
+            byte[] file = Encoding.ASCII.GetBytes("hello");
+            Func<string, string> fail = name => "[FAIL]" + Dext5Parameter.MakeParameter("error|100|Dext5_" + name + " Exception : boom");
+
+            UploadHandler before = TestSite.NewHandler(root);
+            before.UploadBeforeInitializeEvent += (HttpContext c, ref string location, ref string name) => { location = Path.Combine(root, "elsewhere", "k.txt"); throw new Exception("boom"); };
+            Assert.Equal(fail("UploadBeforeInitializeEvent"), TestSite.Post(before, "", new[] { "dext5CMD", "uploadPlugIn", "GUID", "g21", "fileName", "k.txt" }, "k.txt", file, Plugin));
+            UploadHandler beforeEx = TestSite.NewHandler(root);
+            beforeEx.UploadBeforeInitializeEventEx += e => { throw new Exception("boom"); };
+            Assert.Equal(fail("UploadBeforeInitializeEventEx"), TestSite.Post(beforeEx, "", new[] { "dext5CMD", "uploadPlugIn", "GUID", "g22", "fileName", "k.txt" }, "k.txt", file, Plugin));
+            Assert.False(File.Exists(Path.Combine(root, "upload", "k.txt")));
+            Assert.False(Directory.Exists(Path.Combine(root, "elsewhere")));
+
+            UploadHandler complete = TestSite.NewHandler(root);
+            complete.UploadCompleteEvent += (c, location, path, name) => { throw new Exception("boom"); };
+            TestSite.Post(complete, "", new[] { "dext5CMD", "uploadPlugIn", "kcmd", "kc01", "GUID", "g23", "fileName", "q.txt", "fs", "5" }, null, null, Plugin);
+            Assert.Equal(fail("UploadCompleteEvent"), TestSite.Post(complete, "", new[] { "dext5CMD", "uploadPlugIn", "kcmd", "kc03", "GUID", "g23", "fileName", "q.txt" }, null, null, Plugin));
+            UploadHandler completeEx = TestSite.NewHandler(root);
+            completeEx.UploadCompleteEventEx += e => { throw new Exception("boom"); };
+            TestSite.Post(completeEx, "", new[] { "dext5CMD", "uploadPlugIn", "kcmd", "kc01", "GUID", "g24", "fileName", "r.txt", "fs", "5" }, null, null, Plugin);
+            Assert.Equal(fail("UploadCompleteEventEx"), TestSite.Post(completeEx, "", new[] { "dext5CMD", "uploadPlugIn", "kcmd", "kc03", "GUID", "g24", "fileName", "r.txt" }, null, null, Plugin));
+        }
+
+        [Fact]
         public void CfsAndDeleteFileThroughTheExampleSite()
         {
             const string Site = "http://127.0.0.1:8080/handler.ashx";
@@ -227,6 +268,24 @@ namespace Obtarix.Dext5.Tests
                 Assert.Equal("[OK]", send("dext5CMD=deleteFile&p=/upload/" + name));
                 Assert.Equal("[FAIL]" + Dext5Parameter.MakeParameter("error|010|Not found file on server"), send("dext5CMD=deleteFile&p=/upload/" + name));
             }
+        }
+
+        [Fact]
+        public void DeleteFileDeletesOnlyInsideTheHandlersFolders()
+        {
+            string root = TestSite.NewFolder();
+            string outside = Path.Combine(root, "outside.txt");
+            string inside = Path.Combine(root, "upload", "in.txt");
+            File.WriteAllText(outside, "keep");
+            Directory.CreateDirectory(Path.GetDirectoryName(inside));
+            File.WriteAllText(inside, "hello");
+
+            // a refused path goes on to Request.MapPath, which throws outside a hosted site (error 020 here, 010 on the site)
+            Assert.StartsWith("[FAIL]", TestSite.Post(TestSite.NewHandler(root), "", new[] { "dext5CMD", "deleteFile", "p", outside }, null, null, Plugin));
+            Assert.StartsWith("[FAIL]", TestSite.Post(TestSite.NewHandler(root), "", new[] { "dext5CMD", "deleteFile", "p", Path.Combine(root, "upload", "..", "outside.txt") }, null, null, Plugin));
+            Assert.True(File.Exists(outside));
+            Assert.Equal("[OK]", TestSite.Post(TestSite.NewHandler(root), "", new[] { "dext5CMD", "deleteFile", "p", inside }, null, null, Plugin));
+            Assert.False(File.Exists(inside));
         }
 
         [Fact]

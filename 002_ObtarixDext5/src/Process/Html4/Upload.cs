@@ -455,12 +455,12 @@ namespace Obtarix.Dext5.Process.Html4
                 hContext.Response.Write(strPostMessageText1 + GetResponseString(message, strResponseStringMode) + strPostMessageText2);
 
                 #region handle after the TransportComplete complete event
-                // The completion callbacks depend only on strResult and pCustomError. They
-                // therefore also run after a 017, 026 or 019 outcome, but never after an early
-                // return.
+                // The completion callbacks run only for a saved file: not after an error in
+                // strResult or message (such as a 017, 026 or 019 outcome), a custom error, or an
+                // early return.
                 if (!string.IsNullOrEmpty(strResult))
                 {
-                    if (strResult.IndexOf("error") != 0 && pCustomError == null)
+                    if (strResult.IndexOf("error") != 0 && message.IndexOf("error") != 0 && pCustomError == null)
                     {
                         if (pCompleteEvent != null)
                         {

@@ -137,6 +137,7 @@ namespace Obtarix.Dext5.Process.Html4
                                 type2.GetField("_preloadedContent", bindingFlags).SetValue(r, memoryStreamReceiveBuffer.GetBuffer());
                                 type2.GetField("_preloadedContentRead", bindingFlags).SetValue(r, true);
                                 application.Context.Request.GetType().GetField("_contentLength", bindingFlags).SetValue(application.Request, (int)memoryStreamReceiveBuffer.Length);
+                                break;
                             }
                             else if (string.Compare(strFullname, "System.Web.Hosting.IIS7WorkerRequest", StringComparison.InvariantCultureIgnoreCase) == 0)
                             {
@@ -146,6 +147,7 @@ namespace Obtarix.Dext5.Process.Html4
                                 BindingFlags NpbindingFlags = BindingFlags.Instance | BindingFlags.NonPublic;
                                 application.Context.Request.GetType().GetField("_wr", NpbindingFlags).SetValue(application.Context.Request, wr);
                                 application.Context.Request.GetType().GetField("_contentLength", NpbindingFlags).SetValue(application.Request, (int)memoryStreamReceiveBuffer.Length);
+                                break;
                             }
                             else if (string.Compare(strFullname, "Microsoft.VisualStudio.WebHost.Request", StringComparison.InvariantCultureIgnoreCase) == 0)
                             {
@@ -257,6 +259,7 @@ namespace Obtarix.Dext5.Process.Html4
 
                                     byte[] subbytes = new byte[maxsize];
                                     readSize = r.ReadEntityBody(subbytes, subbytes.Length);
+                                    Array.Resize(ref subbytes, (int)readSize);
                                     isPreloaded = true;
 
                                     if (string.IsNullOrEmpty(_Processor.FieldSeperator))

@@ -135,8 +135,7 @@ namespace Obtarix.Dext5.Process.Html4
                 string strResult = AllowDirectoryPathCheck(allowUploadDirectoryPath, physicalFile, "1", bServerErrorMessageFlag, "U", false, strResponseStringMode);
                 if (strResult != "")
                 {
-                    hContext.Response.Clear();
-                    hContext.Response.Write(strResult);
+                    statusInfo.Message = "error|027|" + (bServerErrorMessageFlag ? "This is not an uploadable path." : "");
                     return null;
                 }
             }

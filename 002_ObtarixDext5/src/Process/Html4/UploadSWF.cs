@@ -384,9 +384,9 @@ namespace Obtarix.Dext5.Process.Html4
                                 }
                                 
                                 // The size is read from whatever file is at newFileLocation after
-                                // the callbacks, so a file must exist at that path.
+                                // the callbacks; it is empty when no file exists at that path.
                                 FileInfo fInfo = new FileInfo(newFileLocation);
-                                string filesize = fInfo.Length.ToString();
+                                string filesize = fInfo.Exists ? fInfo.Length.ToString() : "";
 
                                 string tempFileName = _entity_dextParam.fileName;
                                 // The file name is composed to NFC only for "html5" callers whose
@@ -448,11 +448,11 @@ namespace Obtarix.Dext5.Process.Html4
 
                 #region handle after the TransportComplete complete event 
                 // The completion callbacks run only when location info was resolved without an
-                // error and no custom error is set. That test looks at strResult, not message, so
-                // an 019 outcome still reaches them. Any path that returned early never does.
+                // error, the message is no error (so not after an 019 outcome) and no custom error
+                // is set. Any path that returned early never reaches them.
                 if (!string.IsNullOrEmpty(strResult))
                 {
-                    if (strResult.IndexOf("error") != 0 && pCustomError == null)
+                    if (strResult.IndexOf("error") != 0 && message.IndexOf("error") != 0 && pCustomError == null)
                     {
                         if(pCompleteEvent != null)
                         {

@@ -147,8 +147,13 @@ namespace Obtarix.Dext5.Process.Plugin
                         isChanged = true;
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    string strError = "error|100|" + ((bServerErrorMessageFlag == true) ? "Dext5_UploadBeforeInitializeEvent Exception : " + e.Message : "");
+
+                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadBeforeInitializeEvent Exception : " + e.ToString(), _str_DebugFilePath);
+                    ClientResponse("[FAIL]", strError, "");
+                    return;
                 }
             }
 
@@ -172,8 +177,13 @@ namespace Obtarix.Dext5.Process.Plugin
                         isChanged = true;
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    string strError = "error|100|" + ((bServerErrorMessageFlag == true) ? "Dext5_UploadBeforeInitializeEventEx Exception : " + e.Message : "");
+
+                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadBeforeInitializeEventEx Exception : " + e.ToString(), _str_DebugFilePath);
+                    ClientResponse("[FAIL]", strError, "");
+                    return;
                 }
             }
             #endregion Event
@@ -1342,8 +1352,13 @@ namespace Obtarix.Dext5.Process.Plugin
 					{
 						pCompleteEvent(hContext, serverSideFullFileLocation, responseFileName, strFileName);
 					}
-					catch
+					catch (Exception e)
 					{
+                        string strError = "error|100|" + ((bServerErrorMessageFlag == true) ? "Dext5_UploadCompleteEvent Exception : " + e.Message : "");
+
+                        LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadCompleteEvent Exception : " + e.ToString(), _str_DebugFilePath);
+                        ClientResponse("[FAIL]", strError, "");
+                        return;
 					}
 				}
 				
@@ -1359,8 +1374,12 @@ namespace Obtarix.Dext5.Process.Plugin
 						eventEntity.ShareValue = sharedValue;
                         pCompleteEventEx(eventEntity);
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        string strError = "error|100|" + ((bServerErrorMessageFlag == true) ? "Dext5_UploadCompleteEventEx Exception : " + e.Message : "");
+
+                        LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|100|Dext5_UploadCompleteEventEx Exception : " + e.ToString(), _str_DebugFilePath);
+                        ClientResponse("[FAIL]", strError, "");
                     }
                 }
                 }

@@ -76,8 +76,8 @@ namespace Obtarix.Dext5.Process.Plugin
 
                     filepath = filepath.Replace("http://", "");
                     filepath = filepath.Replace("https://", "");
-                    filepath = filepath.Substring(filepath.IndexOf("/"));
-                    filepath = hContext.Request.MapPath(filepath);
+                    filepath = (filepath.IndexOf("/") > -1) ? filepath.Substring(filepath.IndexOf("/")) : "";
+                    filepath = (filepath != "") ? hContext.Request.MapPath(filepath) : "";
                     if (File.Exists(filepath))
                     {
                         FileInfo fi = new FileInfo(filepath);
@@ -162,7 +162,7 @@ namespace Obtarix.Dext5.Process.Plugin
             string path = _entity_dextParam.p;
             if (!string.IsNullOrEmpty(path))
             {
-                if (File.Exists(path))
+                if (File.Exists(path) && IsInOwnFolder(path))
                 {
                     File.Delete(path);
                     hContext.Response.Clear();
@@ -170,7 +170,7 @@ namespace Obtarix.Dext5.Process.Plugin
                 }
                 else
                 {
-                    if (File.Exists(hContext.Request.MapPath(path)))
+                    if (File.Exists(hContext.Request.MapPath(path)) && IsInOwnFolder(hContext.Request.MapPath(path)))
                     {
                         File.Delete(hContext.Request.MapPath(path));
                         hContext.Response.Clear();
@@ -188,6 +188,21 @@ namespace Obtarix.Dext5.Process.Plugin
                 ClientResponse("[FAIL]", "error|009|" + ((bServerErrorMessageFlag) ? "Invalid parameter" : ""), "");
                 LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|009|Invalid parameter", _str_DebugFilePath);
             }
+        }
+
+        // deleteFile deletes only inside the upload folder (physical path, else the mapped virtual path) or the temp folder
+        private bool IsInOwnFolder(string pFilePath)
+        {
+            string strFullPath = Path.GetFullPath(pFilePath);
+            string strUploadPath = !string.IsNullOrEmpty(physicalPath) ? physicalPath : (!string.IsNullOrEmpty(virtualPath) ? hContext.Request.MapPath(virtualPath) : tempPath);
+            foreach (string strFolder in new string[] { strUploadPath, tempPath })
+            {
+                if (strFullPath.StartsWith(Path.GetFullPath(strFolder).TrimEnd(m_PathChar) + m_PathChar))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
     }
 }
