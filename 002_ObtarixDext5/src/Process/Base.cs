@@ -2056,7 +2056,7 @@ namespace Obtarix.Dext5.Process
             return rtnVal;
         }
 
-        private bool IsPathUnderFolder(string pBaseFolder, string pPath)
+        protected bool IsPathUnderFolder(string pBaseFolder, string pPath)
         {
             string strBase = Path.GetFullPath((pBaseFolder ?? string.Empty).TrimEnd(m_PathChar, Path.AltDirectorySeparatorChar) + m_PathChar);
             string strFull = Path.GetFullPath(pPath);

@@ -193,16 +193,8 @@ namespace Obtarix.Dext5.Process.Plugin
         // deleteFile deletes only inside the upload folder (physical path, else the mapped virtual path) or the temp folder
         private bool IsInOwnFolder(string pFilePath)
         {
-            string strFullPath = Path.GetFullPath(pFilePath);
             string strUploadPath = !string.IsNullOrEmpty(physicalPath) ? physicalPath : (!string.IsNullOrEmpty(virtualPath) ? hContext.Request.MapPath(virtualPath) : tempPath);
-            foreach (string strFolder in new string[] { strUploadPath, tempPath })
-            {
-                if (strFullPath.StartsWith(Path.GetFullPath(strFolder).TrimEnd(m_PathChar) + m_PathChar))
-                {
-                    return true;
-                }
-            }
-            return false;
+            return IsPathUnderFolder(strUploadPath, pFilePath) || IsPathUnderFolder(tempPath, pFilePath);
         }
     }
 }
