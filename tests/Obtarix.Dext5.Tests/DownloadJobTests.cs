@@ -57,13 +57,13 @@ namespace Obtarix.Dext5.Tests
         }
 
         [Fact]
-        public void ResumedDownloadEndsWhenTheFileEndsBeforeItsLength()
+        public async Task ResumedDownloadEndsWhenTheFileEndsBeforeItsLength()
         {
             UploadHandler handler = TestSite.NewHandler(root);
             handler.OpenDownloadPathChangeEventEx += e => e.DownloadFileStream = new Stream[] { new Shrunk("01234") };
             Task<Worker> sent = Task.Run(() => Run(handler, "dext5CMD=downloadRequest&resumeMode=1" + Files("a.txt")));
-            Assert.True(sent.Wait(10000));
-            Assert.Equal("01234", sent.Result.Text);
+            Assert.Same(sent, await Task.WhenAny(sent, Task.Delay(10000)));
+            Assert.Equal("01234", (await sent).Text);
         }
 
         [Fact]
