@@ -9,7 +9,7 @@ if [ -f "$run/nginx.pid" ]; then nginx -c "$run/nginx.conf" -p "$run" -s stop 2>
 if [ -f "$run/fastcgi.pid" ]; then kill "$(cat "$run/fastcgi.pid")" 2>/dev/null || true; rm -f "$run/fastcgi.pid"; fi
 [ "${1:-}" = stop ] && exit 0
 
-dotnet build "$site/../002_ObtarixDext5/Obtarix.Dext5.csproj" -nologo -v q -o "$site/bin"
+dotnet build "$site/../src/Obtarix.Dext5/Obtarix.Dext5.csproj" -nologo -v q -o "$site/bin"
 mkdir -p "$run" "$site/temp" "$site/upload"
 sed -e "s#@SITE@#$site#g" -e "s#@RUN@#$run#g" "$site/nginx.conf" > "$run/nginx.conf"
 fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:9000 > "$run/fastcgi.log" 2>&1 &
