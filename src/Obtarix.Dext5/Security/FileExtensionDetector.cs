@@ -50,7 +50,7 @@ namespace Obtarix.Dext5.Security
         /// Copies length bytes from offset into a new array. It throws if offset + length passes
         /// the end of the source, which is why callers first check that they read enough bytes.
         /// </summary>
-        private byte[] ArrSliceFormTo(byte[] arrSource, int offset, int length)
+        private byte[] ArrSliceFromTo(byte[] arrSource, int offset, int length)
         {
             byte[] arrResult = new byte[length];
             Array.Copy(arrSource, offset, arrResult, 0, length);
@@ -83,7 +83,7 @@ namespace Obtarix.Dext5.Security
         private int is_compoundDocument(byte[] arrFileCont)
         {
             byte[] arrByteFile = { 208, 207, 17, 224, 161, 177, 26, 225 };
-            byte[] arrFileSignature = ArrSliceFormTo(arrFileCont, 0, arrByteFile.Length);
+            byte[] arrFileSignature = ArrSliceFromTo(arrFileCont, 0, arrByteFile.Length);
             return is_match(arrFileSignature, arrByteFile);
         }
         /// <summary>
@@ -93,7 +93,7 @@ namespace Obtarix.Dext5.Security
         private int is_zipDocument(byte[] arrFileCont)
         {
             byte[] arrByteFile = { 80, 75, 3, 4, 20 };
-            byte[] arrFileSignature = ArrSliceFormTo(arrFileCont, 0, arrByteFile.Length);
+            byte[] arrFileSignature = ArrSliceFromTo(arrFileCont, 0, arrByteFile.Length);
             return is_match(arrFileSignature, arrByteFile);
         }
         /// <summary>
@@ -145,7 +145,7 @@ namespace Obtarix.Dext5.Security
             else if (FileExts.asp.ToString() == sFileExt || FileExts.aspx.ToString() == sFileExt || FileExts.jsp.ToString() == sFileExt || FileExts.txt.ToString() == sFileExt || FileExts.htm.ToString() == sFileExt || FileExts.java.ToString() == sFileExt || FileExts.cs.ToString() == sFileExt || FileExts.php.ToString() == sFileExt || FileExts.xml.ToString() == sFileExt) nResult = is_textFormat(sFilePath, sFileExt);
             else if (FileExts.jar.ToString() == sFileExt || FileExts.rar.ToString() == sFileExt || FileExts.tgz.ToString() == sFileExt || FileExts.gz.ToString() == sFileExt || FileExts.z7z.ToString() == sFileExt || FileExts.bz2.ToString() == sFileExt || FileExts.zip.ToString() == sFileExt || FileExts.egg.ToString() == sFileExt) nResult = is_zipFormat(sFilePath, sFileExt);
             else if (FileExts.tar.ToString() == sFileExt) nResult = is_zipFormatTar(sFilePath);
-            else if (FileExts.mp4.ToString() == sFileExt || FileExts.swf.ToString() == sFileExt || FileExts.flv.ToString() == sFileExt || FileExts.avi.ToString() == sFileExt || FileExts.wmv.ToString() == sFileExt || FileExts.wma.ToString() == sFileExt || FileExts.asf.ToString() == sFileExt || FileExts.mp3.ToString() == sFileExt || FileExts.mov.ToString() == sFileExt || FileExts.mid.ToString() == sFileExt || FileExts.mpg.ToString() == sFileExt || FileExts.ra.ToString() == sFileExt || FileExts.ram.ToString() == sFileExt || FileExts.iso.ToString() == sFileExt || FileExts.z3gg.ToString() == sFileExt || FileExts.z3gp.ToString() == sFileExt || FileExts.z3g2.ToString() == sFileExt || FileExts.m4v.ToString() == sFileExt || FileExts.rmi.ToString() == sFileExt || FileExts.cda.ToString() == sFileExt || FileExts.wav.ToString() == sFileExt || FileExts.qcp.ToString() == sFileExt || FileExts.ogg.ToString() == sFileExt || FileExts.oga.ToString() == sFileExt || FileExts.ogv.ToString() == sFileExt || FileExts.ogx.ToString() == sFileExt || FileExts.isz.ToString() == sFileExt || FileExts.flac.ToString() == sFileExt || FileExts.aiff.ToString() == sFileExt || FileExts.mkv.ToString() == sFileExt || FileExts.mka.ToString() == sFileExt || FileExts.mds.ToString() == sFileExt || FileExts.mpc.ToString() == sFileExt || FileExts.vob.ToString() == sFileExt || FileExts.acc.ToString() == sFileExt || FileExts.ape.ToString() == sFileExt || FileExts.mmf.ToString() == sFileExt || FileExts.dmg.ToString() == sFileExt || FileExts.img.ToString() == sFileExt) nResult = is_moveAndMediaFormat(sFilePath, sFileExt);
+            else if (FileExts.mp4.ToString() == sFileExt || FileExts.swf.ToString() == sFileExt || FileExts.flv.ToString() == sFileExt || FileExts.avi.ToString() == sFileExt || FileExts.wmv.ToString() == sFileExt || FileExts.wma.ToString() == sFileExt || FileExts.asf.ToString() == sFileExt || FileExts.mp3.ToString() == sFileExt || FileExts.mov.ToString() == sFileExt || FileExts.mid.ToString() == sFileExt || FileExts.mpg.ToString() == sFileExt || FileExts.ra.ToString() == sFileExt || FileExts.ram.ToString() == sFileExt || FileExts.iso.ToString() == sFileExt || FileExts.z3gg.ToString() == sFileExt || FileExts.z3gp.ToString() == sFileExt || FileExts.z3g2.ToString() == sFileExt || FileExts.m4v.ToString() == sFileExt || FileExts.rmi.ToString() == sFileExt || FileExts.cda.ToString() == sFileExt || FileExts.wav.ToString() == sFileExt || FileExts.qcp.ToString() == sFileExt || FileExts.ogg.ToString() == sFileExt || FileExts.oga.ToString() == sFileExt || FileExts.ogv.ToString() == sFileExt || FileExts.ogx.ToString() == sFileExt || FileExts.isz.ToString() == sFileExt || FileExts.flac.ToString() == sFileExt || FileExts.aiff.ToString() == sFileExt || FileExts.mkv.ToString() == sFileExt || FileExts.mka.ToString() == sFileExt || FileExts.mds.ToString() == sFileExt || FileExts.mpc.ToString() == sFileExt || FileExts.vob.ToString() == sFileExt || FileExts.acc.ToString() == sFileExt || FileExts.ape.ToString() == sFileExt || FileExts.mmf.ToString() == sFileExt || FileExts.dmg.ToString() == sFileExt || FileExts.img.ToString() == sFileExt) nResult = is_movieAndMediaFormat(sFilePath, sFileExt);
             else nResult = is_otherFormat(sFilePath, sFileExt);
             // is_textFormat calls back into this method, and the same file can be opened many
             // times for one call.
@@ -200,16 +200,16 @@ namespace Obtarix.Dext5.Security
                 {
                     // A shorter signature is compared as a prefix of the 8-byte slice, because
                     // is_match compares only the length of the signature.
-                    if (is_compoundDocument(arrFileCont) == 1) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDoc_version_5);
+                    if (is_compoundDocument(arrFileCont) == 1) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDoc_version_5);
                     if (nResult == 1) return nResult;
                     // The remaining prefixes are tested on the offset 512 slice whether or not the
                     // compound header matched above.
-                    if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDoc_version_4);
-                    if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDoc_version_3);
-                    if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDoc_version_2);
-                    if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDoc_version_1);
-                    if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDoc_version_0);
-                    if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDoc_version_7);
+                    if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDoc_version_4);
+                    if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDoc_version_3);
+                    if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDoc_version_2);
+                    if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDoc_version_1);
+                    if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDoc_version_0);
+                    if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDoc_version_7);
                 }
             };
             return nResult;
@@ -249,14 +249,14 @@ namespace Obtarix.Dext5.Security
                                 _length = arrFileCont.Length;
                                 max_size = _length - arrPPTDOCXcontent.Length;
                                 // The last i is the last start where the whole sequence fits, so
-                                // ArrSliceFormTo and the i + 1 index stay inside the array.
+                                // ArrSliceFromTo and the i + 1 index stay inside the array.
                                 for (int i = 0; i <= max_size; i++)
                                 {
                                     // The first two bytes act as a cheap filter before the full
                                     // compare. This assumes the signature has at least two bytes.
                                     if (arrFileCont[i] == arrPPTDOCXcontent[0] && arrFileCont[i + 1] == arrPPTDOCXcontent[1])
                                     {
-                                        nResult = is_match(ArrSliceFormTo(arrFileCont, i, arrPPTDOCXcontent.Length), arrPPTDOCXcontent);
+                                        nResult = is_match(ArrSliceFromTo(arrFileCont, i, arrPPTDOCXcontent.Length), arrPPTDOCXcontent);
                                         if (nResult == 1) break;
                                     }
                                 }
@@ -298,14 +298,14 @@ namespace Obtarix.Dext5.Security
                 {
                     if (is_compoundDocument(arrFileCont) == 1)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocXls1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocXls2);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocXls3);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocXls4);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocXls5);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocXls6);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocXls7);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocXls8);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocXls1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocXls2);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocXls3);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocXls4);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocXls5);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocXls6);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocXls7);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocXls8);
                         if (nResult == 0)
                         {
                             byte[] arrXLSContent = new byte[] { 87, 0, 111, 0, 114, 0, 107, 0, 98, 0, 111, 0, 111, 0, 107, 0, };
@@ -355,7 +355,7 @@ namespace Obtarix.Dext5.Security
                                 {
                                     if (arrFileCont[i] == arrXLSXcontent[0] && arrFileCont[i + 1] == arrXLSXcontent[1])
                                     {
-                                        nResult = is_match(ArrSliceFormTo(arrFileCont, i, arrXLSXcontent.Length), arrXLSXcontent);
+                                        nResult = is_match(ArrSliceFromTo(arrFileCont, i, arrXLSXcontent.Length), arrXLSXcontent);
                                         if (nResult == 1) break;
                                     }
                                 }
@@ -393,13 +393,13 @@ namespace Obtarix.Dext5.Security
                 {
                     if (is_compoundDocument(arrFileCont) == 1)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocPPT1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocPPT2);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocPPT3);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocPPT4);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocPPT5);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocPPT6);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 512, 8), arrDocPPT7);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocPPT1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocPPT2);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocPPT3);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocPPT4);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocPPT5);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocPPT6);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 512, 8), arrDocPPT7);
                         if (nResult == 0)
                         {
                             byte[] arrPPTContent = new byte[] { 80, 111, 119, 101, 114, 80, 111, 105, 110 };
@@ -420,7 +420,7 @@ namespace Obtarix.Dext5.Security
                                     {
                                         if (arrFileCont[i] == arrPPTContent[0] && arrFileCont[i + 1] == arrPPTContent[1])
                                         {
-                                            nResult = is_match(ArrSliceFormTo(arrFileCont, i, arrPPTContent.Length), arrPPTContent);
+                                            nResult = is_match(ArrSliceFromTo(arrFileCont, i, arrPPTContent.Length), arrPPTContent);
                                             if (nResult == 1) break;
                                         }
                                     }
@@ -468,7 +468,7 @@ namespace Obtarix.Dext5.Security
                                 {
                                     if (arrFileCont[i] == arrPPTXcontent[0] && arrFileCont[i + 1] == arrPPTXcontent[1])
                                     {
-                                        nResult = is_match(ArrSliceFormTo(arrFileCont, i, arrPPTXcontent.Length), arrPPTXcontent);
+                                        nResult = is_match(ArrSliceFromTo(arrFileCont, i, arrPPTXcontent.Length), arrPPTXcontent);
                                         if (nResult == 1) break;
                                     }
                                 }
@@ -499,7 +499,7 @@ namespace Obtarix.Dext5.Security
                 {
                     if (is_compoundDocument(arrFileCont) == 1)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrHWPheader.Length), arrHWPheader);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrHWPheader.Length), arrHWPheader);
                         if (nResult == 1) return nResult;
                         long _offset = 0;
                         int _length = _BUFFSIZE;
@@ -518,7 +518,7 @@ namespace Obtarix.Dext5.Security
                                 {
                                     if (arrFileCont[i] == arrHWPheader[0] && arrFileCont[i + 1] == arrHWPheader[1])
                                     {
-                                        nResult = is_match(ArrSliceFormTo(arrFileCont, i, arrHWPheader.Length), arrHWPheader);
+                                        nResult = is_match(ArrSliceFromTo(arrFileCont, i, arrHWPheader.Length), arrHWPheader);
                                         if (nResult == 1) break;
                                     }
                                 }
@@ -563,7 +563,7 @@ namespace Obtarix.Dext5.Security
                                 {
                                     if (arrFileCont[i] == arrHWPXcontent[0] && arrFileCont[i + 1] == arrHWPXcontent[1])
                                     {
-                                        nResult = is_match(ArrSliceFormTo(arrFileCont, i, arrHWPXcontent.Length), arrHWPXcontent);
+                                        nResult = is_match(ArrSliceFromTo(arrFileCont, i, arrHWPXcontent.Length), arrHWPXcontent);
                                         if (nResult == 1) break;
                                     }
                                 }
@@ -603,43 +603,43 @@ namespace Obtarix.Dext5.Security
                 {
                     if (FileExts.bmp.ToString() == sFileExt)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG1.Length), arrIMG1);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG1.Length), arrIMG1);
                     }
                     else if (FileExts.jpg.ToString() == sFileExt)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG2.Length), arrIMG2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG2.Length), arrIMG2);
                     }
                     else if (FileExts.png.ToString() == sFileExt)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG3.Length), arrIMG3);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG3.Length), arrIMG3);
                     }
                     else if (FileExts.tif.ToString() == sFileExt)
                     {
                         // Three signatures are accepted for tif, tried in order. The first match
                         // wins.
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG4.Length), arrIMG4);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG5.Length), arrIMG5);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG6.Length), arrIMG6);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG4.Length), arrIMG4);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG5.Length), arrIMG5);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG6.Length), arrIMG6);
                     }
                     else if (FileExts.gif.ToString() == sFileExt)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG7.Length), arrIMG7);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG7.Length), arrIMG7);
                     }
                     else if (FileExts.dwg.ToString() == sFileExt)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG8.Length), arrIMG8);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG8.Length), arrIMG8);
                     }
                     else if (FileExts.wmf.ToString() == sFileExt)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG9.Length), arrIMG9);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG9.Length), arrIMG9);
                     }
                     else if (FileExts.emf.ToString() == sFileExt)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG10.Length), arrIMG10);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG10.Length), arrIMG10);
                     }
                     else if (FileExts.psd.ToString() == sFileExt)
                     {
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG11.Length), arrIMG11);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG11.Length), arrIMG11);
                     }
                 }
             };
@@ -649,7 +649,7 @@ namespace Obtarix.Dext5.Security
         /// Reads the first 20 bytes. A media file shorter than that gives 0. Extensions in the
         /// dispatch list with no branch here also give 0.
         /// </summary>
-        private int is_moveAndMediaFormat(string sFilePath, string sFileExt)
+        private int is_movieAndMediaFormat(string sFilePath, string sFileExt)
         {
             int nResult = 0;
             byte[] arrFileCont = FileToByteArray(sFilePath, 0, 20, true);
@@ -661,40 +661,40 @@ namespace Obtarix.Dext5.Security
                     {
                         byte[] arrMOV = new byte[] { 102, 116, 121, 112 };
                         // For these types the signature is compared at offset 4, not at the start.
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 4, arrMOV.Length), arrMOV);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 4, arrMOV.Length), arrMOV);
                     }
                     else if (FileExts.swf.ToString() == sFileExt)
                     {
                         byte[] arrSWF1 = new byte[] { 67, 87, 83 };
                         byte[] arrSWF2 = new byte[] { 70, 87, 83 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrSWF1.Length), arrSWF1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrSWF2.Length), arrSWF2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrSWF1.Length), arrSWF1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrSWF2.Length), arrSWF2);
                     }
                     else if (FileExts.flv.ToString() == sFileExt)
                     {
                         byte[] arrFLV = new byte[] { 70, 76, 86 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrFLV.Length), arrFLV);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrFLV.Length), arrFLV);
                     }
                     else if (FileExts.avi.ToString() == sFileExt || FileExts.rmi.ToString() == sFileExt || FileExts.cda.ToString() == sFileExt || FileExts.wav.ToString() == sFileExt || FileExts.qcp.ToString() == sFileExt)
                     {
                         byte[] arrAVI1 = new byte[] { 82, 73, 70, 70 };
                         byte[] arrAVI2 = new byte[] { 65, 86, 73, 32 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrAVI1.Length), arrAVI1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrAVI2.Length), arrAVI2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrAVI1.Length), arrAVI1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrAVI2.Length), arrAVI2);
                     }
                     else if (FileExts.wmv.ToString() == sFileExt || FileExts.wma.ToString() == sFileExt || FileExts.asf.ToString() == sFileExt)
                     {
                         byte[] arrWMV = new byte[] { 48, 38, 178, 117, 142, 102, 207, 17 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrWMV.Length), arrWMV);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrWMV.Length), arrWMV);
                     }
                     else if (FileExts.mp3.ToString() == sFileExt)
                     {
                         byte[] arrMP3_1 = new byte[] { 73, 68, 51 };
                         byte[] arrMP3_2 = new byte[] { 255, 250 };
                         byte[] arrMP3_3 = new byte[] { 255, 251 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMP3_1.Length), arrMP3_1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMP3_2.Length), arrMP3_2);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMP3_3.Length), arrMP3_3);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMP3_1.Length), arrMP3_1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMP3_2.Length), arrMP3_2);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMP3_3.Length), arrMP3_3);
                     }
                     else if (FileExts.mov.ToString() == sFileExt)
                     {
@@ -707,44 +707,44 @@ namespace Obtarix.Dext5.Security
                         byte[] arrMOV_7 = new byte[] { 102, 116, 121, 112 };
                         // For mov, each alternative is compared at offset 4. The seventh is the
                         // same sequence used for mp4.
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 4, arrMOV_1.Length), arrMOV_1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 4, arrMOV_2.Length), arrMOV_2);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 4, arrMOV_3.Length), arrMOV_3);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 4, arrMOV_4.Length), arrMOV_4);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 4, arrMOV_5.Length), arrMOV_5);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 4, arrMOV_6.Length), arrMOV_6);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 4, arrMOV_7.Length), arrMOV_7);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 4, arrMOV_1.Length), arrMOV_1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 4, arrMOV_2.Length), arrMOV_2);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 4, arrMOV_3.Length), arrMOV_3);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 4, arrMOV_4.Length), arrMOV_4);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 4, arrMOV_5.Length), arrMOV_5);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 4, arrMOV_6.Length), arrMOV_6);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 4, arrMOV_7.Length), arrMOV_7);
                     }
                     else if (FileExts.mid.ToString() == sFileExt)
                     {
                         byte[] arrMID = new byte[] { 77, 84, 104, 100 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMID.Length), arrMID);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMID.Length), arrMID);
                     }
                     else if (FileExts.mpg.ToString() == sFileExt)
                     {
                         byte[] arrMPG1 = new byte[] { 0, 0, 1, 186 };
                         byte[] arrMPG2 = new byte[] { 0, 0, 1, 179 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMPG1.Length), arrMPG1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMPG2.Length), arrMPG2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMPG1.Length), arrMPG1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMPG2.Length), arrMPG2);
                     }
                     else if (FileExts.ra.ToString() == sFileExt)
                     {
                         byte[] arrMPG1 = new byte[] { 46, 114, 97, 253, 0 };
                         byte[] arrMPG2 = new byte[] { 46, 82, 77, 70, 0, 0, 0, 18 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMPG1.Length), arrMPG1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMPG2.Length), arrMPG2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMPG1.Length), arrMPG1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMPG2.Length), arrMPG2);
                     }
                     else if (FileExts.ram.ToString() == sFileExt)
                     {
                         byte[] arrRAM = new byte[] { 114, 116, 115, 112, 58, 47, 47 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrRAM.Length), arrRAM);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrRAM.Length), arrRAM);
                     }
                     else if (FileExts.iso.ToString() == sFileExt)
                     {
                         byte[] arrISO1 = new byte[] { 67, 68, 48, 48, 49 };
                         byte[] arrISO2 = new byte[] { 0, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 0, 0, 2, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrISO1.Length), arrISO1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrISO2.Length), arrISO2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrISO1.Length), arrISO1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrISO2.Length), arrISO2);
                         // If the first 20 bytes do not match, the same 5-byte sequence is looked
                         // for at 32769, 34817 and 36865. These are 16, 17 and 18 times 2048, plus
                         // 1. Each read needs 15 bytes, so a shorter file skips that position.
@@ -753,14 +753,14 @@ namespace Obtarix.Dext5.Security
                             arrFileCont = FileToByteArray(sFilePath, 32769, 15, true);
                             if (arrFileCont != null)
                             {
-                                if (arrFileCont.Length >= 15) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrISO1.Length), arrISO1);
+                                if (arrFileCont.Length >= 15) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrISO1.Length), arrISO1);
                             }
                             if (nResult == 0)
                             {
                                 arrFileCont = FileToByteArray(sFilePath, 34817, 15, true);
                                 if (arrFileCont != null)
                                 {
-                                    if (arrFileCont.Length >= 15) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrISO1.Length), arrISO1);
+                                    if (arrFileCont.Length >= 15) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrISO1.Length), arrISO1);
                                 }
                             }
                             if (nResult == 0)
@@ -768,7 +768,7 @@ namespace Obtarix.Dext5.Security
                                 arrFileCont = FileToByteArray(sFilePath, 36865, 15, true);
                                 if (arrFileCont != null)
                                 {
-                                    if (arrFileCont.Length >= 15) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrISO1.Length), arrISO1);
+                                    if (arrFileCont.Length >= 15) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrISO1.Length), arrISO1);
                                 }
                             }
                         }
@@ -776,70 +776,70 @@ namespace Obtarix.Dext5.Security
                     else if (FileExts.isz.ToString() == sFileExt)
                     {
                         byte[] arrISZ = new byte[] { 73, 115, 90, 33 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrISZ.Length), arrISZ);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrISZ.Length), arrISZ);
                     }
                     else if (FileExts.ogg.ToString() == sFileExt || FileExts.oga.ToString() == sFileExt || FileExts.ogv.ToString() == sFileExt || FileExts.ogx.ToString() == sFileExt)
                     {
                         byte[] arrOGG = new byte[] { 79, 103, 103, 83 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrOGG.Length), arrOGG);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrOGG.Length), arrOGG);
                     }
                     else if (FileExts.flac.ToString() == sFileExt)
                     {
                         byte[] arrFLAC = new byte[] { 102, 76, 97, 67 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrFLAC.Length), arrFLAC);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrFLAC.Length), arrFLAC);
                     }
                     else if (FileExts.aiff.ToString() == sFileExt)
                     {
                         byte[] arrAIFF = new byte[] { 70, 79, 82, 77, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrAIFF.Length), arrAIFF);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrAIFF.Length), arrAIFF);
                     }
                     else if (FileExts.mkv.ToString() == sFileExt || FileExts.mka.ToString() == sFileExt)
                     {
                         byte[] arrMKV = new byte[] { 26, 69, 223, 163 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMKV.Length), arrMKV);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMKV.Length), arrMKV);
                     }
                     else if (FileExts.mds.ToString() == sFileExt)
                     {
                         byte[] arrMDS = new byte[] { 77, 69, 68, 73, 65, 32, 68, 69, 83, 67, 82, 73, 80, 84, 79, 82 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMDS.Length), arrMDS);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMDS.Length), arrMDS);
                     }
                     else if (FileExts.mpc.ToString() == sFileExt)
                     {
                         byte[] arrMPC = new byte[] { 77, 80, 43 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMPC.Length), arrMPC);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMPC.Length), arrMPC);
                     }
                     else if (FileExts.vob.ToString() == sFileExt)
                     {
                         byte[] arrVOB = new byte[] { 0, 0, 1, 186 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrVOB.Length), arrVOB);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrVOB.Length), arrVOB);
                     }
                     else if (FileExts.acc.ToString() == sFileExt)
                     {
                         byte[] arrACC = new byte[] { 65, 65, 67, 0, 1, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrACC.Length), arrACC);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrACC.Length), arrACC);
                     }
                     else if (FileExts.ape.ToString() == sFileExt)
                     {
                         byte[] arrAPE = new byte[] { 77, 65, 67, 32 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrAPE.Length), arrAPE);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrAPE.Length), arrAPE);
                     }
                     else if (FileExts.mmf.ToString() == sFileExt)
                     {
                         byte[] arrMMF = new byte[] { 77, 77, 77, 68 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMMF.Length), arrMMF);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMMF.Length), arrMMF);
                     }
                     else if (FileExts.dmg.ToString() == sFileExt)
                     {
                         // A single byte decides dmg, so any file starting with that byte passes.
                         byte[] arrDMG = new byte[] { 120 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrDMG.Length), arrDMG);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrDMG.Length), arrDMG);
                     }
                     else if (FileExts.img.ToString() == sFileExt)
                     {
                         byte[] arrIMG1 = new byte[] { 81, 70, 73, 251 }; //qcow
                         byte[] arrIMG2 = new byte[] { 80, 73, 67, 84, 0, 8 }; // avid media xform
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG1.Length), arrIMG1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrIMG2.Length), arrIMG2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG1.Length), arrIMG1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrIMG2.Length), arrIMG2);
                     }
                 }
             }
@@ -901,8 +901,8 @@ namespace Obtarix.Dext5.Security
                         byte[] arrZIP2 = new byte[] { 87, 105, 110, 90, 105, 112 }; // Winzip
                         // Two bytes are enough for zip, so any file whose first two bytes match
                         // passes.
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrZIP1.Length), arrZIP1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrZIP2.Length), arrZIP2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrZIP1.Length), arrZIP1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrZIP2.Length), arrZIP2);
                     }
                     else if (FileExts.jar.ToString() == sFileExt)
                     {
@@ -910,35 +910,35 @@ namespace Obtarix.Dext5.Security
                         byte[] arrJAR2 = new byte[] { 95, 39, 168, 137 };
                         byte[] arrJAR3 = new byte[] { 74, 65, 82, 67, 83, 0 };
                         byte[] arrJAR4 = new byte[] { 80, 75, 3, 4, 20, 0, 8, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrJAR1.Length), arrJAR1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrJAR2.Length), arrJAR2);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrJAR3.Length), arrJAR3);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrJAR4.Length), arrJAR4);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrJAR1.Length), arrJAR1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrJAR2.Length), arrJAR2);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrJAR3.Length), arrJAR3);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrJAR4.Length), arrJAR4);
                     }
                     else if (FileExts.rar.ToString() == sFileExt)
                     {
                         byte[] arrRAR = new byte[] { 82, 97, 114, 33, 26, 7, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrRAR.Length), arrRAR);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrRAR.Length), arrRAR);
                     }
                     else if (FileExts.gz.ToString() == sFileExt || FileExts.tgz.ToString() == sFileExt)
                     {
                         byte[] arrGZ = new byte[] { 31, 139, 8 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrGZ.Length), arrGZ);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrGZ.Length), arrGZ);
                     }
                     else if (FileExts.z7z.ToString() == sFileExt)
                     {
                         byte[] arrZ7Z = new byte[] { 55, 122, 188, 175, 39, 28 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrZ7Z.Length), arrZ7Z);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrZ7Z.Length), arrZ7Z);
                     }
                     else if (FileExts.bz2.ToString() == sFileExt)
                     {
                         byte[] arrBZ2 = new byte[] { 66, 90, 104 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrBZ2.Length), arrBZ2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrBZ2.Length), arrBZ2);
                     }
                     else if (FileExts.egg.ToString() == sFileExt)
                     {
                         byte[] arrEGG = new byte[] { 69, 71, 71, 65 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrEGG.Length), arrEGG);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrEGG.Length), arrEGG);
                     }
                 }
             };
@@ -957,7 +957,7 @@ namespace Obtarix.Dext5.Security
                 if (arrTARiden1.Length >= 15)
                 {
                     byte[] arrGZ = new byte[] { 31, 139 };
-                    nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrGZ.Length), arrGZ);
+                    nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrGZ.Length), arrGZ);
                 }
             }
             if (nResult == 0)
@@ -970,7 +970,7 @@ namespace Obtarix.Dext5.Security
                     if (arrTARiden1.Length >= 5)
                     {
                         byte[] arrTAR = new byte[] { 117, 115, 116, 97, 114 };
-                        nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrTAR.Length), arrTAR);
+                        nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrTAR.Length), arrTAR);
                     }
                 }
                 if (nResult == 0)
@@ -983,35 +983,35 @@ namespace Obtarix.Dext5.Security
                         if (arrTARiden1.Length >= 8)
                         {
                             byte[] arrTAR100 = new byte[] { 48, 48, 48, 48, 48 };
-                            nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrTAR100.Length), arrTAR100);
+                            nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrTAR100.Length), arrTAR100);
                             if (nResult == 0)
                             {
                                 byte[] arrTAR101 = new byte[] { 48, 48, 48, 48, 49 };
-                                nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrTAR101.Length), arrTAR101);
+                                nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrTAR101.Length), arrTAR101);
                                 if (nResult == 0)
                                 {
                                     byte[] arrTAR102 = new byte[] { 48, 48, 48, 48, 50 };
-                                    nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrTAR102.Length), arrTAR102);
+                                    nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrTAR102.Length), arrTAR102);
                                     if (nResult == 0)
                                     {
                                         byte[] arrTAR103 = new byte[] { 48, 48, 48, 48, 51 };
-                                        nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrTAR103.Length), arrTAR103);
+                                        nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrTAR103.Length), arrTAR103);
                                         if (nResult == 0)
                                         {
                                             byte[] arrTAR104 = new byte[] { 48, 48, 48, 48, 52 };
-                                            nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrTAR104.Length), arrTAR104);
+                                            nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrTAR104.Length), arrTAR104);
                                             if (nResult == 0)
                                             {
                                                 byte[] arrTAR105 = new byte[] { 48, 48, 48, 48, 53 };
-                                                nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrTAR105.Length), arrTAR105);
+                                                nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrTAR105.Length), arrTAR105);
                                                 if (nResult == 0)
                                                 {
                                                     byte[] arrTAR106 = new byte[] { 48, 48, 48, 48, 54 };
-                                                    nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrTAR106.Length), arrTAR106);
+                                                    nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrTAR106.Length), arrTAR106);
                                                     if (nResult == 0)
                                                     {
                                                         byte[] arrTAR107 = new byte[] { 48, 48, 48, 48, 55 };
-                                                        nResult = is_match(ArrSliceFormTo(arrTARiden1, 0, arrTAR107.Length), arrTAR107);
+                                                        nResult = is_match(ArrSliceFromTo(arrTARiden1, 0, arrTAR107.Length), arrTAR107);
                                                     }
                                                 }
                                             }
@@ -1040,17 +1040,17 @@ namespace Obtarix.Dext5.Security
                     if (FileExts.pdf.ToString() == sFileExt)
                     {
                         byte[] arrPDF = new byte[] { 37, 80, 68, 70 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrPDF.Length), arrPDF);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrPDF.Length), arrPDF);
                     }
                     else if (FileExts.mdb.ToString() == sFileExt)
                     {
                         byte[] arrMDB = new byte[] { 83, 116, 97, 110, 100, 97, 114, 100, 32, 74, 101, 116 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMDB.Length), arrMDB);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMDB.Length), arrMDB);
                     }
                     else if (FileExts.rtf.ToString() == sFileExt)
                     {
                         byte[] arrRTF = new byte[] { 123, 92, 114, 116, 102, 49 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrRTF.Length), arrRTF);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrRTF.Length), arrRTF);
                     }
                     else if (FileExts.msg.ToString() == sFileExt)
                     {
@@ -1068,62 +1068,62 @@ namespace Obtarix.Dext5.Security
                     {
                         byte[] arrCAB1 = new byte[] { 73, 83, 99, 40 };
                         byte[] arrCAB2 = new byte[] { 77, 83, 67, 70 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrCAB1.Length), arrCAB1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrCAB2.Length), arrCAB2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrCAB1.Length), arrCAB1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrCAB2.Length), arrCAB2);
                     }
                     else if (FileExts.chm.ToString() == sFileExt)
                     {
                         byte[] arrCHM = new byte[] { 73, 84, 83, 70 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrCHM.Length), arrCHM);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrCHM.Length), arrCHM);
                     }
                     else if (FileExts.eml.ToString() == sFileExt)
                     {
                         byte[] arrEML1 = new byte[] { 88, 45 };
                         byte[] arrEML2 = new byte[] { 82, 101, 116, 117, 114, 110, 45, 80 };
                         byte[] arrEML3 = new byte[] { 70, 114, 111, 109 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrEML1.Length), arrEML1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrEML2.Length), arrEML2);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrEML3.Length), arrEML3);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrEML1.Length), arrEML1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrEML2.Length), arrEML2);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrEML3.Length), arrEML3);
                     }
                     else if (FileExts.hlp.ToString() == sFileExt)
                     {
                         byte[] arrHLP1 = new byte[] { 0, 0, 255, 255, 255, 255 };
                         byte[] arrHLP2 = new byte[] { 63, 95, 3, 0 };
                         byte[] arrHLP3 = new byte[] { 76, 78, 2, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrHLP1.Length), arrHLP1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrHLP2.Length), arrHLP2);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrHLP3.Length), arrHLP3);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrHLP1.Length), arrHLP1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrHLP2.Length), arrHLP2);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrHLP3.Length), arrHLP3);
                     }
                     else if (FileExts.lnk.ToString() == sFileExt)
                     {
                         byte[] arrLNK = new byte[] { 76, 0, 0, 0, 1, 20, 2, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrLNK.Length), arrLNK);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrLNK.Length), arrLNK);
                     }
                     else if (FileExts.ttf.ToString() == sFileExt)
                     {
                         //단순 4byte 체크는 otf font 파일을 잘못 판정 할 수 있음.
                         byte[] arrTTF = new byte[] { 0, 1, 0, 0, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrTTF.Length), arrTTF);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrTTF.Length), arrTTF);
                     }
                     else if (FileExts.mdf.ToString() == sFileExt)
                     {
                         byte[] arrMDF = new byte[] { 1, 15, 0, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrMDF.Length), arrMDF);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrMDF.Length), arrMDF);
                     }
                     else if (FileExts.ico.ToString() == sFileExt)
                     {
                         byte[] arrICO = new byte[] { 0, 0, 1, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrICO.Length), arrICO);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrICO.Length), arrICO);
                     }
                     else if (FileExts.cur.ToString() == sFileExt)
                     {
                         byte[] arrCUR = new byte[] { 0, 0, 2, 0 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrCUR.Length), arrCUR);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrCUR.Length), arrCUR);
                     }
                     else if (FileExts.xmp.ToString() == sFileExt)
                     {
                         byte[] arrXMP = new byte[] { 47, 42, 32, 88, 80, 77, 32, 42, 47 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrXMP.Length), arrXMP);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrXMP.Length), arrXMP);
                     }
                     else if (FileExts.com.ToString() == sFileExt)
                     {
@@ -1133,20 +1133,20 @@ namespace Obtarix.Dext5.Security
                         byte[] arrCOM2 = new byte[] { 233 };
                         byte[] arrCOM3 = new byte[] { 235 };
                         byte[] arrCOM4 = new byte[] { 77, 90 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrCOM1.Length), arrCOM1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrCOM2.Length), arrCOM2);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrCOM3.Length), arrCOM3);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrCOM4.Length), arrCOM4);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrCOM1.Length), arrCOM1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrCOM2.Length), arrCOM2);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrCOM3.Length), arrCOM3);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrCOM4.Length), arrCOM4);
                     }
                     else if (FileExts.exe.ToString() == sFileExt || FileExts.dll.ToString() == sFileExt || FileExts.ocx.ToString() == sFileExt)
                     {
                         byte[] arrEXE = new byte[] { 77, 90 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrEXE.Length), arrEXE);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrEXE.Length), arrEXE);
                     }
                     else if (FileExts.lib.ToString() == sFileExt)
                     {
                         byte[] arrLIB = new byte[] { 33, 60, 97, 114, 99, 104, 62, 10 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrLIB.Length), arrLIB);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrLIB.Length), arrLIB);
                     }
                     else if (FileExts.msi.ToString() == sFileExt)
                     {
@@ -1156,19 +1156,19 @@ namespace Obtarix.Dext5.Security
                     else if (FileExts.obj.ToString() == sFileExt)
                     {
                         byte[] arrOBJ = new byte[] { 76, 1 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrOBJ.Length), arrOBJ);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrOBJ.Length), arrOBJ);
                     }
                     else if (FileExts.ps.ToString() == sFileExt)
                     {
                         byte[] arrPS = new byte[] { 37, 33 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrPS.Length), arrPS);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrPS.Length), arrPS);
                     }
                     else if (FileExts.eps.ToString() == sFileExt)
                     {
                         byte[] arrEPS1 = new byte[] { 197, 208, 211, 198 };
                         byte[] arrEPS2 = new byte[] { 37, 33, 80, 83, 45, 65, 100, 111 };
-                        nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrEPS1.Length), arrEPS1);
-                        if (nResult == 0) nResult = is_match(ArrSliceFormTo(arrFileCont, 0, arrEPS2.Length), arrEPS2);
+                        nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrEPS1.Length), arrEPS1);
+                        if (nResult == 0) nResult = is_match(ArrSliceFromTo(arrFileCont, 0, arrEPS2.Length), arrEPS2);
                     }
                 }
             };
