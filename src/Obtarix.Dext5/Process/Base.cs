@@ -1081,26 +1081,26 @@ namespace Obtarix.Dext5.Process
             int i;
 
             string[] ssourceFileName = sourcePath.Split('.');
-            string strsplitIndex = ssourceFileName[ssourceFileName.Length - 2];
-            string strsplitCount = ssourceFileName[ssourceFileName.Length - 3];
+            string strChunkSize = ssourceFileName[ssourceFileName.Length - 2];
+            string strChunkNumber = ssourceFileName[ssourceFileName.Length - 3];
 
-            using (FileStream outputStream = System.IO.File.OpenRead(sourcePath))
+            using (FileStream inputStream = System.IO.File.OpenRead(sourcePath))
             {
                 using (System.IO.FileStream fs = new System.IO.FileStream(targetPath, System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite))
                 {
-                    Int64 iPos = Convert.ToInt64(strsplitIndex) * (Convert.ToInt64(strsplitCount) - 1);
+                    Int64 iPos = Convert.ToInt64(strChunkSize) * (Convert.ToInt64(strChunkNumber) - 1);
                     fs.Seek(iPos, SeekOrigin.Begin);
                     byte[] b = new byte[51200];
                     do
                     {
-                        i = outputStream.Read(b, 0, 51200);
+                        i = inputStream.Read(b, 0, 51200);
                         if (i > 0)
                             fs.Write(b, 0, i);
                     } while (i > 0);
 
                     fs.Close();
                 }
-                outputStream.Close();
+                inputStream.Close();
             }
         }
 
