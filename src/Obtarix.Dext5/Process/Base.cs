@@ -949,7 +949,7 @@ namespace Obtarix.Dext5.Process
             string pLicDate = _UploadServerVersion.Substring(0, 11);
 
             byte[] bHmac = new ASCIIEncoding().GetBytes(pLicDate);
-            string hashAlgorithm = string.Empty;
+            string integrityHashValue = string.Empty;
             using (var hmac = new HMACSHA256(bHmac))
             {
                 using (FileStream fileStream = new FileStream(pFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -957,13 +957,13 @@ namespace Obtarix.Dext5.Process
                     var hash = hmac.ComputeHash(fileStream);
                     foreach (var h in hash)
                     {
-                        hashAlgorithm += string.Format("{0:x2}", h);
+                        integrityHashValue += string.Format("{0:x2}", h);
                     }
 
                     fileStream.Close();
                 }
             }
-            return hashAlgorithm;
+            return integrityHashValue;
         }
 
         protected string getIntegrityHashValueToUrl(string pFileUrl, Hashtable hmAddHttpHeader, bool pExternalFileBasicCookieSetting)
@@ -1613,9 +1613,9 @@ namespace Obtarix.Dext5.Process
                     string chkIntegrity = hContext.Request.Headers["X-Raon-Fdi"];
                     if (!string.IsNullOrEmpty(chkIntegrity) && chkIntegrity == "hmc-sha256")
                     {
-                        string hashAlgorithm = getIntegrityHashValueToUrl(urlAddress, hmAddHttpHeader, pExternalFileBasicCookieSetting);
+                        string integrityHashValue = getIntegrityHashValueToUrl(urlAddress, hmAddHttpHeader, pExternalFileBasicCookieSetting);
 
-                        hContext.Response.AddHeader("X-Raon-Fdi", hashAlgorithm);
+                        hContext.Response.AddHeader("X-Raon-Fdi", integrityHashValue);
                     }
 
                     if (resumeMode && !string.IsNullOrEmpty(encValue) && encValue.Equals("securedAes"))
