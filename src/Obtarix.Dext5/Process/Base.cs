@@ -2115,8 +2115,8 @@ namespace Obtarix.Dext5.Process
             string strEtag = HttpUtility.UrlEncode(fileName, Encoding.UTF8) + "|" + fileLength.ToString() + "|" + lastModified;
 
             string strContentDisposition = "";
-            string umsg = httpRequest.UserAgent.ToLower();
-            if (umsg != null && (umsg.IndexOf("mac os") >= 0 && umsg.IndexOf("safari") >= 0))
+            string userAgent = httpRequest.UserAgent.ToLower();
+            if (userAgent != null && (userAgent.IndexOf("mac os") >= 0 && userAgent.IndexOf("safari") >= 0))
             {
                 strContentDisposition = "attachment;filename*=utf-8''" + headerFileName;
             }
