@@ -419,22 +419,22 @@ namespace Obtarix.Dext5.Process
                 return true;
             }
 
-            string strExclusiveWord = string.Empty;
+            string strFileName = string.Empty;
 
             if (pFileFullPath != null)
             {
                 if (pFileFullPath.LastIndexOf(m_PathChar) > -1)
                 {
-                    strExclusiveWord = pFileFullPath.Substring(pFileFullPath.LastIndexOf(m_PathChar));
+                    strFileName = pFileFullPath.Substring(pFileFullPath.LastIndexOf(m_PathChar));
                 }
                 else
                 {
-                    strExclusiveWord = pFileFullPath;
+                    strFileName = pFileFullPath;
                 }
             }
             else
             {
-                strExclusiveWord = _entity_dextParam.fileName;
+                strFileName = _entity_dextParam.fileName;
 
                 //한글 파일명 처리 방식 변경에 로직 추가
                 if (CheckCaller("html5"))
@@ -444,7 +444,7 @@ namespace Obtarix.Dext5.Process
                     {
                         if (userAgent.ToLower().IndexOf("mac os") > -1 || userAgent.ToLower().IndexOf("macos") > -1)
                         {
-                            strExclusiveWord = strExclusiveWord.Normalize(NormalizationForm.FormC);
+                            strFileName = strFileName.Normalize(NormalizationForm.FormC);
                         }
                     }
                 }
@@ -453,7 +453,7 @@ namespace Obtarix.Dext5.Process
 
             foreach (string word in fileBlackWordList)
             {
-                if (strExclusiveWord.IndexOf(word) > -1)
+                if (strFileName.IndexOf(word) > -1)
                 {
                     chkPassed = false;
                     break;
