@@ -842,9 +842,9 @@ namespace Obtarix.Dext5.Process
             Thread.Sleep(1);
 
             var random = new Random();
-            int nRandomYear = random.Next(000, 999);
+            int nRandomPrefix = random.Next(000, 999);
 
-            string rdYear = nRandomYear.ToString("000");
+            string strRandomPrefix = nRandomPrefix.ToString("000");
             string yearstr = DateTime.Now.Year.ToString("00");
 
             if (yearstr.Length > 2)
@@ -852,7 +852,7 @@ namespace Obtarix.Dext5.Process
                 yearstr = yearstr.Substring(2, 2);
             }
 
-            string rtnVal = rdYear
+            string rtnVal = strRandomPrefix
                             + yearstr
                             + (DateTime.Now.Month).ToString("00")
                             + (DateTime.Now.Day).ToString("00")
