@@ -419,22 +419,22 @@ namespace Obtarix.Dext5.Process
                 return true;
             }
 
-            string strExclusiveWord = string.Empty;
+            string strFileName = string.Empty;
 
             if (pFileFullPath != null)
             {
                 if (pFileFullPath.LastIndexOf(m_PathChar) > -1)
                 {
-                    strExclusiveWord = pFileFullPath.Substring(pFileFullPath.LastIndexOf(m_PathChar));
+                    strFileName = pFileFullPath.Substring(pFileFullPath.LastIndexOf(m_PathChar));
                 }
                 else
                 {
-                    strExclusiveWord = pFileFullPath;
+                    strFileName = pFileFullPath;
                 }
             }
             else
             {
-                strExclusiveWord = _entity_dextParam.fileName;
+                strFileName = _entity_dextParam.fileName;
 
                 //한글 파일명 처리 방식 변경에 로직 추가
                 if (CheckCaller("html5"))
@@ -444,7 +444,7 @@ namespace Obtarix.Dext5.Process
                     {
                         if (userAgent.ToLower().IndexOf("mac os") > -1 || userAgent.ToLower().IndexOf("macos") > -1)
                         {
-                            strExclusiveWord = strExclusiveWord.Normalize(NormalizationForm.FormC);
+                            strFileName = strFileName.Normalize(NormalizationForm.FormC);
                         }
                     }
                 }
@@ -453,7 +453,7 @@ namespace Obtarix.Dext5.Process
 
             foreach (string word in fileBlackWordList)
             {
-                if (strExclusiveWord.IndexOf(word) > -1)
+                if (strFileName.IndexOf(word) > -1)
                 {
                     chkPassed = false;
                     break;
@@ -842,9 +842,9 @@ namespace Obtarix.Dext5.Process
             Thread.Sleep(1);
 
             var random = new Random();
-            int nRandomYear = random.Next(000, 999);
+            int nRandomPrefix = random.Next(000, 999);
 
-            string rdYear = nRandomYear.ToString("000");
+            string strRandomPrefix = nRandomPrefix.ToString("000");
             string yearstr = DateTime.Now.Year.ToString("00");
 
             if (yearstr.Length > 2)
@@ -852,7 +852,7 @@ namespace Obtarix.Dext5.Process
                 yearstr = yearstr.Substring(2, 2);
             }
 
-            string rtnVal = rdYear
+            string rtnVal = strRandomPrefix
                             + yearstr
                             + (DateTime.Now.Month).ToString("00")
                             + (DateTime.Now.Day).ToString("00")
@@ -949,7 +949,7 @@ namespace Obtarix.Dext5.Process
             string pLicDate = _UploadServerVersion.Substring(0, 11);
 
             byte[] bHmac = new ASCIIEncoding().GetBytes(pLicDate);
-            string hashAlgorithm = string.Empty;
+            string integrityHashValue = string.Empty;
             using (var hmac = new HMACSHA256(bHmac))
             {
                 using (FileStream fileStream = new FileStream(pFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -957,13 +957,13 @@ namespace Obtarix.Dext5.Process
                     var hash = hmac.ComputeHash(fileStream);
                     foreach (var h in hash)
                     {
-                        hashAlgorithm += string.Format("{0:x2}", h);
+                        integrityHashValue += string.Format("{0:x2}", h);
                     }
 
                     fileStream.Close();
                 }
             }
-            return hashAlgorithm;
+            return integrityHashValue;
         }
 
         protected string getIntegrityHashValueToUrl(string pFileUrl, Hashtable hmAddHttpHeader, bool pExternalFileBasicCookieSetting)
@@ -1081,26 +1081,26 @@ namespace Obtarix.Dext5.Process
             int i;
 
             string[] ssourceFileName = sourcePath.Split('.');
-            string strsplitIndex = ssourceFileName[ssourceFileName.Length - 2];
-            string strsplitCount = ssourceFileName[ssourceFileName.Length - 3];
+            string strChunkSize = ssourceFileName[ssourceFileName.Length - 2];
+            string strChunkNumber = ssourceFileName[ssourceFileName.Length - 3];
 
-            using (FileStream outputStream = System.IO.File.OpenRead(sourcePath))
+            using (FileStream inputStream = System.IO.File.OpenRead(sourcePath))
             {
                 using (System.IO.FileStream fs = new System.IO.FileStream(targetPath, System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite))
                 {
-                    Int64 iPos = Convert.ToInt64(strsplitIndex) * (Convert.ToInt64(strsplitCount) - 1);
+                    Int64 iPos = Convert.ToInt64(strChunkSize) * (Convert.ToInt64(strChunkNumber) - 1);
                     fs.Seek(iPos, SeekOrigin.Begin);
                     byte[] b = new byte[51200];
                     do
                     {
-                        i = outputStream.Read(b, 0, 51200);
+                        i = inputStream.Read(b, 0, 51200);
                         if (i > 0)
                             fs.Write(b, 0, i);
                     } while (i > 0);
 
                     fs.Close();
                 }
-                outputStream.Close();
+                inputStream.Close();
             }
         }
 
@@ -1613,9 +1613,9 @@ namespace Obtarix.Dext5.Process
                     string chkIntegrity = hContext.Request.Headers["X-Raon-Fdi"];
                     if (!string.IsNullOrEmpty(chkIntegrity) && chkIntegrity == "hmc-sha256")
                     {
-                        string hashAlgorithm = getIntegrityHashValueToUrl(urlAddress, hmAddHttpHeader, pExternalFileBasicCookieSetting);
+                        string integrityHashValue = getIntegrityHashValueToUrl(urlAddress, hmAddHttpHeader, pExternalFileBasicCookieSetting);
 
-                        hContext.Response.AddHeader("X-Raon-Fdi", hashAlgorithm);
+                        hContext.Response.AddHeader("X-Raon-Fdi", integrityHashValue);
                     }
 
                     if (resumeMode && !string.IsNullOrEmpty(encValue) && encValue.Equals("securedAes"))
@@ -2115,8 +2115,8 @@ namespace Obtarix.Dext5.Process
             string strEtag = HttpUtility.UrlEncode(fileName, Encoding.UTF8) + "|" + fileLength.ToString() + "|" + lastModified;
 
             string strContentDisposition = "";
-            string umsg = httpRequest.UserAgent.ToLower();
-            if (umsg != null && (umsg.IndexOf("mac os") >= 0 && umsg.IndexOf("safari") >= 0))
+            string userAgent = httpRequest.UserAgent.ToLower();
+            if (userAgent != null && (userAgent.IndexOf("mac os") >= 0 && userAgent.IndexOf("safari") >= 0))
             {
                 strContentDisposition = "attachment;filename*=utf-8''" + headerFileName;
             }
