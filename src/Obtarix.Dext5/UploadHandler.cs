@@ -1286,27 +1286,27 @@ namespace Obtarix.Dext5
                         || !String.IsNullOrEmpty(request["d02"])
                         || !String.IsNullOrEmpty(request["d03"]))
                     {
-                        string paramComplete = "";
-                        string paramCompleteName = "";
+                        string paramName = "";
+                        string paramValue = "";
                         if (!String.IsNullOrEmpty(request["d00"]))
                         {
-                            paramComplete = "d00";
-                            paramCompleteName = request["d00"].Replace("+", "%2B");
+                            paramName = "d00";
+                            paramValue = request["d00"].Replace("+", "%2B");
                         }
                         else if (!String.IsNullOrEmpty(request["d01"]))
                         {
-                            paramComplete = "d01";
-                            paramCompleteName = request["d01"].Replace("+", "%2B");
+                            paramName = "d01";
+                            paramValue = request["d01"].Replace("+", "%2B");
                         }
                         else if (!String.IsNullOrEmpty(request["d02"]))
                         {
-                            paramComplete = "d02";
-                            paramCompleteName = request["d02"].Replace("+", "%2B");
+                            paramName = "d02";
+                            paramValue = request["d02"].Replace("+", "%2B");
                         }
                         else if (!String.IsNullOrEmpty(request["d03"]))
                         {
-                            paramComplete = "d03";
-                            paramCompleteName = request["d03"].Replace("+", "%2B");
+                            paramName = "d03";
+                            paramValue = request["d03"].Replace("+", "%2B");
                         }
 
                         redirectSrc.AppendFormat(
@@ -1329,7 +1329,7 @@ namespace Obtarix.Dext5
             <input type='hidden' name='vc' value=""1"" />
         </form>
     </body>
-</html>", HttpUtility.HtmlAttributeEncode(viewerUrl), HttpUtility.HtmlAttributeEncode(paramCompleteName), HttpUtility.UrlEncode(request["customValue"]), documentDomainStyle, paramComplete);
+</html>", HttpUtility.HtmlAttributeEncode(viewerUrl), HttpUtility.HtmlAttributeEncode(paramValue), HttpUtility.UrlEncode(request["customValue"]), documentDomainStyle, paramName);
                     }
                     else
                     {
