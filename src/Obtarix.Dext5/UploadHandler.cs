@@ -2368,7 +2368,7 @@ namespace Obtarix.Dext5
         #region GetCustomErrorCode
         public string GetCustomErrorMessage(HttpContext context, string sCustomErrorCode, string sCustomErrorMessage)
         {
-            string CheckDext5CMD = string.Empty;
+            string customErrorMessage = string.Empty;
             string cmd = context.Request["dext5CMD"];
 
             LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "Error - code : " + sCustomErrorCode + " message - " + sCustomErrorMessage, this._str_DebugFilePath);
@@ -2376,12 +2376,12 @@ namespace Obtarix.Dext5
             if (CheckCaller(context, "ieplugin") ||
                 (!string.IsNullOrEmpty(cmd) && (cmd == "downloadRequest" || cmd == "mdr" || cmd == "mzf" || cmd == "openRequest")))
             {
-                CheckDext5CMD = "[FAIL]";
+                customErrorMessage = "[FAIL]";
             }
 
-            CheckDext5CMD += Obtarix.Dext5.Process.Base.GetResponseString("error|" + sCustomErrorCode + "|" + (_b_serverErrorMessageFlag ? sCustomErrorMessage : ""), _str_responseStringMode);
+            customErrorMessage += Obtarix.Dext5.Process.Base.GetResponseString("error|" + sCustomErrorCode + "|" + (_b_serverErrorMessageFlag ? sCustomErrorMessage : ""), _str_responseStringMode);
 
-            return CheckDext5CMD;            
+            return customErrorMessage;            
         }
         #endregion
 
