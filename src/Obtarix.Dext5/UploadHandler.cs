@@ -2501,8 +2501,8 @@ namespace Obtarix.Dext5
                 using (var cs = new System.Security.Cryptography.CryptoStream(ms, dec, System.Security.Cryptography.CryptoStreamMode.Write))
                 {
 
-                    var toEncrypt = System.Convert.FromBase64String(pString);
-                    cs.Write(toEncrypt, 0, toEncrypt.Length);
+                    var toDecrypt = System.Convert.FromBase64String(pString);
+                    cs.Write(toDecrypt, 0, toDecrypt.Length);
                     cs.FlushFinalBlock();
                     cs.Close();
                     DecryptString = Encoding.UTF8.GetString(ms.ToArray());
