@@ -263,9 +263,9 @@ namespace Obtarix.Dext5
                 {
                     // A null result (log4net not found) or any exception in this block switches
                     // debugging off instead of failing the caller.
-                    object ins = Type.GetType("log4net.ILog, log4net");
+                    object log4netType = Type.GetType("log4net.ILog, log4net");
 
-                    if (ins == null)
+                    if (log4netType == null)
                     {
                         _b_IsDebug = false;
                         return;
