@@ -736,7 +736,7 @@ namespace Obtarix.Dext5
         /// </summary>
         public void Process(HttpContext context)
         {
-            if (context.Request.HttpMethod.ToString().ToLower() == "options")//Preflight Option
+            if (context.Request.HttpMethod.ToLower() == "options")//Preflight Option
             {
                 return;
             }
