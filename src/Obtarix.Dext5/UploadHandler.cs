@@ -2408,9 +2408,9 @@ namespace Obtarix.Dext5
 
                 if (pKey != "")
                 {
-                    if (pKey.Length > 16)
+                    if (pKey.Length > _cipherRoanKeySize)
                     {
-                        sPasswordString = pKey.Substring(0, 16);
+                        sPasswordString = pKey.Substring(0, _cipherRoanKeySize);
                     }
                     else
                     {
@@ -2474,9 +2474,9 @@ namespace Obtarix.Dext5
 
                 if (pKey != "")
                 {
-                    if (pKey.Length > 16)
+                    if (pKey.Length > _cipherRoanKeySize)
                     {
-                        sPasswordString = pKey.Substring(0, 16);
+                        sPasswordString = pKey.Substring(0, _cipherRoanKeySize);
                     }
                     else
                     {
