@@ -736,7 +736,7 @@ namespace Obtarix.Dext5
         /// </summary>
         public void Process(HttpContext context)
         {
-            if (context.Request.HttpMethod.ToString().ToLower() == "options")//Preflight Option
+            if (context.Request.HttpMethod.ToLower() == "options")//Preflight Option
             {
                 return;
             }
@@ -1286,27 +1286,27 @@ namespace Obtarix.Dext5
                         || !String.IsNullOrEmpty(request["d02"])
                         || !String.IsNullOrEmpty(request["d03"]))
                     {
-                        string paramComplete = "";
-                        string paramCompleteName = "";
+                        string paramName = "";
+                        string paramValue = "";
                         if (!String.IsNullOrEmpty(request["d00"]))
                         {
-                            paramComplete = "d00";
-                            paramCompleteName = request["d00"].Replace("+", "%2B");
+                            paramName = "d00";
+                            paramValue = request["d00"].Replace("+", "%2B");
                         }
                         else if (!String.IsNullOrEmpty(request["d01"]))
                         {
-                            paramComplete = "d01";
-                            paramCompleteName = request["d01"].Replace("+", "%2B");
+                            paramName = "d01";
+                            paramValue = request["d01"].Replace("+", "%2B");
                         }
                         else if (!String.IsNullOrEmpty(request["d02"]))
                         {
-                            paramComplete = "d02";
-                            paramCompleteName = request["d02"].Replace("+", "%2B");
+                            paramName = "d02";
+                            paramValue = request["d02"].Replace("+", "%2B");
                         }
                         else if (!String.IsNullOrEmpty(request["d03"]))
                         {
-                            paramComplete = "d03";
-                            paramCompleteName = request["d03"].Replace("+", "%2B");
+                            paramName = "d03";
+                            paramValue = request["d03"].Replace("+", "%2B");
                         }
 
                         redirectSrc.AppendFormat(
@@ -1329,7 +1329,7 @@ namespace Obtarix.Dext5
             <input type='hidden' name='vc' value=""1"" />
         </form>
     </body>
-</html>", HttpUtility.HtmlAttributeEncode(viewerUrl), HttpUtility.HtmlAttributeEncode(paramCompleteName), HttpUtility.UrlEncode(request["customValue"]), documentDomainStyle, paramComplete);
+</html>", HttpUtility.HtmlAttributeEncode(viewerUrl), HttpUtility.HtmlAttributeEncode(paramValue), HttpUtility.UrlEncode(request["customValue"]), documentDomainStyle, paramName);
                     }
                     else
                     {
@@ -2368,7 +2368,7 @@ namespace Obtarix.Dext5
         #region GetCustomErrorCode
         public string GetCustomErrorMessage(HttpContext context, string sCustomErrorCode, string sCustomErrorMessage)
         {
-            string CheckDext5CMD = string.Empty;
+            string customErrorMessage = string.Empty;
             string cmd = context.Request["dext5CMD"];
 
             LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "Error - code : " + sCustomErrorCode + " message - " + sCustomErrorMessage, this._str_DebugFilePath);
@@ -2376,12 +2376,12 @@ namespace Obtarix.Dext5
             if (CheckCaller(context, "ieplugin") ||
                 (!string.IsNullOrEmpty(cmd) && (cmd == "downloadRequest" || cmd == "mdr" || cmd == "mzf" || cmd == "openRequest")))
             {
-                CheckDext5CMD = "[FAIL]";
+                customErrorMessage = "[FAIL]";
             }
 
-            CheckDext5CMD += Obtarix.Dext5.Process.Base.GetResponseString("error|" + sCustomErrorCode + "|" + (_b_serverErrorMessageFlag ? sCustomErrorMessage : ""), _str_responseStringMode);
+            customErrorMessage += Obtarix.Dext5.Process.Base.GetResponseString("error|" + sCustomErrorCode + "|" + (_b_serverErrorMessageFlag ? sCustomErrorMessage : ""), _str_responseStringMode);
 
-            return CheckDext5CMD;            
+            return customErrorMessage;            
         }
         #endregion
 
@@ -2408,9 +2408,9 @@ namespace Obtarix.Dext5
 
                 if (pKey != "")
                 {
-                    if (pKey.Length > 16)
+                    if (pKey.Length > _cipherRoanKeySize)
                     {
-                        sPasswordString = pKey.Substring(0, 16);
+                        sPasswordString = pKey.Substring(0, _cipherRoanKeySize);
                     }
                     else
                     {
@@ -2474,9 +2474,9 @@ namespace Obtarix.Dext5
 
                 if (pKey != "")
                 {
-                    if (pKey.Length > 16)
+                    if (pKey.Length > _cipherRoanKeySize)
                     {
-                        sPasswordString = pKey.Substring(0, 16);
+                        sPasswordString = pKey.Substring(0, _cipherRoanKeySize);
                     }
                     else
                     {
@@ -2501,8 +2501,8 @@ namespace Obtarix.Dext5
                 using (var cs = new System.Security.Cryptography.CryptoStream(ms, dec, System.Security.Cryptography.CryptoStreamMode.Write))
                 {
 
-                    var toEncrypt = System.Convert.FromBase64String(pString);
-                    cs.Write(toEncrypt, 0, toEncrypt.Length);
+                    var toDecrypt = System.Convert.FromBase64String(pString);
+                    cs.Write(toDecrypt, 0, toDecrypt.Length);
                     cs.FlushFinalBlock();
                     cs.Close();
                     DecryptString = Encoding.UTF8.GetString(ms.ToArray());
