@@ -642,7 +642,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             hContext.Response.Clear();
 
-                            // This HttpResponse option is MzIO and Ionic
+                            // This HttpResponse option is for DotNetZip (Ionic.Zip)
                             //  If the value is set true, save page compilation directory memory exception is called.
                             hContext.Response.BufferOutput = false;
 
@@ -1131,7 +1131,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             hContext.Response.Clear();
 
-                            // This HttpResponse option is MzIO and Ionic
+                            // This HttpResponse option is for DotNetZip (Ionic.Zip)
                             //  If the value is set true, save page compilation directory memory exception is called.
                             hContext.Response.BufferOutput = false;
 
@@ -1988,7 +1988,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             hContext.Response.Clear();
 
-                            // This HttpResponse option is MzIO and Ionic
+                            // This HttpResponse option is for DotNetZip (Ionic.Zip)
                             //  If the value is set true, save page compilation directory memory exception is called.
                             hContext.Response.BufferOutput = false;
 
