@@ -33,8 +33,8 @@ namespace Obtarix.Dext5.Common
         {
             public const string STATUS_FAIL = "F";
             public const string STATUS_READY = "R";
-            public const string READ_ENTITY = "E";
-            public const string FAILED = "C";
+            public const string STATUS_COMPLETE = "E";
+            public const string STATUS_CANCEL = "C";
             public const string NA = "N/A";
         }
 

@@ -803,22 +803,22 @@ namespace Obtarix.Dext5.Process.Common
                                             {
                                                 if (downloadStatusSave == "session")
                                                 {
-                                                    hContext.Application[GUID] = _const.LogType.READ_ENTITY + "|" + cn.ToString();
+                                                    hContext.Application[GUID] = _const.LogType.STATUS_COMPLETE + "|" + cn.ToString();
                                                 }
                                                 else if (downloadStatusSave == "file")
                                                 {
-                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.READ_ENTITY + "|" + cn.ToString(), physicalPath, virtualPath);
+                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.STATUS_COMPLETE + "|" + cn.ToString(), physicalPath, virtualPath);
                                                 }
                                             }
                                             else
                                             {
                                                 if (downloadStatusSave == "session")
                                                 {
-                                                    hContext.Application[GUID] = _const.LogType.FAILED + "|" + cn.ToString();
+                                                    hContext.Application[GUID] = _const.LogType.STATUS_CANCEL + "|" + cn.ToString();
                                                 }
                                                 else if (downloadStatusSave == "file")
                                                 {
-                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.FAILED + "|" + cn.ToString(), physicalPath, virtualPath);
+                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.STATUS_CANCEL + "|" + cn.ToString(), physicalPath, virtualPath);
                                                 }
                                             }
                                         }
@@ -1276,22 +1276,22 @@ namespace Obtarix.Dext5.Process.Common
                                             {
                                                 if (downloadStatusSave == "session")
                                                 {
-                                                    hContext.Application[GUID] = _const.LogType.READ_ENTITY + "|" + cn.ToString();
+                                                    hContext.Application[GUID] = _const.LogType.STATUS_COMPLETE + "|" + cn.ToString();
                                                 }
                                                 else if (downloadStatusSave == "file")
                                                 {
-                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.READ_ENTITY + "|" + cn.ToString(), physicalPath, virtualPath);
+                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.STATUS_COMPLETE + "|" + cn.ToString(), physicalPath, virtualPath);
                                                 }
                                             }
                                             else
                                             {
                                                 if (downloadStatusSave == "session")
                                                 {
-                                                    hContext.Application[GUID] = _const.LogType.FAILED + "|" + cn.ToString();
+                                                    hContext.Application[GUID] = _const.LogType.STATUS_CANCEL + "|" + cn.ToString();
                                                 }
                                                 else if (downloadStatusSave == "file")
                                                 {
-                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.FAILED + "|" + cn.ToString(), physicalPath, virtualPath);
+                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.STATUS_CANCEL + "|" + cn.ToString(), physicalPath, virtualPath);
                                                 }
                                             }
                                         }
@@ -2319,22 +2319,22 @@ namespace Obtarix.Dext5.Process.Common
                                             {
                                                 if (cn > 0)
                                                 {
-                                                    per = _const.LogType.READ_ENTITY + "|" + cn.ToString();
+                                                    per = _const.LogType.STATUS_COMPLETE + "|" + cn.ToString();
                                                 }
                                                 else
                                                 {
-                                                    per = _const.LogType.READ_ENTITY + "|" + _const.LogType.NA;
+                                                    per = _const.LogType.STATUS_COMPLETE + "|" + _const.LogType.NA;
                                                 }
                                             }
                                             else
                                             {
                                                 if (cn > 0)
                                                 {
-                                                    per = _const.LogType.FAILED + "|" + cn.ToString();
+                                                    per = _const.LogType.STATUS_CANCEL + "|" + cn.ToString();
                                                 }
                                                 else
                                                 {
-                                                    per = _const.LogType.FAILED + "|" + _const.LogType.NA;
+                                                    per = _const.LogType.STATUS_CANCEL + "|" + _const.LogType.NA;
                                                 }
                                             }
 
