@@ -227,13 +227,13 @@ namespace Obtarix.Dext5.Process.Common
                 {
                     string guid = httpRequest.Headers["X-Raon-Guid"];
                     int iExtpos = getfileName.LastIndexOf(".");
-                    string filepath = getfileName;
+                    string fileNameWithoutExt = getfileName;
                     if (iExtpos > -1)
                     {
-                        filepath = getfileName.Substring(0, iExtpos);
+                        fileNameWithoutExt = getfileName.Substring(0, iExtpos);
                     }
 
-                    string encryptFilePath = tempPath + m_PathChar + guid + m_PathChar + filepath + "_encrypt" + getfileExt;
+                    string encryptFilePath = tempPath + m_PathChar + guid + m_PathChar + fileNameWithoutExt + "_encrypt" + getfileExt;
 
                     if (IsPathInsideFolder(tempPath, encryptFilePath) == false)
                     {
@@ -250,7 +250,7 @@ namespace Obtarix.Dext5.Process.Common
                         Array.Copy(keyBytes, keyTempBytes, Math.Min(keyTempBytes.Length, keyBytes.Length));
 
 
-                        RijndaelManaged tdes = new RijndaelManaged
+                        RijndaelManaged rijndael = new RijndaelManaged
                         {
                             KeySize = 128,
                             BlockSize = 128,
@@ -260,7 +260,7 @@ namespace Obtarix.Dext5.Process.Common
                             IV = keyTempBytes
                         };
 
-                        ICryptoTransform encryptor = tdes.CreateEncryptor();
+                        ICryptoTransform encryptor = rijndael.CreateEncryptor();
 
                         using (FileStream fileStream = new FileStream(encryptFilePath, FileMode.Create))
                         {
