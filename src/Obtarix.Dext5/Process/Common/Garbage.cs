@@ -119,10 +119,10 @@ namespace Obtarix.Dext5.Process.Common
                         // A cleanDay of zero or below makes every entry aged.
                         if (FileInfo.CreationTime < DateTime.Now.AddDays(cleanDay * -1))
                         {
-                            string m_strPhysicalPath = Dext5Utils.Base64Decoding(File.ReadAllText(FileName));
-                            if (File.Exists(m_strPhysicalPath))
+                            string strTargetPath = Dext5Utils.Base64Decoding(File.ReadAllText(FileName));
+                            if (File.Exists(strTargetPath))
                             {
-                                File.Delete(m_strPhysicalPath);
+                                File.Delete(strTargetPath);
                             }
                         }
                     }
@@ -156,10 +156,10 @@ namespace Obtarix.Dext5.Process.Common
                             }
                             else
                             {
-                                string m_strPhysicalPath = Dext5Utils.Base64Decoding(File.ReadAllText(FileName));
-                                if (File.Exists(m_strPhysicalPath))
+                                string strTargetPath = Dext5Utils.Base64Decoding(File.ReadAllText(FileName));
+                                if (File.Exists(strTargetPath))
                                 {
-                                    File.Delete(m_strPhysicalPath);
+                                    File.Delete(strTargetPath);
                                 }
                                 FileInfo.Delete();
                             }
