@@ -569,7 +569,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             for (int i_Cnt = i_cnt - 1; i_Cnt >= 0; i_Cnt--)
                             {
-                                string strOrgName = "";
+                                string strDupSuffix = "";
                                 List<string> strOrgName_temp = strOrgNameList.GetRange(0, i_cnt);
                                 strOrgName_temp.RemoveAt(i_Cnt);
                                 string strOrgName_ori = strOrgNameList[i_Cnt];
@@ -605,8 +605,8 @@ namespace Obtarix.Dext5.Process.Common
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
                                                 ++count;
-                                                strOrgName = " (" + count + ")";
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix = " (" + count + ")";
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
@@ -629,8 +629,8 @@ namespace Obtarix.Dext5.Process.Common
                                         {
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
-                                                strOrgName += strDuplicatedFilterChar;
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix += strDuplicatedFilterChar;
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
@@ -1057,7 +1057,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             for (int i_Cnt = i_cnt - 1; i_Cnt >= 0; i_Cnt--)
                             {
-                                string strOrgName = "";
+                                string strDupSuffix = "";
                                 List<string> strOrgName_temp = strOrgNameList.GetRange(0, i_cnt);
                                 strOrgName_temp.RemoveAt(i_Cnt);
                                 string strOrgName_ori = strOrgNameList[i_Cnt];
@@ -1093,8 +1093,8 @@ namespace Obtarix.Dext5.Process.Common
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
                                                 ++count;
-                                                strOrgName = " (" + count + ")";
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix = " (" + count + ")";
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
 
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
@@ -1118,8 +1118,8 @@ namespace Obtarix.Dext5.Process.Common
                                         {
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
-                                                strOrgName += strDuplicatedFilterChar;
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix += strDuplicatedFilterChar;
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
@@ -1915,7 +1915,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             for (int i_Cnt = i_cnt - 1; i_Cnt >= 0; i_Cnt--)
                             {
-                                string strOrgName = "";
+                                string strDupSuffix = "";
                                 List<string> strOrgName_temp = strOrgNameList.GetRange(0, i_cnt);
                                 strOrgName_temp.RemoveAt(i_Cnt);
                                 string strOrgName_ori = strOrgNameList[i_Cnt];
@@ -1951,8 +1951,8 @@ namespace Obtarix.Dext5.Process.Common
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
                                                 ++count;
-                                                strOrgName = " (" + count + ")";
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix = " (" + count + ")";
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
@@ -1975,8 +1975,8 @@ namespace Obtarix.Dext5.Process.Common
                                         {
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
-                                                strOrgName += strDuplicatedFilterChar;
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix += strDuplicatedFilterChar;
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
