@@ -569,7 +569,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             for (int i_Cnt = i_cnt - 1; i_Cnt >= 0; i_Cnt--)
                             {
-                                string strOrgName = "";
+                                string strDupSuffix = "";
                                 List<string> strOrgName_temp = strOrgNameList.GetRange(0, i_cnt);
                                 strOrgName_temp.RemoveAt(i_Cnt);
                                 string strOrgName_ori = strOrgNameList[i_Cnt];
@@ -605,8 +605,8 @@ namespace Obtarix.Dext5.Process.Common
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
                                                 ++count;
-                                                strOrgName = " (" + count + ")";
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix = " (" + count + ")";
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
@@ -629,8 +629,8 @@ namespace Obtarix.Dext5.Process.Common
                                         {
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
-                                                strOrgName += strDuplicatedFilterChar;
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix += strDuplicatedFilterChar;
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
@@ -642,7 +642,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             hContext.Response.Clear();
 
-                            // This HttpResponse option is MzIO and Ionic
+                            // This HttpResponse option is for DotNetZip (Ionic.Zip)
                             //  If the value is set true, save page compilation directory memory exception is called.
                             hContext.Response.BufferOutput = false;
 
@@ -803,22 +803,22 @@ namespace Obtarix.Dext5.Process.Common
                                             {
                                                 if (downloadStatusSave == "session")
                                                 {
-                                                    hContext.Application[GUID] = _const.LogType.READ_ENTITY + "|" + cn.ToString();
+                                                    hContext.Application[GUID] = _const.LogType.STATUS_COMPLETE + "|" + cn.ToString();
                                                 }
                                                 else if (downloadStatusSave == "file")
                                                 {
-                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.READ_ENTITY + "|" + cn.ToString(), physicalPath, virtualPath);
+                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.STATUS_COMPLETE + "|" + cn.ToString(), physicalPath, virtualPath);
                                                 }
                                             }
                                             else
                                             {
                                                 if (downloadStatusSave == "session")
                                                 {
-                                                    hContext.Application[GUID] = _const.LogType.FAILED + "|" + cn.ToString();
+                                                    hContext.Application[GUID] = _const.LogType.STATUS_CANCEL + "|" + cn.ToString();
                                                 }
                                                 else if (downloadStatusSave == "file")
                                                 {
-                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.FAILED + "|" + cn.ToString(), physicalPath, virtualPath);
+                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.STATUS_CANCEL + "|" + cn.ToString(), physicalPath, virtualPath);
                                                 }
                                             }
                                         }
@@ -1057,7 +1057,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             for (int i_Cnt = i_cnt - 1; i_Cnt >= 0; i_Cnt--)
                             {
-                                string strOrgName = "";
+                                string strDupSuffix = "";
                                 List<string> strOrgName_temp = strOrgNameList.GetRange(0, i_cnt);
                                 strOrgName_temp.RemoveAt(i_Cnt);
                                 string strOrgName_ori = strOrgNameList[i_Cnt];
@@ -1093,8 +1093,8 @@ namespace Obtarix.Dext5.Process.Common
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
                                                 ++count;
-                                                strOrgName = " (" + count + ")";
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix = " (" + count + ")";
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
 
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
@@ -1118,8 +1118,8 @@ namespace Obtarix.Dext5.Process.Common
                                         {
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
-                                                strOrgName += strDuplicatedFilterChar;
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix += strDuplicatedFilterChar;
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
@@ -1131,7 +1131,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             hContext.Response.Clear();
 
-                            // This HttpResponse option is MzIO and Ionic
+                            // This HttpResponse option is for DotNetZip (Ionic.Zip)
                             //  If the value is set true, save page compilation directory memory exception is called.
                             hContext.Response.BufferOutput = false;
 
@@ -1276,22 +1276,22 @@ namespace Obtarix.Dext5.Process.Common
                                             {
                                                 if (downloadStatusSave == "session")
                                                 {
-                                                    hContext.Application[GUID] = _const.LogType.READ_ENTITY + "|" + cn.ToString();
+                                                    hContext.Application[GUID] = _const.LogType.STATUS_COMPLETE + "|" + cn.ToString();
                                                 }
                                                 else if (downloadStatusSave == "file")
                                                 {
-                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.READ_ENTITY + "|" + cn.ToString(), physicalPath, virtualPath);
+                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.STATUS_COMPLETE + "|" + cn.ToString(), physicalPath, virtualPath);
                                                 }
                                             }
                                             else
                                             {
                                                 if (downloadStatusSave == "session")
                                                 {
-                                                    hContext.Application[GUID] = _const.LogType.FAILED + "|" + cn.ToString();
+                                                    hContext.Application[GUID] = _const.LogType.STATUS_CANCEL + "|" + cn.ToString();
                                                 }
                                                 else if (downloadStatusSave == "file")
                                                 {
-                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.FAILED + "|" + cn.ToString(), physicalPath, virtualPath);
+                                                    DownloadStatusInfoReadWrite(_const.DownloadInfo.TYPE_WRITE, GUID, _const.LogType.STATUS_CANCEL + "|" + cn.ToString(), physicalPath, virtualPath);
                                                 }
                                             }
                                         }
@@ -1915,7 +1915,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             for (int i_Cnt = i_cnt - 1; i_Cnt >= 0; i_Cnt--)
                             {
-                                string strOrgName = "";
+                                string strDupSuffix = "";
                                 List<string> strOrgName_temp = strOrgNameList.GetRange(0, i_cnt);
                                 strOrgName_temp.RemoveAt(i_Cnt);
                                 string strOrgName_ori = strOrgNameList[i_Cnt];
@@ -1951,8 +1951,8 @@ namespace Obtarix.Dext5.Process.Common
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
                                                 ++count;
-                                                strOrgName = " (" + count + ")";
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix = " (" + count + ")";
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
@@ -1975,8 +1975,8 @@ namespace Obtarix.Dext5.Process.Common
                                         {
                                             while (strOrgName_temp.IndexOf(strOrgName_ori) > -1)
                                             {
-                                                strOrgName += strDuplicatedFilterChar;
-                                                strOrgName_ori = fixedOrgName_ori + strOrgName + fixedExt;
+                                                strDupSuffix += strDuplicatedFilterChar;
+                                                strOrgName_ori = fixedOrgName_ori + strDupSuffix + fixedExt;
                                             }
                                             strOrgNameList[i_Cnt] = strOrgName_ori;
                                         }
@@ -1988,7 +1988,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             hContext.Response.Clear();
 
-                            // This HttpResponse option is MzIO and Ionic
+                            // This HttpResponse option is for DotNetZip (Ionic.Zip)
                             //  If the value is set true, save page compilation directory memory exception is called.
                             hContext.Response.BufferOutput = false;
 
@@ -2319,22 +2319,22 @@ namespace Obtarix.Dext5.Process.Common
                                             {
                                                 if (cn > 0)
                                                 {
-                                                    per = _const.LogType.READ_ENTITY + "|" + cn.ToString();
+                                                    per = _const.LogType.STATUS_COMPLETE + "|" + cn.ToString();
                                                 }
                                                 else
                                                 {
-                                                    per = _const.LogType.READ_ENTITY + "|" + _const.LogType.NA;
+                                                    per = _const.LogType.STATUS_COMPLETE + "|" + _const.LogType.NA;
                                                 }
                                             }
                                             else
                                             {
                                                 if (cn > 0)
                                                 {
-                                                    per = _const.LogType.FAILED + "|" + cn.ToString();
+                                                    per = _const.LogType.STATUS_CANCEL + "|" + cn.ToString();
                                                 }
                                                 else
                                                 {
-                                                    per = _const.LogType.FAILED + "|" + _const.LogType.NA;
+                                                    per = _const.LogType.STATUS_CANCEL + "|" + _const.LogType.NA;
                                                 }
                                             }
 
