@@ -1278,7 +1278,6 @@ namespace Obtarix.Dext5.Process.Common
         protected string CompressionFiles(List<string> lPhysicalPath, List<string> lFileOrgName)
         {
             String _fileName = GenerateUniqueKey();
-            string strServerFileNm = string.Empty;
             string _rtnValue = string.Empty;
             while (true)
             {
@@ -1290,7 +1289,6 @@ namespace Obtarix.Dext5.Process.Common
                 _fileName = GenerateUniqueKey();
             }
             int iSize = lFileOrgName.Count;
-            string sFileNameRule = this._entity_dextParam.fileNameRuleEx;
 
             for (int fIdx = iSize - 1; fIdx >= 0; fIdx--)
             {
@@ -1321,7 +1319,6 @@ namespace Obtarix.Dext5.Process.Common
         protected string CompressionFiles(List<Stream> lStream, List<string> lFileOrgName)
         {
             String _fileName = GenerateUniqueKey();
-            string strServerFileNm = string.Empty;
             string _rtnValue = string.Empty;
             while (true)
             {
@@ -1333,7 +1330,6 @@ namespace Obtarix.Dext5.Process.Common
                 _fileName = GenerateUniqueKey();
             }
             int iSize = lFileOrgName.Count;
-            string sFileNameRule = this._entity_dextParam.fileNameRuleEx;
 
             for (int fIdx = iSize - 1; fIdx >= 0; fIdx--)
             {
