@@ -971,7 +971,7 @@ namespace Obtarix.Dext5.Process.Common
                     length = endBytes - startBytes + 1;
                 }
 
-                long bytesSent = 0;
+                long bytesLeft = 0;
                 int read = 0;
                 byte[] buffer = new byte[iBufferSize];
 
@@ -985,7 +985,7 @@ namespace Obtarix.Dext5.Process.Common
                         long encPaddingCnt = _cipherRoanKeySize - (length % _cipherRoanKeySize);
                         response.AddHeader("Content-Length", (length + encPaddingCnt).ToString());
                         response.AddHeader("X-Raon-Cl", (length + encPaddingCnt).ToString());
-                        bytesSent = length;
+                        bytesLeft = length;
                         string _UploadServerVersionSub = _UploadServerVersion.Substring(0, 11);
                         byte[] roanKey = new byte[_cipherRoanKeySize];
                         byte[] roanKeyInfo = System.Text.Encoding.UTF8.GetBytes(_UploadServerVersionSub);
@@ -1037,13 +1037,13 @@ namespace Obtarix.Dext5.Process.Common
                                 }
                             }
 
-                            if (bytesSent > 0)
+                            if (bytesLeft > 0)
                             {
-                                while (bytesSent > 0)
+                                while (bytesLeft > 0)
                                 {
-                                    if (bytesSent < iBufferSize)
+                                    if (bytesLeft < iBufferSize)
                                     {
-                                        buffer = new byte[bytesSent];
+                                        buffer = new byte[bytesLeft];
                                     }
                                     read = stream.Read(buffer, 0, buffer.Length);
                                     if (read <= 0)
@@ -1051,7 +1051,7 @@ namespace Obtarix.Dext5.Process.Common
                                         break;
                                     }
                                     encStream.Write(buffer, 0, read);
-                                    bytesSent -= read;
+                                    bytesLeft -= read;
                                 }
                             }
 
@@ -1085,7 +1085,7 @@ namespace Obtarix.Dext5.Process.Common
                     {
                         response.AddHeader("Content-Length", length.ToString());
                         response.AddHeader("X-Raon-Cl", length.ToString());
-                        bytesSent = length;
+                        bytesLeft = length;
 
                         if (hContext.Request.Headers["Range"] != null)
                         {
@@ -1147,13 +1147,13 @@ namespace Obtarix.Dext5.Process.Common
 
                             long bytesSend = 0;
 
-                            if (bytesSent > 0)
+                            if (bytesLeft > 0)
                             {
-                                while (bytesSent > 0)
+                                while (bytesLeft > 0)
                                 {
-                                    if (bytesSent < iBufferSize)
+                                    if (bytesLeft < iBufferSize)
                                     {
-                                        buffer = new byte[bytesSent];
+                                        buffer = new byte[bytesLeft];
                                     }
                                     read = br.BaseStream.Read(buffer, 0, buffer.Length);
                                     if (read <= 0)
@@ -1161,7 +1161,7 @@ namespace Obtarix.Dext5.Process.Common
                                         break;
                                     }
                                     bw.BaseStream.Write(buffer, 0, read);
-                                    bytesSent -= read;
+                                    bytesLeft -= read;
                                     if (!bIeplugin && contentDispositionType != "inline")
                                     {
                                         if (string.IsNullOrEmpty(strDownloadSizeCheck) || (!string.IsNullOrEmpty(strDownloadSizeCheck) && strDownloadSizeCheck != "0"))
