@@ -276,7 +276,7 @@ namespace Obtarix.Dext5.Process.Common
                         // Items are added to all three lists before they are checked, so the lists
                         // keep the same indexes; a failed check returns at once, so the partial
                         // lists never reach the send step.
-                        ReturnDownStreamList.Add((Stream)sDownloadList[int_file_idx]);
+                        ReturnDownStreamList.Add(sDownloadList[int_file_idx]);
                         fileNameList.Add( fileOrgNameAry[int_file_idx]);
                         folderPathList.Add("");
                         //확장자 체크
@@ -909,7 +909,7 @@ namespace Obtarix.Dext5.Process.Common
                 {
                     for (int int_file_idx = 0; int_file_idx < sDownloadList.Count; int_file_idx++)
                     {
-                        ReturnDownStreamList.Add((Stream)sDownloadList[int_file_idx]);
+                        ReturnDownStreamList.Add(sDownloadList[int_file_idx]);
                         fileNameList.Add(fileOrgNameAry[int_file_idx]);
                         folderPathList.Add("");
                         //확장자 체크
