@@ -491,8 +491,8 @@ namespace Obtarix.Dext5.Process.Common
                                 // An empty result means the path is inside an allowed directory.
                                 // Any other value is a ready-made error body, which is written to
                                 // the response as is.
-                                string roughDirectoryPath = Base.AllowDirectoryPathCheck(allowDownloadDirectoryPath , strPath , this._entity_dextParam.crossDomain , bServerErrorMessageFlag , "D" , true , this.strResponseStringMode);
-                                if (roughDirectoryPath != "")
+                                string errorMessage = Base.AllowDirectoryPathCheck(allowDownloadDirectoryPath , strPath , this._entity_dextParam.crossDomain , bServerErrorMessageFlag , "D" , true , this.strResponseStringMode);
+                                if (errorMessage != "")
                                 {
                                     if (!useCaller)
                                     {
@@ -515,7 +515,7 @@ namespace Obtarix.Dext5.Process.Common
                                     }
                                     LogUtil.DextDebugEx(LoggerEvent, this._b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|028|Not a downloadable path - CheckFilePath : " + strPath, _str_DebugFilePath);
                                     hContext.Response.Clear();
-                                    hContext.Response.Write(roughDirectoryPath);
+                                    hContext.Response.Write(errorMessage);
                                     return "error|028|" + (this.bServerErrorMessageFlag ? "Not a downloadable path" : "");
                                 }
                             }
@@ -552,12 +552,12 @@ namespace Obtarix.Dext5.Process.Common
                                 }
                             }
                         }
-                        bool useServerDefineFileName = false;
+                        bool resumeMode = false;
                         // resumeMode "1" asks SendFileToClient to use the server-defined file
                         // name; any other value, or none, leaves it off.
                         if (!String.IsNullOrEmpty(this._entity_dextParam.resumeMode) && this._entity_dextParam.resumeMode == "1")
                         {
-                            useServerDefineFileName = true;
+                            resumeMode = true;
                         }
                         string dext5cmd = this._entity_dextParam.dext5CMD;
                         string contentDisposition = "";
@@ -689,7 +689,7 @@ namespace Obtarix.Dext5.Process.Common
                                     // is shown to the browser.
                                     this.zipFileName = System.IO.Path.GetFileName(zipFilePath);
                                 }
-                                base.SendFileToClient(contentDisposition, zipFilePath, this.zipFileName, this.zipFileName, useServerDefineFileName, false , null , this.downloadStatusSave);
+                                base.SendFileToClient(contentDisposition, zipFilePath, this.zipFileName, this.zipFileName, resumeMode, false , null , this.downloadStatusSave);
 
                             }
                             else if (ReturnDownList != null && ReturnDownList.Count > 1)
@@ -699,7 +699,7 @@ namespace Obtarix.Dext5.Process.Common
                                 {
                                     this.zipFileName = System.IO.Path.GetFileName(zipFilePath);
                                 }
-                                base.SendFileToClient(contentDisposition, zipFilePath, this.zipFileName, this.zipFileName, useServerDefineFileName, false , null , this.downloadStatusSave);
+                                base.SendFileToClient(contentDisposition, zipFilePath, this.zipFileName, this.zipFileName, resumeMode, false , null , this.downloadStatusSave);
 
                             }
                             else
@@ -709,11 +709,11 @@ namespace Obtarix.Dext5.Process.Common
                                 string attachedFileName = GetHeaderFileName(fileNameList[0]);
                                 if (ReturnDownStreamList != null && ReturnDownStreamList.Count > 0)
                                 {
-                                    base.SendFileToClient(contentDisposition, null, fileNameList[0], attachedFileName, useServerDefineFileName, useDownloadServerFileName, ReturnDownStreamList[0], this.downloadStatusSave);
+                                    base.SendFileToClient(contentDisposition, null, fileNameList[0], attachedFileName, resumeMode, useDownloadServerFileName, ReturnDownStreamList[0], this.downloadStatusSave);
                                 }
                                 else if (ReturnDownList != null && ReturnDownList.Count > 0)
                                 {
-                                    base.SendFileToClient(contentDisposition, ReturnDownList[0], fileNameList[0], attachedFileName, useServerDefineFileName, useDownloadServerFileName , null , this.downloadStatusSave);
+                                    base.SendFileToClient(contentDisposition, ReturnDownList[0], fileNameList[0], attachedFileName, resumeMode, useDownloadServerFileName , null , this.downloadStatusSave);
                                 }
                             }
 
@@ -994,14 +994,14 @@ namespace Obtarix.Dext5.Process.Common
                             //체크옵션에 따른 다운로드할수있는 경로 체크
                             if (this.allowDownloadDirectoryPath != null)
                             {
-                                string roughDirectoryPath = Base.AllowDirectoryPathCheck(allowDownloadDirectoryPath, strPath, this._entity_dextParam.crossDomain, bServerErrorMessageFlag, "D", true, this.strResponseStringMode);
-                                if (roughDirectoryPath != "")
+                                string errorMessage = Base.AllowDirectoryPathCheck(allowDownloadDirectoryPath, strPath, this._entity_dextParam.crossDomain, bServerErrorMessageFlag, "D", true, this.strResponseStringMode);
+                                if (errorMessage != "")
                                 {
                                     // Here the response is written before the log call, which is
                                     // the reverse of the form download; the client output is the
                                     // same either way.
                                     hContext.Response.Clear();
-                                    hContext.Response.Write(roughDirectoryPath);
+                                    hContext.Response.Write(errorMessage);
                                     LogUtil.DextDebugEx(LoggerEvent, this._b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|028|Not a downloadable path - CheckFilePath : " + strPath, _str_DebugFilePath);
                                     return "error|028|" + (this.bServerErrorMessageFlag ? "Not a downloadable path" : "");
                                 }
@@ -1015,10 +1015,10 @@ namespace Obtarix.Dext5.Process.Common
                     // branch below.
                     if ((ReturnDownStreamList != null && ReturnDownStreamList.Count > 0) || (ReturnDownList != null && ReturnDownList.Count > 0))
                     {
-                        bool useServerDefineFileName = false;
+                        bool resumeMode = false;
                         if (!String.IsNullOrEmpty(this._entity_dextParam.resumeMode) && this._entity_dextParam.resumeMode == "1")
                         {
-                            useServerDefineFileName = true;
+                            resumeMode = true;
                         }
                         string[] returnDownFilePath = new string[ReturnDownList.Count];
                         if (ReturnDownStreamList != null && ReturnDownStreamList.Count > 0)
@@ -1099,7 +1099,7 @@ namespace Obtarix.Dext5.Process.Common
                                 {
                                     this.zipFileName = System.IO.Path.GetFileName(zipFilePath);
                                 }
-                                base.SendFileToClient("attachment", zipFilePath, this.zipFileName, this.zipFileName, useServerDefineFileName, false , null , this.downloadStatusSave);
+                                base.SendFileToClient("attachment", zipFilePath, this.zipFileName, this.zipFileName, resumeMode, false , null , this.downloadStatusSave);
 
                             }
                             else if (ReturnDownList != null && ReturnDownList.Count > 1)
@@ -1109,7 +1109,7 @@ namespace Obtarix.Dext5.Process.Common
                                 {
                                     this.zipFileName = System.IO.Path.GetFileName(zipFilePath);
                                 }
-                                base.SendFileToClient("attachment", zipFilePath, this.zipFileName, this.zipFileName, useServerDefineFileName, false , null , this.downloadStatusSave);
+                                base.SendFileToClient("attachment", zipFilePath, this.zipFileName, this.zipFileName, resumeMode, false , null , this.downloadStatusSave);
 
                             }
                             else
@@ -1119,11 +1119,11 @@ namespace Obtarix.Dext5.Process.Common
                                 string attachedFileName = GetHeaderFileName(fileNameList[0]);
                                 if (ReturnDownStreamList != null && ReturnDownStreamList.Count > 0)
                                 {
-                                    base.SendFileToClient("attachment", null, fileNameList[0], attachedFileName, useServerDefineFileName, useDownloadServerFileName, ReturnDownStreamList[0], this.downloadStatusSave);
+                                    base.SendFileToClient("attachment", null, fileNameList[0], attachedFileName, resumeMode, useDownloadServerFileName, ReturnDownStreamList[0], this.downloadStatusSave);
                                 }
                                 else if (ReturnDownList != null && ReturnDownList.Count > 0)
                                 {
-                                    base.SendFileToClient("attachment", ReturnDownList[0], fileNameList[0], attachedFileName, useServerDefineFileName, useDownloadServerFileName , null , this.downloadStatusSave);
+                                    base.SendFileToClient("attachment", ReturnDownList[0], fileNameList[0], attachedFileName, resumeMode, useDownloadServerFileName , null , this.downloadStatusSave);
                                 }
                             }
 
