@@ -204,7 +204,7 @@ namespace Obtarix.Dext5.Process.Common
             string downloadSizeCheck = this._entity_dextParam.downloadSizeCheck;
             // When the caller is "ieplugin", every F|/R| status write in this method is skipped;
             // failures still write to the response and are logged.
-            bool useCaller = CheckCaller("ieplugin");
+            bool bIeplugin = CheckCaller("ieplugin");
             // Regex alternation: a ';', the literal text "%00" or "%zz" anywhere in the path fails
             // the path check with error 031.
             string etcChkPathCheck = ";|%00|%zz";
@@ -283,7 +283,7 @@ namespace Obtarix.Dext5.Process.Common
                         //file_white_list, file_black_list 동시에 적용하기에는 어쩔 수 없이 두 개 모두 체크하자!
                         if (!base.CheckFileExtensionEx(this.fileWhiteList, this.fileBlackList, blackRegex, fileNameList[int_file_idx]))
                         {
-                            if (!useCaller)
+                            if (!bIeplugin)
                             {
                                 // Status is recorded unless downloadSizeCheck is exactly "0". Null
                                 // or empty still records it.
@@ -320,7 +320,7 @@ namespace Obtarix.Dext5.Process.Common
                         // since there is no server file name to check.
                         if (!base.CheckBlackWord(this.fileBlackWordList, fileNameList[int_file_idx]))
                         {
-                            if (!useCaller)
+                            if (!bIeplugin)
                             {
                                 if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                 {
@@ -367,7 +367,7 @@ namespace Obtarix.Dext5.Process.Common
                         }
                         else
                         {
-                            if (!useCaller)
+                            if (!bIeplugin)
                             {
                                 if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                 {
@@ -399,7 +399,7 @@ namespace Obtarix.Dext5.Process.Common
                             //파일 패스 체크 (널바이트 공격 체크)
                             if (CheckFilePath(pathcheeck, strPath))
                             {
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -429,7 +429,7 @@ namespace Obtarix.Dext5.Process.Common
                             //file_white_list, file_black_list 동시에 적용하기에는 어쩔수없이 두개 모두 체크하자!
                             if (!base.CheckFileExtensionEx(this.fileWhiteList, this.fileBlackList, blackRegex, strPath))
                             {
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -460,7 +460,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             if (!base.CheckBlackWord(this.fileBlackWordList, getFileName))
                             {
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -494,7 +494,7 @@ namespace Obtarix.Dext5.Process.Common
                                 string errorMessage = Base.AllowDirectoryPathCheck(allowDownloadDirectoryPath , strPath , this._entity_dextParam.crossDomain , bServerErrorMessageFlag , "D" , true , this.strResponseStringMode);
                                 if (errorMessage != "")
                                 {
-                                    if (!useCaller)
+                                    if (!bIeplugin)
                                     {
                                         if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                         {
@@ -530,7 +530,7 @@ namespace Obtarix.Dext5.Process.Common
                     // control falls to the else branch and returns null with no response written.
                     if ((ReturnDownStreamList != null && ReturnDownStreamList.Count > 0) || (ReturnDownList != null && ReturnDownList.Count > 0))
                     {
-                        if (!useCaller)
+                        if (!bIeplugin)
                         {
                             if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                             {
@@ -647,7 +647,7 @@ namespace Obtarix.Dext5.Process.Common
                                     hContext.Response.Write(message);
                                     return message;
                                 }
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -761,7 +761,7 @@ namespace Obtarix.Dext5.Process.Common
                             else
                             {
 
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -804,7 +804,7 @@ namespace Obtarix.Dext5.Process.Common
             {
                 // Reached when the stream list is null and the path list is null or empty; writes
                 // "F|" and reports error 009.
-                if (!useCaller)
+                if (!bIeplugin)
                 {
                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                     {
