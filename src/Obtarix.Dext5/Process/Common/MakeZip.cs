@@ -60,8 +60,6 @@ namespace Obtarix.Dext5.Process.Common
         {
             tempPath = GetTempPath(tempPath, physicalPath, virtualPath);
             string fileOrgNameMerge = _entity_dextParam.zipFileName;
-            string chunkOffsetValue = _entity_dextParam.GUID;
-            string chunkSavePathParam = _entity_dextParam.downloadSizeCheck;
 
             CheckCaller("ieplugin");
 
@@ -87,7 +85,6 @@ namespace Obtarix.Dext5.Process.Common
 
             string savePath = "";
             string fileName = string.Empty;
-            string fileNewMd5Name = string.Empty;
 
             if (_entity_dextParam.fileVirtualPathAry != null && (_entity_dextParam.fileVirtualPathAry.Length > 0 || !string.IsNullOrEmpty(fileOrgNameMerge)))
             {
@@ -158,7 +155,6 @@ namespace Obtarix.Dext5.Process.Common
                 List<Stream> downloadFileStream = new List<Stream>();
                 List<string> downloadFileName = new List<string>();
                 string isExistsNotAllowedFile = string.Empty;
-                string serverHostPath = string.Empty;
                 string serverHostPathPort = string.Empty;
                 serverHostPathPort = hContext.Request.Url.Scheme + "://" + hContext.Request.Url.Authority;
                 string directUrlDownload = _entity_dextParam.directDownload;
@@ -526,9 +522,6 @@ namespace Obtarix.Dext5.Process.Common
         {
             tempPath = GetTempPath(tempPath, physicalPath, virtualPath);
             string fileOrgNameMerge = _entity_dextParam.zipFileName;
-            string fileNewMd5Name = string.Empty;
-            string chunkOffsetValue = _entity_dextParam.GUID;
-            string chunkSavePathParam = _entity_dextParam.downloadSizeCheck;
 
             CheckCaller("ieplugin");
 
@@ -581,8 +574,6 @@ namespace Obtarix.Dext5.Process.Common
                 List<string> downloadFilePath = downloadList;
                 List<string> downloadFileName = new List<string>();
                 string isExistsNotAllowedFile = string.Empty;
-                string serverHostPath = string.Empty;
-                string serverHostPathPort = string.Empty;
 
                 for (int idx = 0; idx < downloadFilePath.Count; idx++)
                 {
@@ -791,9 +782,6 @@ namespace Obtarix.Dext5.Process.Common
         {
             tempPath = GetTempPath(tempPath, physicalPath, virtualPath);
             string fileOrgNameMerge = _entity_dextParam.zipFileName;
-            string fileNewMd5Name = string.Empty;
-            string chunkOffsetValue = _entity_dextParam.GUID;
-            string chunkSavePathParam = _entity_dextParam.downloadSizeCheck;
 
             CheckCaller("ieplugin");
 
@@ -836,8 +824,6 @@ namespace Obtarix.Dext5.Process.Common
                 List<Stream> downloadStream = downloadList;
                 List<string> downloadFileName = new List<string>();
                 string isExistsNotAllowedFile = string.Empty;
-                string serverHostPath = string.Empty;
-                string serverHostPathPort = string.Empty;
 
                 for (int idx = 0; idx < downloadStream.Count; idx++)
                 {
@@ -1000,7 +986,6 @@ namespace Obtarix.Dext5.Process.Common
         protected string CompressionFiles(string zipFileUniqueName, List<string> lPhysicalPath, List<string> lFileOrgName, Hashtable hmAddHttpHeader)
         {
             string fileUniqueName = zipFileUniqueName;
-            string newTempPath = string.Empty;
             string fileFullPathMerge = string.Empty;
 
             while (true)
@@ -1143,7 +1128,6 @@ namespace Obtarix.Dext5.Process.Common
         protected string CompressionFiles(string zipFileUniqueName, List<Stream> lStream, List<string> lFileOrgName)
         {
             string fileUniqueName = zipFileUniqueName;
-            string newTempPath = string.Empty;
             string fileFullPathMerge = string.Empty;
 
             while (true)
