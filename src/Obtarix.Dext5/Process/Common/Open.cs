@@ -132,7 +132,6 @@ namespace Obtarix.Dext5.Process.Common
 
 
                 string fullUrl = string.Empty;
-                string iisPath = string.Empty;
                 string actionUrl = hContext.Request.Url.Scheme + "://" + hContext.Request.Url.Authority;
 
                 string directDownload = _entity_dextParam.directDownload;
@@ -399,13 +398,13 @@ namespace Obtarix.Dext5.Process.Common
                             }
                             catch (Exception exx)
                             {
-                                string ex = "error|100|" + ((bServerErrorMessageFlag) ? "Dext5_OpenDownloadBeforeInitializeEventEx Exception : " + exx.Message : "");
+                                string errMsg = "error|100|" + ((bServerErrorMessageFlag) ? "Dext5_OpenDownloadBeforeInitializeEventEx Exception : " + exx.Message : "");
 
                                 LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, LogUtil.ERROR, "error|100|Dext5_OpenDownloadBeforeInitializeEventEx Exception : " + exx.ToString(), _str_DebugFilePath);
                                 hContext.Response.Clear();
-                                hContext.Response.Write(ex);
+                                hContext.Response.Write(errMsg);
 
-                                return ex;
+                                return errMsg;
                             }
                         }
 
