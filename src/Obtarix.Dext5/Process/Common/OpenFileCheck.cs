@@ -110,7 +110,7 @@ namespace Obtarix.Dext5.Process.Common
 
                     string[] downloadCustomValueAry = GetRequestValue(hContext, "customValue");
 
-                    Hashtable hashtable = null;
+                    Hashtable hmAddHttpHeader = null;
                     Stream[] fileStreamAry = null;
 
                     if (pOpenDownloadPathChangeEventEx != null)
@@ -125,7 +125,7 @@ namespace Obtarix.Dext5.Process.Common
                             pOpenDownloadPathChangeEventEx(returnEventEntity);
                             downloadFilePathAry = returnEventEntity.DownloadFilePath;
 
-                            hashtable = returnEventEntity.HmAddHttpHeader; //접속간의 COOKIE 값을 유지하기 위하여 필요하다.
+                            hmAddHttpHeader = returnEventEntity.HmAddHttpHeader; //접속간의 COOKIE 값을 유지하기 위하여 필요하다.
                             fileStreamAry = returnEventEntity.DownloadFileStream;
                         }
                         catch (Exception ex)
@@ -247,7 +247,7 @@ namespace Obtarix.Dext5.Process.Common
                                                 return "error|032|" + (bServerErrorMessageFlag ? "It is not a downloadable / openable url." : "");
                                             }
 
-                                            filePath = CheckExternalWebFile(filePath, hashtable, bExternalFileBasicCookieSetting);
+                                            filePath = CheckExternalWebFile(filePath, hmAddHttpHeader, bExternalFileBasicCookieSetting);
                                         }
                                         else
                                         {
