@@ -68,7 +68,7 @@ namespace Obtarix.Dext5.Process.Common
                 filePathChkStr = filePathChkStr.Replace(";|", "");
             }
 
-            Regex r = new Regex(filePathChkStr);
+            Regex filePathCheckRegex = new Regex(filePathChkStr);
 
             //특수문자 + 일부문자외 차단하도록 변경
             //&quot;(")|&39(')|&amp;(&)
@@ -82,7 +82,7 @@ namespace Obtarix.Dext5.Process.Common
                 }
             }
             special += "]";
-            Regex r2 = new Regex(special);
+            Regex fileExtensionRegex = new Regex(special);
 
             string fileDownloadPath = "";
             
@@ -279,7 +279,7 @@ namespace Obtarix.Dext5.Process.Common
                         {
                             if (fileDownloadPath != "")
                             {
-                                if (CheckFilePath(r, fileDownloadPath))
+                                if (CheckFilePath(filePathCheckRegex, fileDownloadPath))
                                 {
                                     //The file path contains a null byte attack string
                                     LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|031|The file path contains a null byte attack string - CheckFilePath : " + fileDownloadPath, _str_DebugFilePath);
@@ -293,7 +293,7 @@ namespace Obtarix.Dext5.Process.Common
                             //파일 경로 명시되어 있는 경우는 파일경로로 체크, 명시되어 있지 않은 경우는 파일명으로 체크하도록 수정
                             if (fileDownloadPath != "")
                             {
-                                if (!CheckFileExtensionEx(fileWhiteList, fileBlackList, r2, fileDownloadPath))
+                                if (!CheckFileExtensionEx(fileWhiteList, fileBlackList, fileExtensionRegex, fileDownloadPath))
                                 {
                                     //The file path contains a disallowed extension string
                                     LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|012|Not allowed file extension - CheckFilePath : " + fileDownloadPath, _str_DebugFilePath);
@@ -328,7 +328,7 @@ namespace Obtarix.Dext5.Process.Common
                             }
                             else
                             {
-                                if (!CheckFileExtensionEx(fileWhiteList, fileBlackList, r2, downloadFileNameAry[i]))
+                                if (!CheckFileExtensionEx(fileWhiteList, fileBlackList, fileExtensionRegex, downloadFileNameAry[i]))
                                 {
                                     //The file path contains a disallowed extension string
                                     LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|012|Not allowed file extension - FileOrgName : " + downloadFileNameAry[i], _str_DebugFilePath);
@@ -416,7 +416,7 @@ namespace Obtarix.Dext5.Process.Common
                             downloadFileNameList.Add(downloadFileNameAry[i]);
                             downloadFileNameList2.Add("");
 
-                            if (!CheckFileExtensionEx(fileWhiteList, fileBlackList, r2, downloadFileNameList[i]))
+                            if (!CheckFileExtensionEx(fileWhiteList, fileBlackList, fileExtensionRegex, downloadFileNameList[i]))
                             {
                                 //The file path contains a disallowed extension string
                                 LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|012|Not allowed file extension - FileOrgName : " + downloadFileNameList[i], _str_DebugFilePath);
@@ -461,7 +461,7 @@ namespace Obtarix.Dext5.Process.Common
                             //Null Byte Attack Check
                             if (fileDownloadPath != "")
                             {
-                                if (CheckFilePath(r, fileDownloadPath))
+                                if (CheckFilePath(filePathCheckRegex, fileDownloadPath))
                                 {
                                     //The file path contains a null byte attack string
                                     LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|031|The file path contains a null byte attack string - CheckFilePath : " + fileDownloadPath, _str_DebugFilePath);
@@ -473,7 +473,7 @@ namespace Obtarix.Dext5.Process.Common
                             }
                             if (fileDownloadPath != "")
                             {
-                                if (!CheckFileExtensionEx(fileWhiteList, fileBlackList, r2, fileDownloadPath))
+                                if (!CheckFileExtensionEx(fileWhiteList, fileBlackList, fileExtensionRegex, fileDownloadPath))
                                 {
                                     //The file path contains a disallowed extension string
                                     LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|012|Not allowed file extension - CheckFilePath : " + fileDownloadPath, _str_DebugFilePath);
