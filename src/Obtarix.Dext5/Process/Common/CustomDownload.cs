@@ -204,7 +204,7 @@ namespace Obtarix.Dext5.Process.Common
             string downloadSizeCheck = this._entity_dextParam.downloadSizeCheck;
             // When the caller is "ieplugin", every F|/R| status write in this method is skipped;
             // failures still write to the response and are logged.
-            bool useCaller = CheckCaller("ieplugin");
+            bool bIeplugin = CheckCaller("ieplugin");
             // Regex alternation: a ';', the literal text "%00" or "%zz" anywhere in the path fails
             // the path check with error 031.
             string etcChkPathCheck = ";|%00|%zz";
@@ -276,14 +276,14 @@ namespace Obtarix.Dext5.Process.Common
                         // Items are added to all three lists before they are checked, so the lists
                         // keep the same indexes; a failed check returns at once, so the partial
                         // lists never reach the send step.
-                        ReturnDownStreamList.Add((Stream)sDownloadList[int_file_idx]);
+                        ReturnDownStreamList.Add(sDownloadList[int_file_idx]);
                         fileNameList.Add( fileOrgNameAry[int_file_idx]);
                         folderPathList.Add("");
                         //확장자 체크
                         //file_white_list, file_black_list 동시에 적용하기에는 어쩔 수 없이 두 개 모두 체크하자!
                         if (!base.CheckFileExtensionEx(this.fileWhiteList, this.fileBlackList, blackRegex, fileNameList[int_file_idx]))
                         {
-                            if (!useCaller)
+                            if (!bIeplugin)
                             {
                                 // Status is recorded unless downloadSizeCheck is exactly "0". Null
                                 // or empty still records it.
@@ -320,7 +320,7 @@ namespace Obtarix.Dext5.Process.Common
                         // since there is no server file name to check.
                         if (!base.CheckBlackWord(this.fileBlackWordList, fileNameList[int_file_idx]))
                         {
-                            if (!useCaller)
+                            if (!bIeplugin)
                             {
                                 if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                 {
@@ -367,7 +367,7 @@ namespace Obtarix.Dext5.Process.Common
                         }
                         else
                         {
-                            if (!useCaller)
+                            if (!bIeplugin)
                             {
                                 if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                 {
@@ -399,7 +399,7 @@ namespace Obtarix.Dext5.Process.Common
                             //파일 패스 체크 (널바이트 공격 체크)
                             if (CheckFilePath(pathcheeck, strPath))
                             {
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -429,7 +429,7 @@ namespace Obtarix.Dext5.Process.Common
                             //file_white_list, file_black_list 동시에 적용하기에는 어쩔수없이 두개 모두 체크하자!
                             if (!base.CheckFileExtensionEx(this.fileWhiteList, this.fileBlackList, blackRegex, strPath))
                             {
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -460,7 +460,7 @@ namespace Obtarix.Dext5.Process.Common
 
                             if (!base.CheckBlackWord(this.fileBlackWordList, getFileName))
                             {
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -491,10 +491,10 @@ namespace Obtarix.Dext5.Process.Common
                                 // An empty result means the path is inside an allowed directory.
                                 // Any other value is a ready-made error body, which is written to
                                 // the response as is.
-                                string roughDirectoryPath = Base.AllowDirectoryPathCheck(allowDownloadDirectoryPath , strPath , this._entity_dextParam.crossDomain , bServerErrorMessageFlag , "D" , true , this.strResponseStringMode);
-                                if (roughDirectoryPath != "")
+                                string errorMessage = Base.AllowDirectoryPathCheck(allowDownloadDirectoryPath , strPath , this._entity_dextParam.crossDomain , bServerErrorMessageFlag , "D" , true , this.strResponseStringMode);
+                                if (errorMessage != "")
                                 {
-                                    if (!useCaller)
+                                    if (!bIeplugin)
                                     {
                                         if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                         {
@@ -515,7 +515,7 @@ namespace Obtarix.Dext5.Process.Common
                                     }
                                     LogUtil.DextDebugEx(LoggerEvent, this._b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|028|Not a downloadable path - CheckFilePath : " + strPath, _str_DebugFilePath);
                                     hContext.Response.Clear();
-                                    hContext.Response.Write(roughDirectoryPath);
+                                    hContext.Response.Write(errorMessage);
                                     return "error|028|" + (this.bServerErrorMessageFlag ? "Not a downloadable path" : "");
                                 }
                             }
@@ -530,7 +530,7 @@ namespace Obtarix.Dext5.Process.Common
                     // control falls to the else branch and returns null with no response written.
                     if ((ReturnDownStreamList != null && ReturnDownStreamList.Count > 0) || (ReturnDownList != null && ReturnDownList.Count > 0))
                     {
-                        if (!useCaller)
+                        if (!bIeplugin)
                         {
                             if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                             {
@@ -552,12 +552,12 @@ namespace Obtarix.Dext5.Process.Common
                                 }
                             }
                         }
-                        bool useServerDefineFileName = false;
+                        bool resumeMode = false;
                         // resumeMode "1" asks SendFileToClient to use the server-defined file
                         // name; any other value, or none, leaves it off.
                         if (!String.IsNullOrEmpty(this._entity_dextParam.resumeMode) && this._entity_dextParam.resumeMode == "1")
                         {
-                            useServerDefineFileName = true;
+                            resumeMode = true;
                         }
                         string dext5cmd = this._entity_dextParam.dext5CMD;
                         string contentDisposition = "";
@@ -647,7 +647,7 @@ namespace Obtarix.Dext5.Process.Common
                                     hContext.Response.Write(message);
                                     return message;
                                 }
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -689,7 +689,7 @@ namespace Obtarix.Dext5.Process.Common
                                     // is shown to the browser.
                                     this.zipFileName = System.IO.Path.GetFileName(zipFilePath);
                                 }
-                                base.SendFileToClient(contentDisposition, zipFilePath, this.zipFileName, this.zipFileName, useServerDefineFileName, false , null , this.downloadStatusSave);
+                                base.SendFileToClient(contentDisposition, zipFilePath, this.zipFileName, this.zipFileName, resumeMode, false , null , this.downloadStatusSave);
 
                             }
                             else if (ReturnDownList != null && ReturnDownList.Count > 1)
@@ -699,7 +699,7 @@ namespace Obtarix.Dext5.Process.Common
                                 {
                                     this.zipFileName = System.IO.Path.GetFileName(zipFilePath);
                                 }
-                                base.SendFileToClient(contentDisposition, zipFilePath, this.zipFileName, this.zipFileName, useServerDefineFileName, false , null , this.downloadStatusSave);
+                                base.SendFileToClient(contentDisposition, zipFilePath, this.zipFileName, this.zipFileName, resumeMode, false , null , this.downloadStatusSave);
 
                             }
                             else
@@ -709,11 +709,11 @@ namespace Obtarix.Dext5.Process.Common
                                 string attachedFileName = GetHeaderFileName(fileNameList[0]);
                                 if (ReturnDownStreamList != null && ReturnDownStreamList.Count > 0)
                                 {
-                                    base.SendFileToClient(contentDisposition, null, fileNameList[0], attachedFileName, useServerDefineFileName, useDownloadServerFileName, ReturnDownStreamList[0], this.downloadStatusSave);
+                                    base.SendFileToClient(contentDisposition, null, fileNameList[0], attachedFileName, resumeMode, useDownloadServerFileName, ReturnDownStreamList[0], this.downloadStatusSave);
                                 }
                                 else if (ReturnDownList != null && ReturnDownList.Count > 0)
                                 {
-                                    base.SendFileToClient(contentDisposition, ReturnDownList[0], fileNameList[0], attachedFileName, useServerDefineFileName, useDownloadServerFileName , null , this.downloadStatusSave);
+                                    base.SendFileToClient(contentDisposition, ReturnDownList[0], fileNameList[0], attachedFileName, resumeMode, useDownloadServerFileName , null , this.downloadStatusSave);
                                 }
                             }
 
@@ -761,7 +761,7 @@ namespace Obtarix.Dext5.Process.Common
                             else
                             {
 
-                                if (!useCaller)
+                                if (!bIeplugin)
                                 {
                                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                                     {
@@ -804,7 +804,7 @@ namespace Obtarix.Dext5.Process.Common
             {
                 // Reached when the stream list is null and the path list is null or empty; writes
                 // "F|" and reports error 009.
-                if (!useCaller)
+                if (!bIeplugin)
                 {
                     if (string.IsNullOrEmpty(downloadSizeCheck) || downloadSizeCheck != "0")
                     {
@@ -909,7 +909,7 @@ namespace Obtarix.Dext5.Process.Common
                 {
                     for (int int_file_idx = 0; int_file_idx < sDownloadList.Count; int_file_idx++)
                     {
-                        ReturnDownStreamList.Add((Stream)sDownloadList[int_file_idx]);
+                        ReturnDownStreamList.Add(sDownloadList[int_file_idx]);
                         fileNameList.Add(fileOrgNameAry[int_file_idx]);
                         folderPathList.Add("");
                         //확장자 체크
@@ -994,14 +994,14 @@ namespace Obtarix.Dext5.Process.Common
                             //체크옵션에 따른 다운로드할수있는 경로 체크
                             if (this.allowDownloadDirectoryPath != null)
                             {
-                                string roughDirectoryPath = Base.AllowDirectoryPathCheck(allowDownloadDirectoryPath, strPath, this._entity_dextParam.crossDomain, bServerErrorMessageFlag, "D", true, this.strResponseStringMode);
-                                if (roughDirectoryPath != "")
+                                string errorMessage = Base.AllowDirectoryPathCheck(allowDownloadDirectoryPath, strPath, this._entity_dextParam.crossDomain, bServerErrorMessageFlag, "D", true, this.strResponseStringMode);
+                                if (errorMessage != "")
                                 {
                                     // Here the response is written before the log call, which is
                                     // the reverse of the form download; the client output is the
                                     // same either way.
                                     hContext.Response.Clear();
-                                    hContext.Response.Write(roughDirectoryPath);
+                                    hContext.Response.Write(errorMessage);
                                     LogUtil.DextDebugEx(LoggerEvent, this._b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|028|Not a downloadable path - CheckFilePath : " + strPath, _str_DebugFilePath);
                                     return "error|028|" + (this.bServerErrorMessageFlag ? "Not a downloadable path" : "");
                                 }
@@ -1015,10 +1015,10 @@ namespace Obtarix.Dext5.Process.Common
                     // branch below.
                     if ((ReturnDownStreamList != null && ReturnDownStreamList.Count > 0) || (ReturnDownList != null && ReturnDownList.Count > 0))
                     {
-                        bool useServerDefineFileName = false;
+                        bool resumeMode = false;
                         if (!String.IsNullOrEmpty(this._entity_dextParam.resumeMode) && this._entity_dextParam.resumeMode == "1")
                         {
-                            useServerDefineFileName = true;
+                            resumeMode = true;
                         }
                         string[] returnDownFilePath = new string[ReturnDownList.Count];
                         if (ReturnDownStreamList != null && ReturnDownStreamList.Count > 0)
@@ -1099,7 +1099,7 @@ namespace Obtarix.Dext5.Process.Common
                                 {
                                     this.zipFileName = System.IO.Path.GetFileName(zipFilePath);
                                 }
-                                base.SendFileToClient("attachment", zipFilePath, this.zipFileName, this.zipFileName, useServerDefineFileName, false , null , this.downloadStatusSave);
+                                base.SendFileToClient("attachment", zipFilePath, this.zipFileName, this.zipFileName, resumeMode, false , null , this.downloadStatusSave);
 
                             }
                             else if (ReturnDownList != null && ReturnDownList.Count > 1)
@@ -1109,7 +1109,7 @@ namespace Obtarix.Dext5.Process.Common
                                 {
                                     this.zipFileName = System.IO.Path.GetFileName(zipFilePath);
                                 }
-                                base.SendFileToClient("attachment", zipFilePath, this.zipFileName, this.zipFileName, useServerDefineFileName, false , null , this.downloadStatusSave);
+                                base.SendFileToClient("attachment", zipFilePath, this.zipFileName, this.zipFileName, resumeMode, false , null , this.downloadStatusSave);
 
                             }
                             else
@@ -1119,11 +1119,11 @@ namespace Obtarix.Dext5.Process.Common
                                 string attachedFileName = GetHeaderFileName(fileNameList[0]);
                                 if (ReturnDownStreamList != null && ReturnDownStreamList.Count > 0)
                                 {
-                                    base.SendFileToClient("attachment", null, fileNameList[0], attachedFileName, useServerDefineFileName, useDownloadServerFileName, ReturnDownStreamList[0], this.downloadStatusSave);
+                                    base.SendFileToClient("attachment", null, fileNameList[0], attachedFileName, resumeMode, useDownloadServerFileName, ReturnDownStreamList[0], this.downloadStatusSave);
                                 }
                                 else if (ReturnDownList != null && ReturnDownList.Count > 0)
                                 {
-                                    base.SendFileToClient("attachment", ReturnDownList[0], fileNameList[0], attachedFileName, useServerDefineFileName, useDownloadServerFileName , null , this.downloadStatusSave);
+                                    base.SendFileToClient("attachment", ReturnDownList[0], fileNameList[0], attachedFileName, resumeMode, useDownloadServerFileName , null , this.downloadStatusSave);
                                 }
                             }
 
