@@ -223,9 +223,9 @@ namespace Obtarix.Dext5.Process.Plugin
                 {
                     string[] _arr_allowSplChar = allowExtensionSpecialSymbol.Split(',');
 
-                    foreach (string _one_alsp in _arr_allowSplChar)
+                    foreach (string _str_symbol in _arr_allowSplChar)
                     {
-                        _str_allowExtensionSpecialSymbol += _one_alsp;
+                        _str_allowExtensionSpecialSymbol += _str_symbol;
                     }
                 }
                 _str_allowExtensionSpecialSymbol += "]";
@@ -466,10 +466,10 @@ namespace Obtarix.Dext5.Process.Plugin
             }
 
             string strTempDirectory = GetTempFileFolder(tempPath, strResumeGUID, physicalPath, virtualPath);
-            string tempPath1 = strTempDirectory + m_PathChar.ToString() + strResumeGUID + m_strHSTempSuffix;
+            string strTempFilePath = strTempDirectory + m_PathChar.ToString() + strResumeGUID + m_strHSTempSuffix;
             bool isNewFile = false;
 
-            if (File.Exists(tempPath1) == true)
+            if (File.Exists(strTempFilePath) == true)
             {
                 serverSideFullFileLocation = FileLocationInfoReadWrite("R", strResumeGUID, "", physicalPath, virtualPath);
                 if (string.IsNullOrEmpty(serverSideFullFileLocation) || !File.Exists(serverSideFullFileLocation))
@@ -594,9 +594,9 @@ namespace Obtarix.Dext5.Process.Plugin
                 {
                     string[] _arr_allowSplChar = allowExtensionSpecialSymbol.Split(',');
 
-                    foreach (string _one_alsp in _arr_allowSplChar)
+                    foreach (string _str_symbol in _arr_allowSplChar)
                     {
-                        _str_allowExtensionSpecialSymbol += _one_alsp;
+                        _str_allowExtensionSpecialSymbol += _str_symbol;
                     }
                 }
                 _str_allowExtensionSpecialSymbol += "]";
@@ -646,13 +646,13 @@ namespace Obtarix.Dext5.Process.Plugin
             {
 
 				#region :: 암호화 체크 복호화실행
-				string b64_Adv_Security_M = hContext.Request.Headers["X-Raon-Ps"];
+				string strFileStartPos = hContext.Request.Headers["X-Raon-Ps"];
                 if (!string.IsNullOrEmpty(_entity_dextParam.fileDataEncrypt) && Convert.ToInt32(_entity_dextParam.fileDataEncrypt) > 0)
                 {
                     LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "INFO", "Upload PluginFileResumeSave :: 암호화 => " + serverSideFullFileLocation, _str_DebugFilePath);
                     if (File.Exists(serverSideFullFileLocation))
 					{
-						decryptFile(serverSideFullFileLocation, hContext.Request.Files[0].InputStream, FileMode.OpenOrCreate, b64_Adv_Security_M);
+						decryptFile(serverSideFullFileLocation, hContext.Request.Files[0].InputStream, FileMode.OpenOrCreate, strFileStartPos);
 					}
 					else
 					{
@@ -682,10 +682,10 @@ namespace Obtarix.Dext5.Process.Plugin
 
                             using (FileStream fs = new FileStream(serverSideFullFileLocation, FileMode_opt == 0 ? FileMode.Create : FileMode.OpenOrCreate))
                             {
-                                if (!string.IsNullOrEmpty(b64_Adv_Security_M))
+                                if (!string.IsNullOrEmpty(strFileStartPos))
                                 {
-                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "INFO", "Upload PluginFileResumeSave :: X-Raon-Ps => " + b64_Adv_Security_M, _str_DebugFilePath);
-                                    fs.Seek(Convert.ToInt64(b64_Adv_Security_M), SeekOrigin.Begin);
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "INFO", "Upload PluginFileResumeSave :: X-Raon-Ps => " + strFileStartPos, _str_DebugFilePath);
+                                    fs.Seek(Convert.ToInt64(strFileStartPos), SeekOrigin.Begin);
                                 }
                                 while ((bytesTotal = sourceStream.Read(bytes, 0, bytes.Length)) > 0)
                                 {
@@ -717,10 +717,10 @@ namespace Obtarix.Dext5.Process.Plugin
 
                             using (var fs = new FileStream(serverSideFullFileLocation, FileMode_opt == 0 ? FileMode.Create : FileMode.OpenOrCreate))
                             {
-                                if (!string.IsNullOrEmpty(b64_Adv_Security_M))
+                                if (!string.IsNullOrEmpty(strFileStartPos))
                                 {
-                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "INFO", "Upload PluginFileResumeSave :: X-Raon-Ps => " + b64_Adv_Security_M, _str_DebugFilePath);
-                                    fs.Seek(Convert.ToInt64(b64_Adv_Security_M), SeekOrigin.Begin);
+                                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "INFO", "Upload PluginFileResumeSave :: X-Raon-Ps => " + strFileStartPos, _str_DebugFilePath);
+                                    fs.Seek(Convert.ToInt64(strFileStartPos), SeekOrigin.Begin);
                                 }
                                 using (var Writer = new BinaryWriter(fs))
                                 {
@@ -938,9 +938,9 @@ namespace Obtarix.Dext5.Process.Plugin
                     {
                         string[] _arr_allowSplChar = allowExtensionSpecialSymbol.Split(',');
 
-                        foreach (string _one_alsp in _arr_allowSplChar)
+                        foreach (string _str_symbol in _arr_allowSplChar)
                         {
-                            _str_allowExtensionSpecialSymbol += _one_alsp;
+                            _str_allowExtensionSpecialSymbol += _str_symbol;
                         }
                     }
                     _str_allowExtensionSpecialSymbol += "]";
@@ -1098,9 +1098,9 @@ namespace Obtarix.Dext5.Process.Plugin
                 {
                     string[] _arr_allowSplChar = allowExtensionSpecialSymbol.Split(',');
 
-                    foreach (string _one_alsp in _arr_allowSplChar)
+                    foreach (string _str_symbol in _arr_allowSplChar)
                     {
-                        _str_allowExtensionSpecialSymbol += _one_alsp;
+                        _str_allowExtensionSpecialSymbol += _str_symbol;
                     }
                 }
                 _str_allowExtensionSpecialSymbol += "]";
