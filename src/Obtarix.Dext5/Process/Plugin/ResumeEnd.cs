@@ -67,8 +67,8 @@ namespace Obtarix.Dext5.Process.Plugin
             }
             // The resume guid has already been checked as a single file-name segment, so it cannot
             // climb out of the temp folder through separators or a name made only of dots.
-            string strTempFileRealPath = GetTempFileFolder(tempPath, strResumeGuid, physicalPath, virtualPath);
-            string strTempFileServerPath = strTempFileRealPath + m_PathChar.ToString() + strResumeGuid + m_strHSTempSuffix;    // TempFilePath
+            string strTempFolderPath = GetTempFileFolder(tempPath, strResumeGuid, physicalPath, virtualPath);
+            string strTempFileServerPath = strTempFolderPath + m_PathChar.ToString() + strResumeGuid + m_strHSTempSuffix;    // TempFilePath
 
             string strShareValue = string.Empty;
             if (useShareValue == true)
@@ -125,7 +125,7 @@ namespace Obtarix.Dext5.Process.Plugin
 
             // The whole temp folder is removed before any hook runs, so a later hook failure
             // leaves no temp data to resume from; the stored file at newFileLocation is untouched.
-            System.IO.Directory.Delete(strTempFileRealPath, true);
+            System.IO.Directory.Delete(strTempFolderPath, true);
 
             string strNewFullFilePath = string.Empty;
 
