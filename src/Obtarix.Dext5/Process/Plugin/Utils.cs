@@ -109,11 +109,11 @@ namespace Obtarix.Dext5.Process.Plugin
             string guid = _entity_dextParam.g;
             if (!string.IsNullOrEmpty(guid))
             {
-                string folderpath = FileLocationInfoReadWrite("R", guid, "", physicalPath, virtualPath);
+                string filePath = FileLocationInfoReadWrite("R", guid, "", physicalPath, virtualPath);
 
-                if (File.Exists(folderpath))
+                if (File.Exists(filePath))
                 {
-                    FileInfo fi = new FileInfo(folderpath);
+                    FileInfo fi = new FileInfo(filePath);
 
                     hContext.Response.Clear();
                     hContext.Response.Write("[OK]" + GetResponseString(fi.Length.ToString(), this.strResponseStringMode));
@@ -121,7 +121,7 @@ namespace Obtarix.Dext5.Process.Plugin
                 else
                 {
                     ClientResponse("[FAIL]", "error|010|" + ((bServerErrorMessageFlag) ? "Not found file on server" : ""), "");
-                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|010|Not found file on server - newfilelocation : " + folderpath, _str_DebugFilePath);
+                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|010|Not found file on server - newfilelocation : " + filePath, _str_DebugFilePath);
                 }
             }
             else
@@ -136,18 +136,18 @@ namespace Obtarix.Dext5.Process.Plugin
             string guid = _entity_dextParam.g;
             if (!string.IsNullOrEmpty(guid))
             {
-                string folderpath = FileLocationInfoReadWrite("R", guid, "", physicalPath, virtualPath);
+                string filePath = FileLocationInfoReadWrite("R", guid, "", physicalPath, virtualPath);
 
-                if (File.Exists(folderpath))
+                if (File.Exists(filePath))
                 {
-                    File.Delete(folderpath);
+                    File.Delete(filePath);
                     hContext.Response.Clear();
                     hContext.Response.Write("[OK]");
                 }
                 else
                 {
                     ClientResponse("[FAIL]", "error|010|" + ((bServerErrorMessageFlag) ? "Not found file on server" : ""), "");
-                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|010|Not found file on server - newfilelocation : " + folderpath, _str_DebugFilePath);
+                    LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|010|Not found file on server - newfilelocation : " + filePath, _str_DebugFilePath);
                 }
             }
             else
