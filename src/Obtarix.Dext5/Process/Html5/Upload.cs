@@ -83,7 +83,7 @@ namespace Obtarix.Dext5.Process.Html5
 
                 string locationInfo = string.Empty, newFileLocation = string.Empty, strResponseFileName = string.Empty, strShareValue = string.Empty;
                 string strFileName = _entity_dextParam.GUID;
-                string strChunkSize = Convert.ToString(_entity_dextParam.chunkSize);
+                string strChunkSize = _entity_dextParam.chunkSize;
                 if ((!String.IsNullOrEmpty(strFileName) && !IsPlainFileName(strFileName)) || (!String.IsNullOrEmpty(strChunkSize) && !IsPlainFileName(strChunkSize)))
                 {
                     hContext.Response.Clear();
@@ -301,7 +301,7 @@ namespace Obtarix.Dext5.Process.Html5
                 }
 
                 int blockSize;
-                byte[] cipherBytes = new byte[iBufferSize + 16];
+                byte[] cipherBytes = new byte[iBufferSize + iCipherBlockSize];
                 
                 #endregion
 
@@ -314,10 +314,10 @@ namespace Obtarix.Dext5.Process.Html5
 					if (pCustomError == null)
 					{
 						/* [NULL BYTE CHECKING] */
-						string strRegexAllowExtensionSpecialSymbol = ";|%00|%zz";
+						string strRegexFilePathException = ";|%00|%zz";
 						if (_b_useFilePathSemicolon)
-							strRegexAllowExtensionSpecialSymbol = strRegexAllowExtensionSpecialSymbol.Replace(";|", "");
-						Regex rxFilePathException = new Regex(strRegexAllowExtensionSpecialSymbol);
+							strRegexFilePathException = strRegexFilePathException.Replace(";|", "");
+						Regex rxFilePathException = new Regex(strRegexFilePathException);
 
 						if (CheckFilePath(rxFilePathException, newFileLocation))
 						{
