@@ -128,12 +128,7 @@ namespace Obtarix.Dext5.Process.Html5
                     }
                 }
 
-                string strFolderNameRule = _entity_dextParam.folderNameRule;
-                int numberOffiSource = Convert.ToInt32(_entity_dextParam.numberOfChunks);
-                string fileNameRule = _entity_dextParam.fileNameRule;
-                string fileNameRuleEx = _entity_dextParam.fileNameRuleEx;
-                string filePrefix = _entity_dextParam.filePrefix;
-                string fileSubfix = _entity_dextParam.fileSubfix;
+                int numberOfChunks = Convert.ToInt32(_entity_dextParam.numberOfChunks);
 
                 strTempFoter = GetTempFileFolder(tempPath, strGuid, this.physicalPath, this.virtualPath) + m_PathChar;
                 fTempDirInfo = new DirectoryInfo(strTempFoter);
@@ -141,13 +136,13 @@ namespace Obtarix.Dext5.Process.Html5
                 int numberofTempChunks = fTempDirInfo.GetFiles("*.tmp").Length;
 
                 //조각 파일 수 체크
-                if (!_b_html5SliceAppend && numberofTempChunks != numberOffiSource)
+                if (!_b_html5SliceAppend && numberofTempChunks != numberOfChunks)
                 {
                     Directory.Delete(strTempFoter, true);
 
                     hContext.Response.Clear();
                     hContext.Response.Write(GetResponseString("error|005|" + ((bServerErrorMessageFlag) ? "Number of file chunks less than total count" : ""), this.strResponseStringMode));
-                    LogUtil.DextDebugEx(LoggerEvent,  _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|005|Number of file chunks less than total count - numberofDiSourceTemp : "+numberofTempChunks.ToString()+", numberofChunks : "+numberOffiSource.ToString(), _str_DebugFilePath);
+                    LogUtil.DextDebugEx(LoggerEvent,  _b_IsDebug, _str_logType, _str_logLevel, "ERROR", "error|005|Number of file chunks less than total count - numberofDiSourceTemp : "+numberofTempChunks.ToString()+", numberofChunks : "+numberOfChunks.ToString(), _str_DebugFilePath);
                     return null;
                 }
             }
@@ -162,7 +157,6 @@ namespace Obtarix.Dext5.Process.Html5
 
                     if (files.Length > 1)
                     {
-                        string lastFile = files[files.Length - 1].FullName;
                         for (int i = 0; i < files.Length - 1; i++)
                         {
                             MergeChunkFile(files[i].FullName, newFileLocation);
@@ -349,18 +343,17 @@ namespace Obtarix.Dext5.Process.Html5
                 }
 
                 string strPath = string.Empty;
-                string strResult = string.Empty;
-                bool integrityOFFFlag = true;
+                bool bDataIntegrity = true;
 
                 //File 데이터 무결성 Value Check
                 string fileDataIntegrity = _entity_dextParam.fileDataIntegrity;
                 if (!string.IsNullOrEmpty(fileDataIntegrity))
                 {
                     if (getIntegrityHashValue(newFileLocation) != fileDataIntegrity)
-                        integrityOFFFlag = false;
+                        bDataIntegrity = false;
                 }
 
-                if (!integrityOFFFlag)
+                if (!bDataIntegrity)
                 {
                     File.Delete(newFileLocation);
 
@@ -377,10 +370,10 @@ namespace Obtarix.Dext5.Process.Html5
                 }
                 else if (!string.IsNullOrEmpty(virtualPath))
                 {
-                    String longDomain = virtualPath;
-                    String longDomainPath = HostingEnvironment.MapPath(longDomain);
+                    String strVirtualPath = virtualPath;
+                    String strMapPath = HostingEnvironment.MapPath(strVirtualPath);
 
-                    strPath = (longDomain.EndsWith("/") ? longDomain.Substring(0, longDomain.Length - 1) : longDomain) + newFileLocation.Replace(longDomainPath, "");
+                    strPath = (strVirtualPath.EndsWith("/") ? strVirtualPath.Substring(0, strVirtualPath.Length - 1) : strVirtualPath) + newFileLocation.Replace(strMapPath, "");
                     strPath = strPath.Replace(m_PathChar, '/');
                 }
 
