@@ -110,7 +110,6 @@ _str_logLevel,
                 return null;
             }
 
-            // [Business logic 3.0] Start
             string[] locationInfoSplit = locationInfo.Split('|');
             newFileLocation = locationInfoSplit[0];
             responseFileName = locationInfoSplit[1];
@@ -187,7 +186,6 @@ _str_logLevel,
             }
 
 
-            // [Business logic 2.0] Start
             if (pCustomError == null)
             {
                 string unsalfedChar = @";|%00|%zz";
@@ -308,15 +306,14 @@ _str_logLevel,
                 }
                 else if (String.IsNullOrEmpty(virtualPath) == false)
                 {
-                    string tdrVirtualPath = virtualPath;
-                    string serverPath = HostingEnvironment.MapPath(tdrVirtualPath);
+                    string strVirtualPath = virtualPath;
+                    string serverPath = HostingEnvironment.MapPath(strVirtualPath);
 
-                    responseFileServerPath = (tdrVirtualPath.EndsWith("/") ? tdrVirtualPath.Substring(0, tdrVirtualPath.Length - 1) : tdrVirtualPath) + newFileLocation.Replace(serverPath, "");
+                    responseFileServerPath = (strVirtualPath.EndsWith("/") ? strVirtualPath.Substring(0, strVirtualPath.Length - 1) : strVirtualPath) + newFileLocation.Replace(serverPath, "");
 
                     responseFileServerPath = responseFileServerPath.Replace(m_PathChar, '/');
                 }
 
-                // [2.5] Start
                 if (pCompleteBeforeEvent != null)
                 {
                     try
@@ -383,7 +380,6 @@ _str_logLevel,
                 {
                     additionalString += "\b" + _str_ResponseGroupId;
                 }
-                // [2.5] End
 
                 // Application of result data
                 FileInfo fi = new FileInfo(newFileLocation);
@@ -401,12 +397,9 @@ _str_logLevel,
                         }
                     }
                 }
-                // [Business logic 3.0] End
 
-                // [Business logic 2.0] Start
                 returnString = "success|" + responseFileName2 + "::" + responseFileServerPath + "|" + responseFileName + "|" +
                     fileSize + additionalString;
-                // [Business logic 2.0] End
             }
             if (pCustomError != null)
             {
@@ -430,7 +423,6 @@ _str_logLevel,
             }
 
 
-            // [Business logic 2.0] Start        
             if (!String.IsNullOrEmpty(locationInfo) && locationInfo.IndexOf("error") != 0 && pCustomError == null)
             {
                 if (pCompleteEvent != null)
@@ -480,7 +472,6 @@ _str_logLevel,
                     }
                 }
             }
-            // [Business logic 2.0] End
 
             string returnStringEnc = string.Empty;
             returnStringEnc += GetResponseString(returnString, strResponseStringMode);
