@@ -71,7 +71,7 @@ namespace Obtarix.Dext5.Process.Html5
 
                 // file data encrypt 사용하는 경우 초기화 정의 
                 RijndaelManaged cipher = null;
-                ICryptoTransform encryptTransform = null;
+                ICryptoTransform decryptTransform = null;
 
                 if (!string.IsNullOrEmpty(_entity_dextParam.fileDataEncrypt))
                 {
@@ -97,7 +97,7 @@ namespace Obtarix.Dext5.Process.Html5
                         cipher.Key = keyBytes;
                         cipher.IV = ivBytes;
 
-                        encryptTransform = cipher.CreateDecryptor(cipher.Key, cipher.IV);
+                        decryptTransform = cipher.CreateDecryptor(cipher.Key, cipher.IV);
                     }
                 }
 
@@ -110,7 +110,7 @@ namespace Obtarix.Dext5.Process.Html5
                     // fileDataEncrypt 사용하거나 1M thresholds 넘어서는 easy 진행
                     if (dataLength > iResumeCheckSize || cipher != null)
                     {
-                        stream = (Stream)new CryptoStream(stream, (ICryptoTransform)new FromBase64Transform(), CryptoStreamMode.Read);
+                        stream = new CryptoStream(stream, new FromBase64Transform(), CryptoStreamMode.Read);
                     }
                     else
                     {
@@ -196,14 +196,14 @@ namespace Obtarix.Dext5.Process.Html5
                         newFileLocation = strLocationInfo[0];
                         responseFileName = strLocationInfo[1];
                         bool filenameReplaceFlag = false;
-                        string FileLocationInfo1 = newFileLocation;
+                        string oldFileLocation = newFileLocation;
 
                         if (pBeforeInitializeEvent != null)
                         {
                             try
                             {
                                 pBeforeInitializeEvent.Invoke(hContext, ref newFileLocation, ref responseFileName);
-                                if (!FileLocationInfo1.Equals(newFileLocation))
+                                if (!oldFileLocation.Equals(newFileLocation))
                                 {
                                     filenameReplaceFlag = true;
                                 }
@@ -233,7 +233,7 @@ namespace Obtarix.Dext5.Process.Html5
                                 {
                                     ShareValueInfoReadWrite("W", uploadGUID, responseShareValue, physicalPath, virtualPath);
                                 }
-                                if (!FileLocationInfo1.Equals(newFileLocation))
+                                if (!oldFileLocation.Equals(newFileLocation))
                                 {
                                     filenameReplaceFlag = true;
                                 }
@@ -339,7 +339,7 @@ namespace Obtarix.Dext5.Process.Html5
 
                     byte[] _bytes = new byte[iBufferSize];
                     int iBytesRead = 0;
-                    byte[] _transformBytes = new byte[iBufferSize + 16];
+                    byte[] _transformBytes = new byte[iBufferSize + iCipherBlockSize];
                     int b = 0;
 
                     using (System.IO.FileStream output = new System.IO.FileStream(newFileLocation, fileMode == 0 ? System.IO.FileMode.Create : System.IO.FileMode.Append))
@@ -348,10 +348,10 @@ namespace Obtarix.Dext5.Process.Html5
                         {
                             while ((iBytesRead = stream.Read(_bytes, 0, iBufferSize)) > 0)
                             {
-                                b = encryptTransform.TransformBlock(_bytes, 0, iBytesRead, _transformBytes, 0);
+                                b = decryptTransform.TransformBlock(_bytes, 0, iBytesRead, _transformBytes, 0);
                                 output.Write(_transformBytes, 0, b);
                             }
-                            byte[] _transformFinalBytes = encryptTransform.TransformFinalBlock(_bytes, 0, iBytesRead);
+                            byte[] _transformFinalBytes = decryptTransform.TransformFinalBlock(_bytes, 0, iBytesRead);
                             int _transformFinalBytesLength = _transformFinalBytes.Length;
                             output.Write(_transformFinalBytes, 0, _transformFinalBytesLength);
                             output.Close();
