@@ -66,14 +66,12 @@ _str_logLevel,
                     return null;
                 }
 
-                // [Business logic 3.0] Start
                 string strH5pbeInfo = Dext5Utils.Base64Decoding(_entity_dextParam.h5pbeInfo);
                 string[] arrayH5pbeInfo = strH5pbeInfo.Split('|');
                 if (arrayH5pbeInfo.Length == 6)
                 {
                     string tempPath = arrayH5pbeInfo[0];
                     string sGuid = arrayH5pbeInfo[1];
-                    string tempLocation = arrayH5pbeInfo[2];
                     string newFileLocation = arrayH5pbeInfo[3];
                     string responseFileServerPath = arrayH5pbeInfo[4];
                     string responseFileName = arrayH5pbeInfo[5];
@@ -145,7 +143,7 @@ _str_logLevel,
                         {
                             string newFilePath = savedPath + newFileGuid + extName;
 
-                            using (FileStream fsSource = new FileStream(newFilePath, FileMode.OpenOrCreate, FileAccess.Write))
+                            using (FileStream fsTarget = new FileStream(newFilePath, FileMode.OpenOrCreate, FileAccess.Write))
                             {
                                 // the merged file itself ends in .tmp when the uploaded file does
                                 FileInfo[] tempChunks = Array.FindAll(diSource.GetFiles("*.tmp"), (FileInfo f) => f.Name != newFileGuid + extName);
@@ -167,19 +165,18 @@ _str_logLevel,
                                     using (FileStream chunkStream = File.OpenRead(chunk.FullName))
                                     {
                                         // copy
-                                        CopyStreamToStream(chunkStream, fsSource);
+                                        CopyStreamToStream(chunkStream, fsTarget);
                                     }
                                 }
 
-                                fsSource.Flush();
-                                fsSource.Close();
+                                fsTarget.Flush();
+                                fsTarget.Close();
                             }
 
                             File.Move(newFilePath, newFileLocation);
                             Directory.Delete(savedPath, true);
                         }
 
-                        // [2.5] Start
                         if (pCompleteBeforeEvent != null)
                         {
                             try
@@ -241,7 +238,6 @@ _str_logLevel,
                         {
                             additionalString += "^" + _str_ResponseGroupId;
                         }
-                        // [2.5] End
 
                         string returnString = "complete|" + responseFileName2 + "::" + responseFileServerPath + "|" + responseFileName + "|" +
                             fileSize + additionalString;
@@ -299,7 +295,6 @@ _str_logLevel,
 "ERROR", "Error occured on the server side", _str_DebugFilePath);
                     throw new Exception("Error occured on the server side");
                 }
-                // [Business logic 3.0] End
             }
             catch (Exception e)
             {
