@@ -81,12 +81,7 @@ namespace Obtarix.Dext5.Process.Html5Plus
                     }
                 }
 
-                string folderNameRule = _entity_dextParam.folderNameRule;
                 string GUID = _entity_dextParam.GUID;
-                string fileNameRule = _entity_dextParam.fileNameRule;
-                string fileNameRuleEx = _entity_dextParam.fileNameRuleEx;
-                string filePrefix = _entity_dextParam.filePrefix;
-                string fileSubfix = _entity_dextParam.fileSubfix;
 
                 string path_tempFolder = GetTempFileFolder(tempPath, GUID, physicalPath, virtualPath) + m_PathChar.ToString();
 
