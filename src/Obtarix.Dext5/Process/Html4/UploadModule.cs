@@ -308,7 +308,6 @@ namespace Obtarix.Dext5.Process.Html4
                                         }
                                         catch (Exception ex)
                                         {
-                                            string tempss = ex.Message;
                                         }
                                         break;
                                     }
@@ -324,7 +323,6 @@ namespace Obtarix.Dext5.Process.Html4
                                         }
                                         catch (Exception ex)
                                         {
-                                            string tempss = ex.Message;
                                         }
                                         break;
                                     }
@@ -339,7 +337,6 @@ namespace Obtarix.Dext5.Process.Html4
                                         }
                                         catch (Exception ex)
                                         {
-                                            string tempss = ex.Message;
                                         }
                                         break;
                                     }
@@ -355,7 +352,6 @@ namespace Obtarix.Dext5.Process.Html4
                                         }
                                         catch (Exception ex)
                                         {
-                                            string tempss = ex.Message;
                                         }
                                     }
                                     if (type2.FullName == "System.Web.HttpWorkerRequest" || status.Message.IndexOf("|100") > -1)
