@@ -53,7 +53,6 @@ namespace Obtarix.Dext5.Process.Html4
                                     ref Dext5CustomError pCustomError)
         {
             string message = string.Empty;
-            string returnString = string.Empty;
             string strResult = string.Empty;
             string newFileLocation = string.Empty;
             string responseFileName = string.Empty;
@@ -82,7 +81,7 @@ namespace Obtarix.Dext5.Process.Html4
                     // The result is either a string starting with "error" or a '|'-separated
                     // "location|name" pair. An empty result is reported as error 008.
                     strResult = GetFileLocationInfo(tempPath, physicalPath, virtualPath, false, true, null, null, null, null, null, null, null);
-                    string isContentZero = _entity_dextParam.allowedZeroFileSize;
+                    string allowedZeroFileSize = _entity_dextParam.allowedZeroFileSize;
 
                     if (string.IsNullOrEmpty(strResult))
                     {
@@ -106,7 +105,7 @@ namespace Obtarix.Dext5.Process.Html4
                         // Empty files are refused only when allowedZeroFileSize is exactly "0";
                         // any other value, including null, lets them through. The test runs before
                         // any callback, so a refused empty file never reaches the host.
-                        if (hContext.Request.Files[0].ContentLength == 0 && isContentZero == "0")
+                        if (hContext.Request.Files[0].ContentLength == 0 && allowedZeroFileSize == "0")
                         {
                             message = "error|017|";
                             if (bServerErrorMessageFlag == true)
