@@ -55,7 +55,6 @@ namespace Obtarix.Dext5.Process.Html4
                                     ref Dext5CustomError pCustomError)
         {
             string message = string.Empty;
-            string returnString = string.Empty;
             string strResult = string.Empty;
             string newFileLocation = string.Empty;
             string responseFileName = string.Empty;
@@ -84,7 +83,6 @@ namespace Obtarix.Dext5.Process.Html4
                     // The result is either a string starting with "error" or a '|'-separated
                     // "location|name" pair. An empty result is reported as error 008.
                     strResult = GetFileLocationInfo(tempPath, physicalPath, virtualPath, false, true, null, null, null, null, null, null, null);
-                    string isContentZero = _entity_dextParam.allowedZeroFileSize;
 
                     if (string.IsNullOrEmpty(strResult))
                     {
@@ -442,9 +440,7 @@ namespace Obtarix.Dext5.Process.Html4
 
                 // The reply is written before the completion callbacks run. If one of them throws,
                 // the response is cleared and replaced with error 100.
-                string responseStringMode = Base.GetResponseString(message, strResponseStringMode);
-
-                hContext.Response.Write(responseStringMode);
+                hContext.Response.Write(Base.GetResponseString(message, strResponseStringMode));
 
                 #region handle after the TransportComplete complete event 
                 // The completion callbacks run only when location info was resolved without an
