@@ -53,7 +53,7 @@ namespace Obtarix.Dext5.Process.Html4
             , ref Obtarix.Dext5.Common.Dext5CustomError pCustomError
             )
         {
-            string htmlString = string.Empty;
+            string result = string.Empty;
 
             string physicalFile = string.Empty;
             string webPath = string.Empty;
@@ -76,21 +76,21 @@ namespace Obtarix.Dext5.Process.Html4
 
             if (!CheckCaller("html4"))
             {
-                htmlString = "error|013|" + (bServerErrorMessageFlag ? "Bad Request Type" : "");
-                statusInfo.Message = htmlString;
+                result = "error|013|" + (bServerErrorMessageFlag ? "Bad Request Type" : "");
+                statusInfo.Message = result;
                 return null;
             }
 
             tempPath = GetTempPath(tempPath, physicalPath, virtualPath);
 
-            htmlString = GetFileLocationInfo(tempPath, physicalPath, virtualPath, false, true, statusInfo.FileName, g, statusInfo.FolderNameRule, statusInfo.FileNameRule, statusInfo.FileNameRuleEx, statusInfo.D5_prefix, statusInfo.D5_subfix);
-            if (string.IsNullOrEmpty(htmlString) || htmlString.IndexOf("error") == 0)
+            result = GetFileLocationInfo(tempPath, physicalPath, virtualPath, false, true, statusInfo.FileName, g, statusInfo.FolderNameRule, statusInfo.FileNameRule, statusInfo.FileNameRuleEx, statusInfo.D5_prefix, statusInfo.D5_subfix);
+            if (string.IsNullOrEmpty(result) || result.IndexOf("error") == 0)
             {
-                statusInfo.Message = htmlString;
+                statusInfo.Message = result;
                 return null;
             }
 
-            var strTempArray = htmlString.Split('|');
+            var strTempArray = result.Split('|');
             physicalFile = strTempArray[0];
             fileName = strTempArray[1];
 
