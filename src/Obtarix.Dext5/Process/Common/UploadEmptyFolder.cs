@@ -53,7 +53,7 @@ namespace Obtarix.Dext5.Process.Common
         {
             String strErrorInfo = String.Empty;
 
-            Boolean b_isHtml5 = false;
+            Boolean b_isIePlugin = false;
             String new_fileLocation = String.Empty;
             String responseFileName = String.Empty;
             String responseFileServerPath = String.Empty;
@@ -65,7 +65,7 @@ namespace Obtarix.Dext5.Process.Common
                 strErrorInfo = "error|013|" + (this.bServerErrorMessageFlag ? "Bad Request Type" : "");
             } else {
                 //IE모드여부 검사.
-                b_isHtml5 = CheckCaller("ieplugin");
+                b_isIePlugin = CheckCaller("ieplugin");
 
                 //Temp Path를 구한다.
                 this.tempPath = GetTempPath(this.tempPath, this.physicalPath, this.virtualPath);
@@ -219,7 +219,7 @@ namespace Obtarix.Dext5.Process.Common
                             if(allowUploadDirectoryPath != null) {
                                 // A non-empty result is already a complete error response and is
                                 // written without further wrapping.
-                                String check_allowDirectoryResult = Base.AllowDirectoryPathCheck(this.allowUploadDirectoryPath, new_fileLocation, null, this.bServerErrorMessageFlag, "U", b_isHtml5, this.strResponseStringMode);
+                                String check_allowDirectoryResult = Base.AllowDirectoryPathCheck(this.allowUploadDirectoryPath, new_fileLocation, null, this.bServerErrorMessageFlag, "U", b_isIePlugin, this.strResponseStringMode);
                                 if(check_allowDirectoryResult != "") {
                                     this.hContext.Response.Clear();
                                     this.hContext.Response.Write(check_allowDirectoryResult);
@@ -307,9 +307,9 @@ namespace Obtarix.Dext5.Process.Common
 
                             //클라이언트인터페이스에 전달할 데이터를 구합니다.
                             String deliverResultFormat = String.Empty;
-                            // b_isHtml5 is true only for ieplugin callers, which get "path*name";
+                            // b_isIePlugin is true only for ieplugin callers, which get "path*name";
                             // html5 and html4 callers get "original::path|name".
-                            if(b_isHtml5) {
+                            if(b_isIePlugin) {
                                 deliverResultFormat = responseFileServerPath + "*" + responseFileName + extraResponse;
                             } else {
                                 deliverResultFormat = fileName + "::" + responseFileServerPath + "|" + responseFileName + extraResponse;
@@ -337,7 +337,7 @@ namespace Obtarix.Dext5.Process.Common
             hContext.Response.Clear();
 
             String failedbackInfo = "";
-            if(b_isHtml5) {
+            if(b_isIePlugin) {
                 // Substring(0, 5) assumes at least five characters; a shorter reply, such as an
                 // empty path and name, would throw here.
                 if(strErrorInfo.Substring(0, 5) == "error") {
