@@ -555,25 +555,25 @@ namespace Obtarix.Dext5.Common
                             strF.Alignment = StringAlignment.Center;
                             strF.LineAlignment = StringAlignment.Center;
                             // Holds degrees, not radians. RotateTransform takes degrees.
-                            double Radian = pDegree;
-                            int Calcu = pDegree / 90;
+                            double angle = pDegree;
+                            int quarterTurns = pDegree / 90;
                             // For 45 plus any multiple of 90, the angle follows the image diagonal
                             // instead. For example, on 800x600 atan(600/800) = 36.87, so 45
                             // becomes 36.87 and 135 becomes 180 - 36.87 = 143.13. Other angles are
                             // used as given.
-                            if (pDegree == 45 || pDegree == (45 + (Calcu * 90)))
+                            if (pDegree == 45 || pDegree == (45 + (quarterTurns * 90)))
                             {
-                                if (Calcu % 2 == 0)
-                                    Radian = Math.Atan((double)imgSize.Height / (double)imgSize.Width) * (180 / Math.PI) + (Calcu * 90);
+                                if (quarterTurns % 2 == 0)
+                                    angle = Math.Atan((double)imgSize.Height / (double)imgSize.Width) * (180 / Math.PI) + (quarterTurns * 90);
                                 else
-                                    Radian = (Calcu * 90) + 90 - (Math.Atan((double)imgSize.Height / (double)imgSize.Width) * (180 / Math.PI));
+                                    angle = (quarterTurns * 90) + 90 - (Math.Atan((double)imgSize.Height / (double)imgSize.Width) * (180 / Math.PI));
                             }
 
                             g.SmoothingMode = SmoothingMode.AntiAlias;
                             // Moves the origin to the centre, so the centred StringFormat and the
                             // point (0,0) place the text around the middle of the image.
                             g.TranslateTransform(imgSize.Width / 2f, imgSize.Height / 2f);
-                            g.RotateTransform((float)Radian);
+                            g.RotateTransform((float)angle);
 
                             g.DrawString(pTextWaterMark.WaterMarkText, fnt, br, new System.Drawing.Point(0, 0), strF);
                             // Resets the transform so nothing drawn later inherits the rotation.
