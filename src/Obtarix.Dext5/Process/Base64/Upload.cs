@@ -32,7 +32,7 @@ namespace Obtarix.Dext5.Process.Base64
         public override object Run(UploadHandlerBeforeInitializeDelegate pBeforeInitializeEvent, UploadHandlerBeforeInitializeDelegateEx pBeforeInitializeEventEx, UploadHandlerBeforeCompleteDelegate pCompleteBeforeEvent, UploadHandlerBeforeCompleteDelegateEx pCompleteBeforeEventEx, UploadHandlerDelegate pCompleteEvent, UploadHandlerDelegateEx pCompleteEventEx, OpenDownloadBeforeInitializeDelegateEx pOpenDownloadBeforeInitializeEventEx, OpenDownloadPathChangeDelegateEx pOpenDownloadPathChangeEventEx, ref CustomError pCustomError)
         {
 
-            string tmpFilePath = string.Empty, serverDomain = string.Empty, saveFileName1 = string.Empty, saveFilePath = string.Empty, saveUrl = string.Empty, tmpFilePahtOrgName = string.Empty, targetDir = string.Empty, targetTempDir = string.Empty, tmpStr = string.Empty, tmpCd, errorMessage = string.Empty;
+            string tmpFilePath = string.Empty, serverDomain = string.Empty, saveFileName1 = string.Empty, saveFilePath = string.Empty, saveUrl = string.Empty, tmpFilePahtOrgName = string.Empty, targetDir = string.Empty, fileExtension = string.Empty, responseFileUrl, errorMessage = string.Empty;
             char chPath;
 
             chPath = Path.DirectorySeparatorChar;
@@ -97,8 +97,8 @@ namespace Obtarix.Dext5.Process.Base64
                     saveUrl = serverDomain + baseVirtualPath + "/" + uploadPath + query;
 
                     fileName = uploadPath;
-                    tmpStr = Path.GetExtension(uploadPath);
-                    if (!IsAllowedExtension(tmpStr))
+                    fileExtension = Path.GetExtension(uploadPath);
+                    if (!IsAllowedExtension(fileExtension))
                     {
                         throw new Exception("Invalid file extension");
                     }
@@ -236,14 +236,14 @@ namespace Obtarix.Dext5.Process.Base64
                     {
                         tmpFilePahtOrgName = guid;
                     }
-                    tmpStr = Path.GetExtension(fileName); // 파일 확장자명
+                    fileExtension = Path.GetExtension(fileName); // 파일 확장자명
 
-                    if (!IsAllowedExtension(tmpStr))
+                    if (!IsAllowedExtension(fileExtension))
                     {
                         throw new Exception("Invalid file extension");
                     }
 
-                    if (!IsInsideFolder(baseDir, targetDir + tmpFilePahtOrgName + tmpStr))
+                    if (!IsInsideFolder(baseDir, targetDir + tmpFilePahtOrgName + fileExtension))
                     {
                         throw new Exception("Invalid file path");
                     }
@@ -254,7 +254,7 @@ namespace Obtarix.Dext5.Process.Base64
                         CreateFolder(targetDir);
                     }
 
-                    saveFilePath = targetDir + tmpFilePahtOrgName + tmpStr;
+                    saveFilePath = targetDir + tmpFilePahtOrgName + fileExtension;
 
                     if (System.IO.File.Exists(saveFilePath))
                     {
@@ -263,38 +263,38 @@ namespace Obtarix.Dext5.Process.Base64
                             string ruleEx = fileNameRuleEx;
                             if (ruleEx.Equals("i"))
                             {
-                                saveFileName1 = targetDir + tmpFilePahtOrgName + tmpStr;
+                                saveFileName1 = targetDir + tmpFilePahtOrgName + fileExtension;
                                 int i = 0;
                                 while (System.IO.File.Exists(saveFileName1))
                                 {
                                     i++;
                                     ruleEx = " (" + i + ")";
-                                    saveFileName1 = targetDir + tmpFilePahtOrgName + ruleEx + tmpStr;
+                                    saveFileName1 = targetDir + tmpFilePahtOrgName + ruleEx + fileExtension;
                                 }
                             } 
                             else if (ruleEx.IndexOf("i") > -1)
                             {
-                                saveFileName1 = targetDir + tmpFilePahtOrgName + tmpStr;
+                                saveFileName1 = targetDir + tmpFilePahtOrgName + fileExtension;
                                 int i = 0;
                                 string tmpRuleEx = string.Empty;
                                 while (System.IO.File.Exists(saveFileName1))
                                 {
                                     i++;
                                     tmpRuleEx = ruleEx.Replace("i", i.ToString());
-                                    saveFileName1 = targetDir + tmpFilePahtOrgName + tmpRuleEx + tmpStr;
+                                    saveFileName1 = targetDir + tmpFilePahtOrgName + tmpRuleEx + fileExtension;
                                 }
                                 ruleEx = tmpRuleEx;
                             }
                             else
                             {
-                                saveFileName1 = targetDir + tmpFilePahtOrgName + ruleEx + tmpStr;
+                                saveFileName1 = targetDir + tmpFilePahtOrgName + ruleEx + fileExtension;
                                 while (System.IO.File.Exists(saveFileName1))
                                 {
                                     ruleEx += fileNameRuleEx;
-                                    saveFileName1 = targetDir + tmpFilePahtOrgName + ruleEx + tmpStr;
+                                    saveFileName1 = targetDir + tmpFilePahtOrgName + ruleEx + fileExtension;
                                 }
                             }
-                            fileName = tmpFilePahtOrgName + ruleEx + tmpStr;
+                            fileName = tmpFilePahtOrgName + ruleEx + fileExtension;
                             saveFilePath = targetDir + fileName;
                             tmpFilePahtOrgName += ruleEx; // 파일명
                             if (!IsInsideFolder(baseDir, saveFilePath))
@@ -313,8 +313,8 @@ namespace Obtarix.Dext5.Process.Base64
                         tmpFilePath = "/";
                     }
 
-                    saveUrl = serverDomain + tmpFilePath + tmpFilePahtOrgName + tmpStr;
-                    fileName = tmpFilePahtOrgName + tmpStr;
+                    saveUrl = serverDomain + tmpFilePath + tmpFilePahtOrgName + fileExtension;
+                    fileName = tmpFilePahtOrgName + fileExtension;
                 }
 
                 byte[] buffer = null;
@@ -340,7 +340,7 @@ namespace Obtarix.Dext5.Process.Base64
                         try
                         {
                             using (Image img = Image.FromStream(ms))
-                            switch (tmpStr.ToLower())
+                            switch (fileExtension.ToLower())
                             {
                                 case ".bmp":
                                 case ".rle":
@@ -402,13 +402,13 @@ namespace Obtarix.Dext5.Process.Base64
                         File.WriteAllBytes(saveFilePath, buffer);
                     }
    
-                    tmpCd = saveUrl;
+                    responseFileUrl = saveUrl;
 
                     if (pCompleteBeforeEvent != null)
                     {
                         try
                         {
-                            pCompleteBeforeEvent(hContext, ref saveFilePath, ref tmpCd, ref fileName, ref _str_ResponseCustomValue);
+                            pCompleteBeforeEvent(hContext, ref saveFilePath, ref responseFileUrl, ref fileName, ref _str_ResponseCustomValue);
                         }
                         catch (Exception ex)
                         {
@@ -422,7 +422,7 @@ namespace Obtarix.Dext5.Process.Base64
                     {
                         try
                         {
-                            pCompleteEvent(hContext, saveFilePath, tmpCd, fileName);
+                            pCompleteEvent(hContext, saveFilePath, responseFileUrl, fileName);
                         }
                         catch (Exception ex)
                         {
@@ -435,7 +435,7 @@ namespace Obtarix.Dext5.Process.Base64
                     if (errorMessage == "")
                     {
                         hContext.Response.Clear();
-                        hContext.Response.Write(GetResultMessage(tmpCd, cd != null && cd.Equals("1")));
+                        hContext.Response.Write(GetResultMessage(responseFileUrl, cd != null && cd.Equals("1")));
                     }
 
                 }
