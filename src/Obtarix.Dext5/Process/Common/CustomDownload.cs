@@ -553,8 +553,8 @@ namespace Obtarix.Dext5.Process.Common
                             }
                         }
                         bool resumeMode = false;
-                        // resumeMode "1" asks SendFileToClient to use the server-defined file
-                        // name; any other value, or none, leaves it off.
+                        // resumeMode "1" asks SendFileToClient for a resumable (ranged) send;
+                        // any other value, or none, leaves it off.
                         if (!String.IsNullOrEmpty(this._entity_dextParam.resumeMode) && this._entity_dextParam.resumeMode == "1")
                         {
                             resumeMode = true;

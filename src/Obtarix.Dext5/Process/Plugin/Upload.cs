@@ -223,9 +223,9 @@ namespace Obtarix.Dext5.Process.Plugin
                 {
                     string[] _arr_allowSplChar = allowExtensionSpecialSymbol.Split(',');
 
-                    foreach (string _str_symbol in _arr_allowSplChar)
+                    foreach (string strSymbol in _arr_allowSplChar)
                     {
-                        _str_allowExtensionSpecialSymbol += _str_symbol;
+                        _str_allowExtensionSpecialSymbol += strSymbol;
                     }
                 }
                 _str_allowExtensionSpecialSymbol += "]";
@@ -594,9 +594,9 @@ namespace Obtarix.Dext5.Process.Plugin
                 {
                     string[] _arr_allowSplChar = allowExtensionSpecialSymbol.Split(',');
 
-                    foreach (string _str_symbol in _arr_allowSplChar)
+                    foreach (string strSymbol in _arr_allowSplChar)
                     {
-                        _str_allowExtensionSpecialSymbol += _str_symbol;
+                        _str_allowExtensionSpecialSymbol += strSymbol;
                     }
                 }
                 _str_allowExtensionSpecialSymbol += "]";
@@ -938,9 +938,9 @@ namespace Obtarix.Dext5.Process.Plugin
                     {
                         string[] _arr_allowSplChar = allowExtensionSpecialSymbol.Split(',');
 
-                        foreach (string _str_symbol in _arr_allowSplChar)
+                        foreach (string strSymbol in _arr_allowSplChar)
                         {
-                            _str_allowExtensionSpecialSymbol += _str_symbol;
+                            _str_allowExtensionSpecialSymbol += strSymbol;
                         }
                     }
                     _str_allowExtensionSpecialSymbol += "]";
@@ -1098,9 +1098,9 @@ namespace Obtarix.Dext5.Process.Plugin
                 {
                     string[] _arr_allowSplChar = allowExtensionSpecialSymbol.Split(',');
 
-                    foreach (string _str_symbol in _arr_allowSplChar)
+                    foreach (string strSymbol in _arr_allowSplChar)
                     {
-                        _str_allowExtensionSpecialSymbol += _str_symbol;
+                        _str_allowExtensionSpecialSymbol += strSymbol;
                     }
                 }
                 _str_allowExtensionSpecialSymbol += "]";
