@@ -406,7 +406,7 @@ namespace Obtarix.Dext5.Process.Html5
         #region ResumeEnd()
         private void ResumeEndRequest(UploadHandlerBeforeCompleteDelegate pCompleteBeforeEvent, UploadHandlerBeforeCompleteDelegateEx pCompleteBeforeEventEx, UploadHandlerDelegate pCompleteEvent, UploadHandlerDelegateEx pCompleteEventEx, ref Dext5CustomError pCustomError)
         {
-            string responseFileServerPath = string.Empty;
+            string returnString = string.Empty;
             string uploadGUID = _entity_dextParam.GUID;
 
             string tempFileFolder = GetTempFileFolder(tempPath, uploadGUID, physicalPath, virtualPath);
@@ -464,18 +464,18 @@ namespace Obtarix.Dext5.Process.Html5
             #endregion
 
             #region responseFileServerPath
-            string _filefolderlocation = string.Empty;
+            string responseFileServerPath = string.Empty;
 
             if (!string.IsNullOrEmpty(physicalPath))
             { // http / https or local disk path
-                _filefolderlocation = newFileLocation;
+                responseFileServerPath = newFileLocation;
             }
             else if (!string.IsNullOrEmpty(virtualPath))
             { // virtualpath
                 String _str_virtualPath = virtualPath;
                 String _str_mapPath = System.Web.Hosting.HostingEnvironment.MapPath(_str_virtualPath);
-                _filefolderlocation = (_str_virtualPath.EndsWith("/") ? _str_virtualPath.Substring(0, _str_virtualPath.Length - 1) : _str_virtualPath) + newFileLocation.Replace(_str_mapPath, "");
-                _filefolderlocation = _filefolderlocation.Replace(m_PathChar, '/');
+                responseFileServerPath = (_str_virtualPath.EndsWith("/") ? _str_virtualPath.Substring(0, _str_virtualPath.Length - 1) : _str_virtualPath) + newFileLocation.Replace(_str_mapPath, "");
+                responseFileServerPath = responseFileServerPath.Replace(m_PathChar, '/');
             }
             #endregion
 
@@ -483,7 +483,7 @@ namespace Obtarix.Dext5.Process.Html5
             {
                 try
                 {
-                    pCompleteBeforeEvent.Invoke(hContext, ref newFileLocation, ref _filefolderlocation, ref responseFileName, ref _str_ResponseCustomValue);
+                    pCompleteBeforeEvent.Invoke(hContext, ref newFileLocation, ref responseFileServerPath, ref responseFileName, ref _str_ResponseCustomValue);
                 }
                 catch (Exception e)
                 {
@@ -502,7 +502,7 @@ namespace Obtarix.Dext5.Process.Html5
                     Dext5.Process.Entity.UploadEventEntity oResult = new Entity.UploadEventEntity();
                     oResult.Context = hContext;
                     oResult.NewFileLocation = newFileLocation;
-                    oResult.ResponseFileServerPath = _filefolderlocation;
+                    oResult.ResponseFileServerPath = responseFileServerPath;
                     oResult.ResponseFileName = responseFileName;
                     oResult.ResponseGroupId = _entity_dextParam.fileGroupID;
                     oResult.FileIndex = _entity_dextParam.fileIndex;
@@ -510,7 +510,7 @@ namespace Obtarix.Dext5.Process.Html5
 
                     pCompleteBeforeEventEx.Invoke(oResult);
                     newFileLocation = oResult.NewFileLocation;
-                    _filefolderlocation = oResult.ResponseFileServerPath;
+                    responseFileServerPath = oResult.ResponseFileServerPath;
                     responseFileName = oResult.ResponseFileName;
                     _str_ResponseCustomValue = oResult.ResponseCustomValue;
                     _str_ResponseGroupId = oResult.ResponseGroupId;
@@ -534,13 +534,13 @@ namespace Obtarix.Dext5.Process.Html5
             {
                 _custom_result_data += '\b' + _str_ResponseGroupId;
             }
-            responseFileServerPath = realFileName + "::" + _filefolderlocation + "|" + responseFileName + _custom_result_data;
+            returnString = realFileName + "::" + responseFileServerPath + "|" + responseFileName + _custom_result_data;
 
-            LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "INFO" , "CMD - Html5 Upload, " + responseFileServerPath, _str_DebugFilePath);
-            responseFileServerPath = GetResponseString(responseFileServerPath, strResponseStringMode);
+            LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "INFO" , "CMD - Html5 Upload, " + returnString, _str_DebugFilePath);
+            returnString = GetResponseString(returnString, strResponseStringMode);
 
             hContext.Response.Clear();
-            hContext.Response.Write(responseFileServerPath);
+            hContext.Response.Write(returnString);
 
 
             #region custom Error process
@@ -548,11 +548,11 @@ namespace Obtarix.Dext5.Process.Html5
             {
                 System.IO.File.Delete(newFileLocation);
                 hContext.Response.Clear();
-                responseFileServerPath = "error|" + pCustomError.ErrorCode + "|" + (bServerErrorMessageFlag ? pCustomError.ErrorMessage : "");
-                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR" , "CMD - Html5 Upload, " + responseFileServerPath, _str_DebugFilePath);
-                responseFileServerPath = GetResponseString(responseFileServerPath, strResponseStringMode);
+                returnString = "error|" + pCustomError.ErrorCode + "|" + (bServerErrorMessageFlag ? pCustomError.ErrorMessage : "");
+                LogUtil.DextDebugEx(LoggerEvent, _b_IsDebug, _str_logType, _str_logLevel, "ERROR" , "CMD - Html5 Upload, " + returnString, _str_DebugFilePath);
+                returnString = GetResponseString(returnString, strResponseStringMode);
                 hContext.Response.Clear();
-                hContext.Response.Write(responseFileServerPath);
+                hContext.Response.Write(returnString);
             }
             #endregion
 
@@ -562,7 +562,7 @@ namespace Obtarix.Dext5.Process.Html5
                 {
                     try
                     {
-                        pCompleteEvent.Invoke(hContext, newFileLocation, _filefolderlocation, responseFileName);
+                        pCompleteEvent.Invoke(hContext, newFileLocation, responseFileServerPath, responseFileName);
                     }
                     catch (Exception e)
                     {
@@ -581,7 +581,7 @@ namespace Obtarix.Dext5.Process.Html5
                         Dext5.Process.Entity.UploadEventEntity oResult = new Entity.UploadEventEntity();
                         oResult.Context = hContext;
                         oResult.NewFileLocation = newFileLocation;
-                        oResult.ResponseFileServerPath = _filefolderlocation;
+                        oResult.ResponseFileServerPath = responseFileServerPath;
                         oResult.ResponseFileName = responseFileName;
                         oResult.ShareValue = responseShareValue;
                         pCompleteEventEx.Invoke(oResult);
