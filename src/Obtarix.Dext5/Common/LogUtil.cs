@@ -170,7 +170,7 @@ namespace Obtarix.Dext5.Common
                 {
                     // 0: WriteLogFileEx, 1: DextDebugEx
                     System.Reflection.MethodBase mb = sf[2].GetMethod();
-                    int line = sf[2].GetFileLineNumber(); ;
+                    int line = sf[2].GetFileLineNumber();
 
                     Type type = mb.ReflectedType;
                     string mbNamespace = type.Namespace;

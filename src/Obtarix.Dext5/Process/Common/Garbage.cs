@@ -114,7 +114,7 @@ namespace Obtarix.Dext5.Process.Common
                     foreach (string FileName in Directory.GetFiles(tempPath, ("*" + m_strHSTempSuffix), SearchOption.AllDirectories))
                     {
 
-                        FileInfo FileInfo = new FileInfo(FileName); ;
+                        FileInfo FileInfo = new FileInfo(FileName);
                         // With cleanDay 2, anything created more than 48 hours before now is aged.
                         // A cleanDay of zero or below makes every entry aged.
                         if (FileInfo.CreationTime < DateTime.Now.AddDays(cleanDay * -1))

@@ -65,7 +65,7 @@ namespace Obtarix.Dext5.Process.Html4
                 // are skipped.
                 if (!CheckCaller("html4"))
                 {
-                    strResult = "error|013|"; ;
+                    strResult = "error|013|";
                     if (bServerErrorMessageFlag == true)
                         strResult += "Bad Request Type";
                     else

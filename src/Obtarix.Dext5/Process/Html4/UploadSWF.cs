@@ -67,7 +67,7 @@ namespace Obtarix.Dext5.Process.Html4
                 // callbacks at the end are skipped too.
                 if (!CheckCaller("html4SWF"))
                 {
-                    strResult = "error|013|"; ;
+                    strResult = "error|013|";
                     if (bServerErrorMessageFlag == true)
                         strResult += "Bad Request Type";
                     else
