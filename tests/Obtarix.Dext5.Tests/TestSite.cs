@@ -4,6 +4,9 @@ using System.Text;
 using System.Web;
 using System.Web.Hosting;
 
+// The tests share the library's static state (the garbage-clean date), so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Obtarix.Dext5.Tests
 {
     /// <summary>
